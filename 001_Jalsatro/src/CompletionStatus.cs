@@ -1,0 +1,13 @@
+namespace Jalsatro
+{
+    /// <summary>
+    /// Final outcome of a queued command or composite process.
+    /// </summary>
+    public enum CompletionStatus
+    {
+        Completed,
+        Cancelled,
+        Failed,
+        Expired
+    }
+}

@@ -1,0 +1,11 @@
+namespace Jalsatro.Network
+{
+    /// <summary>
+    /// Offline changes how status is displayed.
+    /// </summary>
+    public enum DisplayStatus
+    {
+        Normal,
+        Offline
+    }
+}

@@ -1,0 +1,17 @@
+namespace Jalsatro
+{
+    /// <summary>
+    /// Describes how the local copy relates to the server copy, including one-sided and
+    /// both-changed cases.
+    /// </summary>
+    public enum ProjectSyncState
+    {
+        None,
+        LocalOnly,
+        SyncedWithServer,
+        LocalVersionChanged,
+        ServerVersionChanged,
+        LocalAndServerChanged,
+        ServerOnly
+    }
+}

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Jalsatro
+{
+    public class TestWebException : WebException
+    {
+        public WrappedWebResponse Response { get; set; }
+    }
+}

@@ -1,0 +1,47 @@
+using RestSharp.Serializers;
+
+namespace Jalsatro.Api
+{
+    /// <summary>
+    /// Wraps the RestSharp JSON serializer and lowercases its whole output, so string values are
+    /// lowercased along with the keys.
+    /// </summary>
+    public class ToLowerJsonSerializer : ISerializer
+    {
+        private JsonSerializer json;
+
+        public ToLowerJsonSerializer()
+        {
+            json = new JsonSerializer();
+        }
+
+        public string Serialize(object obj)
+        {
+            return json.Serialize(obj).ToLower();
+        }
+
+        /// <summary>
+        /// Settings pass through to the wrapped serializer, so changing them here changes what it
+        /// writes.
+        /// </summary>
+        public string RootElement { 
+            get { return json.RootElement; } 
+            set { json.RootElement = value; }
+         }
+
+        public string Namespace { 
+            get { return json.Namespace; } 
+            set { json.Namespace = value; }
+         }
+
+        public string DateFormat { 
+            get { return json.DateFormat; } 
+            set { json.DateFormat = value; }
+         }
+
+        public string ContentType { 
+            get { return json.ContentType; }
+            set { json.ContentType = value; }
+         }
+    }
+}
