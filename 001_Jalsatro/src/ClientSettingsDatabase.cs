@@ -1,7 +1,6 @@
 namespace Jalsatro
 {
     using log4net;
-    using Jalsatro.Monitoring;
     using System;
     using System.Collections.Generic;
     using System.IO;

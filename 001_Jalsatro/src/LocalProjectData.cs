@@ -3,7 +3,6 @@ namespace Jalsatro
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Jalsatro.Monitoring;
     using Jalsatro.Applications;
 
     /// <summary>

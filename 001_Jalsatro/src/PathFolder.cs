@@ -39,7 +39,7 @@ namespace Jalsatro
                 }
                 else
                 {
-                    pathFolder = new PathFolder<T>(rootFolder);
+                    pathFolder = new PathFolder<T>(rootFolder, null);
                     file.Item2.RemoveAt(0);
                     rootFolders.Add(pathFolder);
                     pathFolder.AddFile(file);

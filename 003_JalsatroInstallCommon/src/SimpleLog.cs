@@ -30,7 +30,7 @@ namespace Jalsatro.Install.Common
             FileFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "JalsatroSettings");
-            FileFolder.EnsureDirectoryExists(addToCleanList: false);
+            FileFolder.EnsureDirectoryExists();
         }
 
         public SimpleLog(string className, string fileName = "log-install.txt")

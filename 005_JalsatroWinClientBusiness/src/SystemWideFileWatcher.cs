@@ -2,7 +2,7 @@ using log4net;
 using Jalsatro.Extensions;
 using System;
 using System.Collections.Generic;
-using System.Disposables;
+using System.Reactive.Disposables;
 using System.IO;
 using System.Linq;
 using Jalsatro;

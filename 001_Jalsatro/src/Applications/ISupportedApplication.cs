@@ -4,6 +4,10 @@ using System.Threading.Tasks;
 
 namespace Jalsatro.Applications
 {
+    /// <summary>
+    /// Contract each supported workstation implements. Callers should check IsInstalled before
+    /// relying on version or path members.
+    /// </summary>
     public interface ISupportedApplication
     {
         /// <summary>

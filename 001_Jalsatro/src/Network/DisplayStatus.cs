@@ -6,6 +6,7 @@ namespace Jalsatro.Network
     public enum DisplayStatus
     {
         Normal,
-        Offline
+        Offline,
+        Paused
     }
 }
