@@ -164,6 +164,7 @@ namespace Jalsatro
             var tempPath = Path.GetTempFileName();
             
             File.WriteAllText(tempPath, content);
+            Directory.CreateDirectory(Path.GetDirectoryName(this._filePath));
 
             // The lock serializes copies onto the target file within this instance; separate
             // instances for the same path do not share it.
