@@ -1,4 +1,5 @@
 using RestSharp.Serializers;
+using RestSharp.Serialization.Json;
 
 namespace Jalsatro.Api
 {
@@ -29,10 +30,10 @@ namespace Jalsatro.Api
             set { json.RootElement = value; }
          }
 
-        public string Namespace { 
-            get { return json.Namespace; } 
-            set { json.Namespace = value; }
-         }
+        /// <summary>
+        /// XML only; the JSON serializer has no namespace, so the value is just kept.
+        /// </summary>
+        public string Namespace { get; set; }
 
         public string DateFormat { 
             get { return json.DateFormat; } 
