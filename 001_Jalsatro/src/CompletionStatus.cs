@@ -8,6 +8,10 @@ namespace Jalsatro
         Completed,
         Cancelled,
         Failed,
-        Expired
+        Expired,
+        /// <summary>
+        /// The process is not finished and is to be run again.
+        /// </summary>
+        Continue
     }
 }

@@ -12,6 +12,15 @@ namespace Jalsatro
         LocalVersionChanged,
         ServerVersionChanged,
         LocalAndServerChanged,
-        ServerOnly
+        ServerOnly,
+        /// <summary>
+        /// Known only from settings; there are no local files.
+        /// </summary>
+        Unknown,
+        UpdatedFromBackup,
+        Deleted,
+        Downloading,
+        Uploading,
+        DownloadRestartRequired
     }
 }

@@ -1,4 +1,4 @@
-using User = Jalsatro.Api.Models.User;
+using User = Jalsatro.WinClient.Business.User;
 
 namespace Jalsatro.WinClient.Business
 {

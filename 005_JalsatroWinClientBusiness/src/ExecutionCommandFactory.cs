@@ -50,7 +50,7 @@ namespace Jalsatro.WinClient.Business
 
         /// <summary>
         /// Chooses the upload command by the project type of the application that owns the file;
-        /// only Ableton, FruityLoops, Cubase and StudioOne are handled.
+        /// only Ableton, FlStudio, Cubase and PreSonus are handled.
         /// </summary>
         public static UploadSessionFileCommandBase Create(string fileToUpload, string relativePath, PersistedRevision revision,
                                                         IApiClient apiClient)
@@ -63,7 +63,7 @@ namespace Jalsatro.WinClient.Business
             {
                 retval = new UploadAlsFileCommand(fileToUpload, relativePath, revision, apiClient);
             }
-            else if (projectType == AudioProjectType.FruityLoops)
+            else if (projectType == AudioProjectType.FlStudio)
             {
                 retval = new UploadFlpFileCommand(fileToUpload, relativePath, revision, apiClient);
             }
@@ -71,7 +71,7 @@ namespace Jalsatro.WinClient.Business
             {
                 retval = new UploadCprFileCommand(fileToUpload, relativePath, revision, apiClient);
             }
-            else if (projectType == AudioProjectType.StudioOne)
+            else if (projectType == AudioProjectType.PreSonus)
             {
                 retval = new UploadS1FileCommand(fileToUpload, relativePath, revision, apiClient);
             }

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Jalsatro.Extensions;
 using Jalsatro.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Jalsatro.WinClient.Business
 {
@@ -249,7 +249,7 @@ namespace Jalsatro.WinClient.Business
                 Owner = userName,
                 State = ProjectTrackingState.JalsatroNew,
                 FileHash = await GetSessionFileHash(localSessionFile),
-                MonitoringState = ProjectMonitoringState.FullyMonitored,
+                MonitoringState = ProjectMonitoringState.Monitor,
             }.SetAbsolutePath(localSessionFile);
         }
 

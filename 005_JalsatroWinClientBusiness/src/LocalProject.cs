@@ -119,7 +119,7 @@ namespace Jalsatro.WinClient.Business
         public bool IsSyncedProject { get { return SyncState > ProjectSyncState.LocalOnly; } }
 
         public ProjectMonitoringState MonitoringState { get { return _data.MonitoringState; } set { _data.MonitoringState = value; OnUpdate(); } }
-        public bool IsMonitored { get { return MonitoringState == ProjectMonitoringState.Monitored; } }
+        public bool IsMonitored { get { return MonitoringState == ProjectMonitoringState.Monitor; } }
         public bool IsLocalOnly { get { return SyncState == ProjectSyncState.LocalOnly; } }
         public IEnumerable<string> LocalUsers { get { return _data.LocalUsers; } }
         /// <summary>

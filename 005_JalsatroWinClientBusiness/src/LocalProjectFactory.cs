@@ -47,7 +47,7 @@ namespace Jalsatro.WinClient.Business
                 SyncState = ProjectSyncState.None,
                 RevisionIds = new List<Guid>(),
                 PendingRevisionIds = new List<Guid>(),
-                MonitoringState = ProjectMonitoringState.On,
+                MonitoringState = ProjectMonitoringState.Monitor,
                 LocalUsers = new List<string>()
             };
         }
@@ -94,7 +94,7 @@ namespace Jalsatro.WinClient.Business
             var projectUuid = PersistableApplicationState.Instance.GetProjectUuidFromPath(filePath);
             var newProjectData = CreateNewDataFor(filePath, projectUuid);
 
-            newProjectData.SyncState = ProjectSyncState.Local;
+            newProjectData.SyncState = ProjectSyncState.LocalOnly;
             newProjectData.LocalUsers.Add(_appState.GetCurrentUserName());
             // Modified times are kept in UTC; a value of unspecified kind is treated as local time
             // by ToUniversalTime.
@@ -124,7 +124,7 @@ namespace Jalsatro.WinClient.Business
         }
 
         /// <summary>
-        /// Server projects start with no files and Remote state, and keep the server url.
+        /// Server projects start with no files and ServerOnly state, and keep the server url.
         /// </summary>
         public LocalProject FromServer(Guid projectUuid, string name, string owner, AudioProjectType projectType, DateTime timestamp, string url)
         {
@@ -137,10 +137,10 @@ namespace Jalsatro.WinClient.Business
                 Name = name,
                 Owner = owner,
                 ProjectType = projectType,
-                SyncState = ProjectSyncState.Remote,
+                SyncState = ProjectSyncState.ServerOnly,
                 RevisionIds = new List<Guid>(),
                 PendingRevisionIds = new List<Guid>(),
-                MonitoringState = ProjectMonitoringState.On,
+                MonitoringState = ProjectMonitoringState.Monitor,
                 Modified = timestamp.ToUniversalTime(),
                 LocalUsers = new List<string>(),
                 Url = url
@@ -163,10 +163,10 @@ namespace Jalsatro.WinClient.Business
                 Name = name,
                 Owner = owner,
                 ProjectType = projectType,
-                SyncState = ProjectSyncState.Remote,
+                SyncState = ProjectSyncState.ServerOnly,
                 RevisionIds = new List<Guid>(),
                 PendingRevisionIds = new List<Guid>(),
-                MonitoringState = ProjectMonitoringState.On,
+                MonitoringState = ProjectMonitoringState.Monitor,
                 Modified = timestamp.ToUniversalTime(),
                 LocalUsers = new List<string>(),
             };

@@ -4,7 +4,7 @@ using Jalsatro.Api;
 using Jalsatro.Api.Models;
 using Jalsatro.Applications;
 using Jalsatro.Extensions;
-using Jalsatro.Extensions.ExternalProcess;
+using static Jalsatro.Extensions.ExternalProcess;
 using Jalsatro.Interfaces;
 using BelreVel;
 using System;
@@ -34,7 +34,7 @@ namespace Jalsatro.WinClient.Business
 
         public MachineBusiness()
         {
-            _apiClient = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IApiClient>();
+            _apiClient = CommonServiceLocator.ServiceLocator.Current.GetInstance<IApiClient>();
         }
 
         /// <summary>

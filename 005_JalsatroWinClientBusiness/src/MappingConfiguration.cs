@@ -15,7 +15,7 @@ namespace Jalsatro.WinClient.Business
         /// </summary>
         private static void ConfigureUserMappings()
         {
-            Mapper.CreateMap<Session, User>();
+            Mapper.Initialize(cfg => cfg.CreateMap<Session, User>());
         }
     }
 }

@@ -143,7 +143,7 @@ namespace Jalsatro.WinClient.Business
                     if (revisionUuidPart == null || !Guid.TryParse(revisionUuidPart, out revisionUuid))
                         return;
 
-                    var projectsBusiness = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<ProjectsBusiness>();
+                    var projectsBusiness = CommonServiceLocator.ServiceLocator.Current.GetInstance<ProjectsBusiness>();
                     var localProject = projectsBusiness.GetProjectData(projectUuid);
 
                     //we have our project uuid, revision uuid and project file path

@@ -7,12 +7,11 @@ using Mixpanel.NET.Engage;
 using Mixpanel.NET.Events;
 using Jalsatro;
 using Jalsatro.Api;
-using Jalsatro.Api.Client;
 using Jalsatro.Applications;
 using Jalsatro.Extensions;
 using Jalsatro.Interfaces;
 using BelreVel;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using log4net;
 
 namespace Jalsatro.WinClient.Business

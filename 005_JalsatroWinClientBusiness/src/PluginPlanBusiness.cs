@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Jalsatro.Interfaces;
 using System.Threading.Tasks;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Jalsatro.WinClient.Business
 {

@@ -67,11 +67,11 @@ namespace Jalsatro.WinClient.Business
 		/// Must match AbsolutePath: State decides the form that is stored, so set State before
 		/// calling this.
 		/// </summary>
-		public static string SetAbsolutePath(this ProjectData data, string absolutePath)
+		public static ProjectData SetAbsolutePath(this ProjectData data, string absolutePath)
 		{
 			bool isExternal = data.State == ProjectTrackingState.ExternalExisting || data.State == ProjectTrackingState.ExternalNew;
 			data.Path = isExternal ? absolutePath : absolutePath.AsRelativePath(JalsatroDirectory.GetCurrentUserDir());
-			return data.Path;
+			return data;
 		}
 
         public static ProjectSyncState ToSyncState(this ProjectTrackingState legacy)
@@ -80,17 +80,17 @@ namespace Jalsatro.WinClient.Business
                 case ProjectTrackingState.None:
                     return ProjectSyncState.None;
                 case ProjectTrackingState.JalsatroNew:
-                    return ProjectSyncState.New;
+                    return ProjectSyncState.LocalOnly;
                 case ProjectTrackingState.JalsatroExisting:
-                    return ProjectSyncState.Existing;
+                    return ProjectSyncState.SyncedWithServer;
                 // A deleted Jalsatro project maps to New, so it is treated as a project that needs
                 // syncing again.
                 case ProjectTrackingState.JalsatroDeleted:
-                    return ProjectSyncState.New;
+                    return ProjectSyncState.LocalOnly;
                 case ProjectTrackingState.ExternalNew:
-                    return ProjectSyncState.New;
+                    return ProjectSyncState.LocalOnly;
                 case ProjectTrackingState.ExternalExisting:
-                    return ProjectSyncState.Existing;
+                    return ProjectSyncState.SyncedWithServer;
             }
             // Reached for any state not listed above.
             return ProjectSyncState.None;

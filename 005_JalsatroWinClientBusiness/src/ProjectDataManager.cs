@@ -113,7 +113,7 @@ namespace Jalsatro.WinClient.Business
                 {
                     // Only project types whose application treats all sessions in a folder as one
                     // project can absorb the new file.
-                    var multiSession = p.ProjectType.GetApplicationForType()?.Quirks.MultipleSessionsInFolderAreSameProject;
+                    var multiSession = p.ProjectType.GetAppForProject()?.Quirks.MultipleSessionsInFolderAreSameProject;
                     if (multiSession != true)
                     {
                         return false;
@@ -254,15 +254,15 @@ namespace Jalsatro.WinClient.Business
 
             var newProject = _factory.FromLegacyData(
                 absolutePath: projectDataPath, 
-                projectUuid: projectUuid, 
-                syncState: existing.State.ToSyncState(),
+                projectId: projectUuid, 
+                state: existing.State.ToSyncState(),
                 projectType: existing.ProjectType, 
-                projectAuthor: existing.Owner,
-                projectName: existing.Name, 
-                hash: existing.FileHash,
-                monitoring: existing.MonitoringState, 
+                owner: existing.Owner,
+                name: existing.Name, 
+                fileHash: existing.FileHash,
+                monitoringState: existing.MonitoringState, 
                 localRevision: localRevision,
-                lastWrite: lastWrite);
+                updated: lastWrite);
             newProject.AddUser(PersistableApplicationState.Instance.GetCurrentUserName());
 
             // Throws if the UUID is already tracked, which the clash check above rules out for
@@ -280,7 +280,7 @@ namespace Jalsatro.WinClient.Business
         {
             var newProject = _factory.FromFile(fullPath);
             // Uploads are watched at file level and owned by the current user from the start.
-            newProject.MonitoringState = ProjectMonitoringState.File;
+            newProject.MonitoringState = ProjectMonitoringState.Monitor;
             newProject.AddUser(PersistableApplicationState.Instance.GetCurrentUserName());
             return KeepProject(newProject);
         }
@@ -340,7 +340,7 @@ namespace Jalsatro.WinClient.Business
         public async Task<bool> SetUploadedAsync(Guid projectUuid)
         {
             // False when the UUID is not tracked; nothing is saved then.
-            var updated = await UpdateDataAsync(projectUuid, pd => pd.SyncState = ProjectSyncState.Uploaded);            
+            var updated = await UpdateDataAsync(projectUuid, pd => pd.SyncState = ProjectSyncState.SyncedWithServer);            
             return updated;
         }
 

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Mixpanel;
 using Jalsatro;
 using Jalsatro.Api;
@@ -411,7 +411,7 @@ namespace Jalsatro.WinClient.Business
 
         public void UploadCompleted(LocalProject projectData, bool simOnly = false)
         {
-            ProjectSyncState syncState = ProjectSyncState.Synced;
+            ProjectSyncState syncState = ProjectSyncState.SyncedWithServer;
             var oldSyncState = projectData.SyncState;
             // An upload that ends while the project was still downloading or uploading leaves it
             // marked as Downloading, so a pending download is not hidden by the upload finishing.
@@ -425,7 +425,7 @@ namespace Jalsatro.WinClient.Business
 
             // Update the sync label
             projectData.SyncState = syncState;
-            projectData.MonitoringState = ProjectMonitoringState.Watched;
+            projectData.MonitoringState = ProjectMonitoringState.Monitor;
 
             // Record the Revision UUID and file hash from the response.
             projectData.CommitRevision();
@@ -452,7 +452,7 @@ namespace Jalsatro.WinClient.Business
 
         public void DownloadCompleted(LocalProject projectData)
         {
-            ProjectSyncState syncState = ProjectSyncState.Synced;
+            ProjectSyncState syncState = ProjectSyncState.SyncedWithServer;
             projectData.SyncState = syncState;
             projectData.CommitRevision();
 

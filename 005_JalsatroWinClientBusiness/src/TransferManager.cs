@@ -13,7 +13,7 @@ namespace Jalsatro.WinClient.Business
 
     using log4net;
 
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     using Jalsatro.Api.Models;
     using Jalsatro.Applications;
@@ -369,7 +369,7 @@ namespace Jalsatro.WinClient.Business
             // Check for conflicting uploads, get names to notify UI
             var matchingUploads =
                 uploads.Where(qc =>
-                    qc.Data.ProjectUuid == projectUuid && qc.Status != CompletionStatus.NoneSet).ToList();
+                    qc.Data.ProjectUuid == projectUuid && qc.Status != CompletionStatus.Completed).ToList();
             if (!matchingUploads.Any())
             {
                 return true;
@@ -489,7 +489,7 @@ namespace Jalsatro.WinClient.Business
 
         private void ConnectionStateChanged(ClientState state)
         {
-            if (state.Status == DisplayStatus.Online)
+            if (state.Status == DisplayStatus.Normal)
             {
                 lock (this._transferSetLock)
                 {
@@ -772,7 +772,7 @@ namespace Jalsatro.WinClient.Business
         }
 
         /// <summary>
-        /// Broadcasting an Online state is what takes the client off hold. Nothing is sent when not
+        /// Broadcasting a Normal state is what takes the client off hold. Nothing is sent when not
         /// on hold.
         /// </summary>
         private static void BringOnline()
@@ -782,7 +782,7 @@ namespace Jalsatro.WinClient.Business
                 MediatorFactory.GetMediator().BroadcastMessage(
                     new ClientState
                         {
-                            Status = DisplayStatus.Online
+                            Status = DisplayStatus.Normal
                         });
             }
         }

@@ -47,7 +47,7 @@ namespace Jalsatro.Extensions
             return AllSupportedApplications.FirstOrDefault(a => string.Equals(a.SessionFileExtension, extension, StringComparison.OrdinalIgnoreCase)) ?? Unknown;
         }
 
-        public static ISupportedApplication GetAppForProject(AudioProjectType projectType)
+        public static ISupportedApplication GetAppForProject(this AudioProjectType projectType)
         {
             return AllSupportedApplications.FirstOrDefault(a => a.ProjectType == projectType) ?? Unknown;
         }

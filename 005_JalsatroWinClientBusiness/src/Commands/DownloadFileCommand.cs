@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Commands;
 using Jalsatro.Extensions;
 using Jalsatro.Interfaces;
@@ -109,7 +109,7 @@ namespace Jalsatro.WinClient.Business.Commands
 			}
 		}
 
-		public override TransferDirection Direction { get { return TransferDirection.Down; } }
+		public override TransferDirection Direction { get { return TransferDirection.Download; } }
 
 		public override string PriorityId
 		{

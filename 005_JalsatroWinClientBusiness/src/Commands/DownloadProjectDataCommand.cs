@@ -41,7 +41,7 @@ namespace Jalsatro.WinClient.Business.Commands
 			response.ThrowIfNotSucceeded();
 		}
 
-		public override TransferDirection Direction { get { return TransferDirection.Down; } }
+		public override TransferDirection Direction { get { return TransferDirection.Download; } }
 
 		public override string PriorityId
 		{

@@ -9,7 +9,7 @@ namespace Jalsatro.WinClient.Business.Commands
 		: UploadSessionFileCommandBase
 	{
 		public UploadAlsFileCommand(string localPath, string relativePath, PersistedRevision revision, IApiClient apiClient)
-			: base(AudioProjectType.AbletonLive, localPath, relativePath, revision, apiClient)
+			: base(AudioProjectType.Ableton, localPath, relativePath, revision, apiClient)
 		{
 
 		}

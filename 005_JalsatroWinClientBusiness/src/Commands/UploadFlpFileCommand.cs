@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Jalsatro.Api;
 using Jalsatro.Api.Models;
 using Jalsatro.Applications;
-using Jalsatro.Extensions.ExternalProcess;
+using static Jalsatro.Extensions.ExternalProcess;
 
 namespace Jalsatro.WinClient.Business.Commands
 {

@@ -9,7 +9,6 @@ using Amazon.S3.Transfer;
 using Jalsatro.Api;
 using Jalsatro.Api.Models;
 using Jalsatro.Interfaces;
-using Jalsatro.Storage;
 
 namespace Jalsatro.WinClient.Business.Commands
 {

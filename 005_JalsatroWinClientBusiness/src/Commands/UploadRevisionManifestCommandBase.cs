@@ -22,7 +22,7 @@ namespace Jalsatro.WinClient.Business.Commands
 
 		protected abstract Task<ApiResponse<List<TData>>> PostManifestAsync(IApiClient client);
 
-		public override TransferDirection Direction { get { return TransferDirection.Up; } }
+		public override TransferDirection Direction { get { return TransferDirection.Upload; } }
 
 		protected UploadRevisionManifestCommandBase(IApiClient client, Guid projectUuid)
 		{

@@ -9,7 +9,7 @@ namespace Jalsatro.WinClient.Business.Commands
 		: UploadSessionFileCommandBase
 	{
 		public UploadS1FileCommand(string localPath, string relativePath, PersistedRevision revision, IApiClient apiClient)
-			: base(AudioProjectType.StudioOne, localPath, relativePath, revision, apiClient)
+			: base(AudioProjectType.PreSonus, localPath, relativePath, revision, apiClient)
 		{
 
 		}

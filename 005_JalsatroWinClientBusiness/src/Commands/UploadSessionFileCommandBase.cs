@@ -81,6 +81,6 @@ namespace Jalsatro.WinClient.Business.Commands
 			return string.Format("UploadSession {1}: {0}", LocalPath, _logId);
 		}
 
-		public override TransferDirection Direction { get { return TransferDirection.Up; } }
+		public override TransferDirection Direction { get { return TransferDirection.Upload; } }
 	}
 }

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using Courier;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Api;
 using Jalsatro.Api.Models;
 using Jalsatro.Applications;
@@ -192,7 +192,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 {
                     // A false result becomes Failure only when no status has been set yet and the
                     // job was not paused; Suspend clears the status, Cancel sets Cancellation.
-                    if (!Status.HasValue && !IsSuspended) Status = CompletionStatus.Failure;
+                    if (!Status.HasValue && !IsSuspended) Status = CompletionStatus.Failed;
                 }
 
                 return success;
@@ -200,7 +200,7 @@ namespace Jalsatro.WinClient.Business.Processes
             catch (Exception ex)
             {
                 Log.Error("Process failed", ex);
-                if(!Status.HasValue) Status = CompletionStatus.Failure;
+                if(!Status.HasValue) Status = CompletionStatus.Failed;
                 return false;
             }
             finally
@@ -259,7 +259,7 @@ namespace Jalsatro.WinClient.Business.Processes
         public virtual void Cancel()
         {
             IsSuspended = false;
-            Status = CompletionStatus.Cancellation;
+            Status = CompletionStatus.Cancelled;
             if (_cancel != null)
             {
                 _cancel.Cancel();

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Jalsatro.Commands;
 using Jalsatro.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Jalsatro.WinClient.Business.Processes
 {
@@ -51,7 +51,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
             if( _cancel.IsCancellationRequested ) 
             {
-                Status = CompletionStatus.ErrorMissing;
+                Status = CompletionStatus.Expired;
                 return false;
             }
 
@@ -68,7 +68,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
         protected virtual async Task<CompletionStatus> RunDownloadCommand(Uri pluginUrl, CancellationTokenSource cancel)
         {
-            var resultStatus = CompletionStatus.ErrorRead;
+            var resultStatus = CompletionStatus.Failed;
             try
             {
                 operation = new DownloadOperation
@@ -83,7 +83,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 {
                     try
                     {
-                        if( result.Status == CompletionStatus.Success )
+                        if( result.Status == CompletionStatus.Completed )
                         {
                             var id = await Task.Run( ( ) =>
                                 ProcessStarter.StartProcess( result.DownloadedFile.Path ) );
@@ -101,7 +101,7 @@ namespace Jalsatro.WinClient.Business.Processes
                     resultStatus = result.Status;
                 }
 
-                if( resultStatus != CompletionStatus.Success && resultStatus == CompletionStatus.ErrorMissing && !cancel.IsCancellationRequested )
+                if( resultStatus != CompletionStatus.Completed && resultStatus == CompletionStatus.Expired && !cancel.IsCancellationRequested )
                 {
                     cancel.Cancel( );
                 }
@@ -109,7 +109,7 @@ namespace Jalsatro.WinClient.Business.Processes
             catch( Exception e )
             {
                 LogHelper.ExceptionHandled(Log, e);
-                resultStatus = CompletionStatus.ErrorRead;
+                resultStatus = CompletionStatus.Failed;
             }
 
             return resultStatus;

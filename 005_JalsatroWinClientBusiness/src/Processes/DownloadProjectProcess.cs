@@ -12,7 +12,7 @@ namespace Jalsatro.WinClient.Business.Processes
     using log4net;
     using log4net.Core;
 
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     using Jalsatro;
     using Jalsatro.Api.Models;
@@ -161,7 +161,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 this.Files.Count,
                 this.ProjectName);
 
-            this.BeginExecutionStage("Downloading", showSpeed: true);
+            this.BeginExecutionStage("Downloading");
             this._samples.Clear();
             this._samples.Enqueue(new DataRateSample(DateTime.Now, 0));
             this._totalFileBytes = this.Files.Sum(op => op.TotalBytes);
@@ -192,13 +192,13 @@ namespace Jalsatro.WinClient.Business.Processes
                         }
                         catch (Exception ex)
                         {
-                            result = CompletionStatus.Error;
+                            result = CompletionStatus.Failed;
                             LogHelper.ExceptionHandled(this.Log, "Download " + f.LocalPath, ex);
                         }
 
                         f.ProgressChanged -= this.DownloadProgressChanged;
 
-                        if (result == CompletionStatus.Success)
+                        if (result == CompletionStatus.Completed)
                         {
                             // Download tasks run concurrently, so the shared byte total is updated
                             // under the progress lock.
@@ -220,13 +220,13 @@ namespace Jalsatro.WinClient.Business.Processes
                     catch (Exception ex)
                     {
                         LogHelper.ExceptionHandled(this.Log, ex);
-                        return CompletionStatus.Error;
+                        return CompletionStatus.Failed;
                     }
                 }).ToList();
 
             LogHelper.AppEventDetail(this.Log, "{0} waiting for {1} downloads.", this.ProjectName, tasks.Count);
             var completions = await Task.WhenAll(tasks);
-            if (!completions.All(cs => cs == CompletionStatus.Success))
+            if (!completions.All(cs => cs == CompletionStatus.Completed))
             {
                 LogHelper.AppEventDetail(this.Log, "Downloading files for {0} did not succeed.", this.ProjectName);
                 try
@@ -249,15 +249,15 @@ namespace Jalsatro.WinClient.Business.Processes
 
                 if (!this.IsSuspended)
                 {
-                    // Incomplete takes precedence over Error, and Error over Cancelled. A
+                    // Expired takes precedence over Failed, and Failed over Cancelled. A
                     // suspended process keeps its status untouched.
-                    if (completions.Contains(CompletionStatus.Incomplete))
+                    if (completions.Contains(CompletionStatus.Expired))
                     {
-                        this.Status = CompletionStatus.Incomplete;
+                        this.Status = CompletionStatus.Expired;
                     }
-                    else if (completions.Contains(CompletionStatus.Error))
+                    else if (completions.Contains(CompletionStatus.Failed))
                     {
-                        this.Status = CompletionStatus.Error;
+                        this.Status = CompletionStatus.Failed;
                     }
                     else
                     {
@@ -272,7 +272,7 @@ namespace Jalsatro.WinClient.Business.Processes
             this.UpdateProgress(1);
 
             LogHelper.AppEventDetail(this.Log, "Downloading files for {0} completed.", this.ProjectName);
-            this.Status = CompletionStatus.Success;
+            this.Status = CompletionStatus.Completed;
             this.Business.DownloadCompleted(this.ProjectData);
 
             var mediator = MediatorFactory.GetMediator();
@@ -397,17 +397,17 @@ namespace Jalsatro.WinClient.Business.Processes
             TempFile tempFile = null;
             try
             {
-                var result = await this.OperationExecutionEngine.RunDownload(data, cancel.Token, priorityId: this.PriorityId);
+                var result = await OperationExecutionEngine.RunDownload(data, cancel.Token, priorityId: this.PriorityId);
                 this.DownloadDone(countValue);
                 countValue = 0; // redundant disposal protection
-                CompletionStatus resultStatus = CompletionStatus.Error;
+                CompletionStatus resultStatus = CompletionStatus.Failed;
                 if (result != null)
                 {
                     tempFile = result.DownloadedFile;
                     resultStatus = result.Status;
                 }
 
-                if (resultStatus == CompletionStatus.Success)
+                if (resultStatus == CompletionStatus.Completed)
                 {
                     if (!cancel.IsCancellationRequested && tempFile != null)
                     {
@@ -492,7 +492,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 }
             }
 
-            return CompletionStatus.Error;
+            return CompletionStatus.Failed;
         }
 
         private async Task<bool> LoadProjectData()
@@ -701,9 +701,9 @@ namespace Jalsatro.WinClient.Business.Processes
             bool result;
             try
             {
-                // Existing files are never overwritten. A false result is only logged and does not
-                // fail the download, while an exception is logged and rethrown.
-                result = tempFile.Move(overwrite: false);
+                // Existing files are overwritten, not renamed. A false result is only logged and does
+                // not fail the download, while an exception is logged and rethrown.
+                result = tempFile.Move(renameOnCollision: false);
             }
             catch (Exception ex)
             {
@@ -736,8 +736,8 @@ namespace Jalsatro.WinClient.Business.Processes
             }
 
             var cancel = new CancellationTokenSource();
-            var result = await this.OperationExecutionEngine.RunDownload(this.Data.ProjectUuid, this.Data.RevisionUuid, this.ApiClient, cancel.Token, priorityId: this.PriorityId);
-            if (result.Status != CompletionStatus.Success)
+            var result = await OperationExecutionEngine.RunDownload(this.Data.ProjectUuid, this.Data.RevisionUuid, this.ApiClient, cancel.Token, priorityId: this.PriorityId);
+            if (result.Status != CompletionStatus.Completed)
             {
                 this.Log.Error("Download of project data failed.");
                 return null;

@@ -29,10 +29,10 @@ namespace Jalsatro.WinClient.Business.Processes
     private object _runLock = new object();
     public IProcessStarter ProcessStarter
     {
-      get { return processStarter ?? (processStarter = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IProcessStarter>()); }
+      get { return processStarter ?? (processStarter = CommonServiceLocator.ServiceLocator.Current.GetInstance<IProcessStarter>()); }
     }
 
-    private List<Commands.DownloadOperation> Files { get; set; }
+    private List<Jalsatro.Commands.DownloadOperation> Files { get; set; }
 
     #region Constructor
     public DownloadSampleProcess(DownloadSampleCollectionData data)
@@ -96,7 +96,7 @@ namespace Jalsatro.WinClient.Business.Processes
         var pPremiumSampleData = await GetMetaData(sample.Hash);
         if (pPremiumSampleData == null)
         {
-          return CompletionStatus.Failure;
+          return CompletionStatus.Failed;
         }
         sample.Data.FilePath = PathTranslator.FromServerToLocal(pPremiumSampleData);
         ShortenLongSamplePath(sample.Data);
@@ -141,7 +141,7 @@ namespace Jalsatro.WinClient.Business.Processes
           if (fExists)
           {
             DownloadDone();
-            return CompletionStatus.Success;
+            return CompletionStatus.Completed;
           }
         }
         if (!canDownload.HasValue)
@@ -172,7 +172,7 @@ namespace Jalsatro.WinClient.Business.Processes
         }
         catch (Exception ex)
         {
-          runStatus = CompletionStatus.Failure;
+          runStatus = CompletionStatus.Failed;
           LogHelper.ExceptionHandled(Log, "Download " + download.LocalPath, ex);
         }
         download.ProgressChanged -= DownloadProgressChanged;
@@ -185,12 +185,12 @@ namespace Jalsatro.WinClient.Business.Processes
         // After a 429 response the task waits 30 seconds before reporting Failure, which delays
         // the retry and holds a download slot while waiting.
         await Task.Delay(30000); // Wait 30 seconds.
-        return CompletionStatus.Failure;
+        return CompletionStatus.Failed;
       }
       catch (Exception e)
       {
         LogHelper.ExceptionHandled(Log, "Sample download", e);
-        return CompletionStatus.Failure;
+        return CompletionStatus.Failed;
       }
     }
 
@@ -203,9 +203,9 @@ namespace Jalsatro.WinClient.Business.Processes
         // neither counted nor requeued.
         case null:	// there was an exception we should stop the whole process
           return null;
-        case CompletionStatus.Success:	// no exceptions and the downloads succeeded
+        case CompletionStatus.Completed:	// no exceptions and the downloads succeeded
           sample.Completed = true;
-          _completions.Add(CompletionStatus.Success);
+          _completions.Add(CompletionStatus.Completed);
           // Progress is the share of successes out of all queued files; for example 3 successes
           // out of 12 files gives 0.25.
           UpdateProgress((double)_completions.Count / TotalFilesToDownload);
@@ -236,7 +236,7 @@ namespace Jalsatro.WinClient.Business.Processes
           if (runStatus != CompletionStatus.Cancelled)
           {
             if (sample.RetryCount == MaxRetries)
-              _completions.Add(CompletionStatus.Failure);
+              _completions.Add(CompletionStatus.Failed);
             else
             {
               ++sample.RetryCount;
@@ -289,7 +289,7 @@ namespace Jalsatro.WinClient.Business.Processes
             var result = task.Result;
             if (result == null)
             {   // if there was an exception
-              Status = CompletionStatus.Failure;
+              Status = CompletionStatus.Failed;
               return null;
             }
             if (result == CompletionStatus.Cancelled)
@@ -342,7 +342,7 @@ namespace Jalsatro.WinClient.Business.Processes
       if (completedFileBytes == 0)
         BeginExecutionStage("");
       _cancel = new CancellationTokenSource();
-      Files = new List<Commands.DownloadOperation>();
+      Files = new List<Jalsatro.Commands.DownloadOperation>();
       bool?
       complete = false;
       // Wait until all downloads have completed
@@ -379,7 +379,7 @@ namespace Jalsatro.WinClient.Business.Processes
         return false;
       }
       // With no recorded completions this check passes and the run is reported as successful.
-      if (!_completions.All(cs => cs == CompletionStatus.Success))
+      if (!_completions.All(cs => cs == CompletionStatus.Completed))
       {
         LogHelper.AppEventDetail(Log, "Sample Collection download did not succeed.");
         try
@@ -390,12 +390,12 @@ namespace Jalsatro.WinClient.Business.Processes
         catch { }
         if (!IsSuspended)
         {
-          // When the process is not suspended, the final status prefers Paused over Failure and
-          // Failure over Cancelled, whichever appears among the recorded completions.
-          if (_completions.Contains(CompletionStatus.Paused))
-            Status = CompletionStatus.Paused;
-          else if (_completions.Contains(CompletionStatus.Failure))
-            Status = CompletionStatus.Failure;
+          // When the process is not suspended, the final status prefers Expired over Failed and
+          // Failed over Cancelled, whichever appears among the recorded completions.
+          if (_completions.Contains(CompletionStatus.Expired))
+            Status = CompletionStatus.Expired;
+          else if (_completions.Contains(CompletionStatus.Failed))
+            Status = CompletionStatus.Failed;
           else
             Status = CompletionStatus.Cancelled;
         }
@@ -407,7 +407,7 @@ namespace Jalsatro.WinClient.Business.Processes
       UpdateProgress(1);
       await HashManager2.Instance.SaveData();
       LogHelper.AppEventDetail(Log, "Sample Collection completed.");
-      Status = CompletionStatus.Success;
+      Status = CompletionStatus.Completed;
       return true;
     }
 
@@ -430,8 +430,8 @@ namespace Jalsatro.WinClient.Business.Processes
 
         var psds = sampleDatas.Union(new[] { primary });
         var buildFolder = PathFolder.Build(psds, d => d.FilePath);
-        var paths = PathFolder.GetAllFiles(buildFolder, maxPathLength);
-        var flatten = PathFolder.FlattenPaths(paths);
+        var paths = PathFolder.GetAllFiles(buildFolder);
+        var flatten = PathFolder.FlattenPaths(paths, maxPathLength);
         foreach (var path in flatten)
         {
           if (path.Data == primary)
@@ -489,7 +489,7 @@ namespace Jalsatro.WinClient.Business.Processes
     }
     #endregion Status Change Events
     #region Non-Overiden Methods
-    protected virtual async Task<CompletionStatus> RunDownloadCommand(Commands.DownloadOperation data, CancellationTokenSource cancel)
+    protected virtual async Task<CompletionStatus> RunDownloadCommand(Jalsatro.Commands.DownloadOperation data, CancellationTokenSource cancel)
     {
       // DownloadDone is counted exactly once: either right after RunDownload returns, which sets
       // countValue to 0 so the finally block adds nothing, or in the finally block if RunDownload
@@ -502,14 +502,14 @@ namespace Jalsatro.WinClient.Business.Processes
 
         DownloadDone(countValue);
         countValue = 0;
-        var resultStatus = CompletionStatus.Failure;
+        var resultStatus = CompletionStatus.Failed;
         if (result != null)
         {
           tempFile = result.DownloadedFile;
           resultStatus = result.Status;
         }
 
-        if (resultStatus != CompletionStatus.Success)
+        if (resultStatus != CompletionStatus.Completed)
         {
           if (resultStatus == CompletionStatus.Cancelled)
           {
@@ -574,7 +574,7 @@ namespace Jalsatro.WinClient.Business.Processes
       catch (Exception ex)
       {
         LogHelper.ExceptionHandled(Log, "File download " + data.LocalPath, ex);
-        return CompletionStatus.Failure;
+        return CompletionStatus.Failed;
       }
       finally
       {
@@ -584,9 +584,9 @@ namespace Jalsatro.WinClient.Business.Processes
       }
     }
 
-    private Commands.DownloadOperation CreateDownloadForSampleFile(JalsatroFile s)
+    private Jalsatro.Commands.DownloadOperation CreateDownloadForSampleFile(JalsatroFile s)
     {
-      var result = new Commands.DownloadOperation { LocalPath = s.Path, Url = s.Url, FileHash = s.FileHash, TotalBytes = s.FileSize, SasId = s.SasId };
+      var result = new Jalsatro.Commands.DownloadOperation { LocalPath = s.Path, Url = s.Url, FileHash = s.FileHash, TotalBytes = s.FileSize, SasId = s.SasId };
       if (s.Encoding != null)
       {
         result.EncodingName = s.Encoding.Name;
@@ -666,7 +666,7 @@ namespace Jalsatro.WinClient.Business.Processes
           throw new RateLimitingException("Too many API calls");
         }
 
-        if (result.Status != CompletionStatus.Success)
+        if (result.Status != CompletionStatus.Completed)
         {
           Log.Error(string.Format("Download of project data failed with {0}.", (HttpStatusCode)(result.StatusCode ?? 0)));
           return null;
@@ -701,7 +701,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
   [Serializable]
   [DataContract]
-  public class DownloadSampleCollectionData : Commands.ProcessData
+  public class DownloadSampleCollectionData : Jalsatro.Commands.ProcessData
   {
     #region Constructors
 
@@ -733,7 +733,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
   [Serializable]
   [DataContract]
-  public class DownloadProjectData : Commands.ProcessData
+  public class DownloadProjectData : Jalsatro.Commands.ProcessData
   {
     #region Constructors
 
@@ -753,7 +753,7 @@ namespace Jalsatro.WinClient.Business.Processes
       ProjectUuid = Guid.Empty;
       RevisionUuid = Guid.Empty;
       CurrentUserName = string.Empty;
-      ProjectType = Applications.AudioProjectType.Unknown;
+      ProjectType = Applications.AudioProjectType.None;
     }
 
     #endregion Constructors

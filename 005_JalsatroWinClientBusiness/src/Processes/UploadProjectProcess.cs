@@ -1,5 +1,5 @@
 using Courier;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro;
 using Jalsatro.Api.Models;
 using Jalsatro.Commands;
@@ -267,7 +267,7 @@ namespace Jalsatro.WinClient.Business.Processes
 				}
 
 				var status = results.Select(r => r.Status).ToList();
-				if (!status.All(cs => cs == CompletionStatus.Success))
+				if (!status.All(cs => cs == CompletionStatus.Completed))
 				{
 					Log.WarnFormat("Some uploads did not complete for {0}", Data.SourceProjectFilePath);
 
@@ -292,7 +292,7 @@ namespace Jalsatro.WinClient.Business.Processes
 			}
 
 			BeginExecutionStage("Completing Upload", false, false);
-			Status = CompletionStatus.Success;
+			Status = CompletionStatus.Completed;
 			UpdateProgress(1);
 
 			LogHelper.AppEventDetail(Log, "Upload completed for {0}", Data.SourceProjectFilePath);
@@ -514,7 +514,7 @@ namespace Jalsatro.WinClient.Business.Processes
 		protected virtual async Task<NetworkOperationResult> CreateCommandForFileUpload<T, TData>(T data, Func<T, Task<NetworkOperationResult>> upload) where T : UploadFileData<TData> where TData : SupportingDataFile
 		{
 			var status = await upload(data);
-			if (status.Status != CompletionStatus.Success)
+			if (status.Status != CompletionStatus.Completed)
 			{
 				Log.ErrorFormat("File upload {0} did not complete successfully. {1}", data, status);
 			}
@@ -574,7 +574,7 @@ namespace Jalsatro.WinClient.Business.Processes
 			var result = await CreateCommandForFileUpload<UploadSampleData, Sample>(sampleData, command);
 			// The encoded copy is removed only when it differs from the user's original file.
 			// Delete failures are ignored because the upload has already succeeded.
-			if (result.Status == CompletionStatus.Success && !string.IsNullOrEmpty(sampleData.Metadata))
+			if (result.Status == CompletionStatus.Completed && !string.IsNullOrEmpty(sampleData.Metadata))
 			{
 				//cleanup metadata and encoded file
 				try
@@ -932,7 +932,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
 			// A failure is thrown rather than returned, so DoWorkAsync stops before it reads any
 			// response data.
-			if (result.Status != CompletionStatus.Success)
+			if (result.Status != CompletionStatus.Completed)
 			{
 				Log.ErrorFormat("Project file upload did not complete for {0} with {1}", relativePath, result.Status);
 				throw new InvalidOperationException("Project upload error.");

@@ -1,8 +1,6 @@
 using log4net;
 using Jalsatro.Api.Models;
 using Jalsatro.Extensions;
-using Jalsatro.UI.MetadataUx;
-using Jalsatro.UI.MetadataUx.Samples;
 using System;
 using System.IO;
 using System.Linq;

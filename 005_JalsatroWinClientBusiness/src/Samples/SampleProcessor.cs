@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using log4net;
 
 using Jalsatro.Api;
-using Jalsatro.Api.Interfaces;
 using Jalsatro.Api.Models;
 using Jalsatro.Applications;
 using Jalsatro.Extensions;

@@ -99,9 +99,9 @@ namespace Jalsatro.WinClient.Business.Simulation
                 var result = await OperationExecutionEngine.RunDownload(data, cancel.Token, PriorityId, _simCommandFactory);
                 var downloadedFile = result.DownloadedFile;
 
-                if (result.Status != CompletionStatus.Success)
+                if (result.Status != CompletionStatus.Completed)
                 {
-                    if (result.Status == CompletionStatus.ErrorMissing && !cancel.IsCancellationRequested)
+                    if (result.Status == CompletionStatus.Expired && !cancel.IsCancellationRequested)
                     {
                         Log.WarnFormat("Cancelling process from {0}", data);
                         cancel.Cancel();
@@ -118,7 +118,7 @@ namespace Jalsatro.WinClient.Business.Simulation
             catch (Exception e)
             {
                 LogHelper.ExceptionHandled(Log, "File download " + data.LocalPath, e);
-                return CompletionStatus.ErrorRead;
+                return CompletionStatus.Failed;
             }
         }
         

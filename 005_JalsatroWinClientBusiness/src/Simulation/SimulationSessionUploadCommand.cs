@@ -12,7 +12,7 @@ namespace Jalsatro.WinClient.Business.Simulation
         private readonly int _sampleCount;
 
         public SimulationSessionUploadCommand(string localPath, string relativePath, PersistedRevision revision, IApiClient apiClient, int sampleCount)
-            : base(Applications.AudioProjectType.Ableton8, localPath, relativePath, revision, apiClient)
+            : base(Applications.AudioProjectType.Ableton, localPath, relativePath, revision, apiClient)
         {
             _sampleCount = sampleCount;
         }

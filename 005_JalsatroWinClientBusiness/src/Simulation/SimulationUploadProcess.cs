@@ -24,6 +24,24 @@ namespace Jalsatro.WinClient.Business.Simulation
 
         private static int CommandCount = 1;
 
+        /// <summary>
+        /// Uploads the newest synced (or, with unsynced, unsynced) project through the simulation
+        /// commands, which send nothing to the server.
+        /// </summary>
+        public SimulationUploadProcess(bool unsynced) : base(new UploadProjectData(GetSourceProject(unsynced)))
+        {
+            _sampleCount = new Random().Next(3, 25);
+            _simSamples = new SimulationSampleProcessor(Data.SourceProjectFilePath);
+            _simCommandFactory = new ExecutionCommandFactory
+            {
+                CreateUploadSessionCommand = UploadSessionFileCommandFactory,
+                CreateUploadManifestCommand = (p, m, api, last) => new SimulationManifestUploadCommand(p, m, api),
+                CreateUploadAmxdManifestCommand = (p, m, api) => new SimulationAmxdManifestUploadCommand(p, m, api),
+                CreateUploadSampleCommand = (s, api, id) => new SimulationSampleUploadCommand(s, api, id),
+                CreateUploadLargeSampleCommand = (s, api, id) => new SimulationSampleLargeUploadCommand(s, api, id)
+            };
+        }
+
         protected override async Task<SessionUploadResponse> UploadProjectFile(bool retry = true)
         {
             var rev = Business.CreateNewRevision(Data.SourceProjectFilePath);
@@ -38,7 +56,7 @@ namespace Jalsatro.WinClient.Business.Simulation
                 ApiClient,
                 CommandFactory);
 
-            if (result.Status != CompletionStatus.Success)
+            if (result.Status != CompletionStatus.Completed)
             {
                 Log.ErrorFormat("Project file upload did not complete for {0} with {1}", path, result.Status);
                 throw new InvalidOperationException("Project upload error.");
@@ -59,7 +77,7 @@ namespace Jalsatro.WinClient.Business.Simulation
         {
             var status = await upload(data);
 
-            if (status.Status != CompletionStatus.Success)
+            if (status.Status != CompletionStatus.Completed)
                 Log.ErrorFormat("File upload {0} did not complete successfully. {1}", data, status);
             else
             {
