@@ -16,7 +16,7 @@ namespace Jalsatro.Tests
             TestApp.Login();
             PersistableApplicationState.Instance.SetOutOfJalsatroMonitoring(false);
             var folder = Path.Combine(JalsatroDirectory.GetCurrentUserDir(), "scan-" + System.Guid.NewGuid().ToString("N"));
-            var live = Path.Combine(folder, "Live Set Project", "live set.als");
+            var live = Path.Combine(folder, "live set project", "live set.als");
             var beat = Path.Combine(folder, "beat.flp");
             foreach (var file in new[] { live, beat, Path.Combine(folder, "notes.txt") })
             {

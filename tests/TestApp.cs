@@ -24,6 +24,7 @@ namespace Jalsatro.Tests
 
         static TestApp()
         {
+            if (Environment.GetEnvironmentVariable("TEST_LOG") != null) log4net.Config.BasicConfigurator.Configure();
             var applicationState = PersistableApplicationState.Instance;
             var builder = new ContainerBuilder();
             builder.RegisterInstance(applicationState).As<IApplicationState>();
@@ -43,6 +44,7 @@ namespace Jalsatro.Tests
             builder.RegisterInstance(new PluginPlanBusiness(ApiClient));
             var locator = new AutofacServiceLocator(builder.Build());
             ServiceLocator.SetLocatorProvider(() => locator);
+            HashManager2.Instance.StartHashingAsync(new System.Collections.Generic.Dictionary<string, string>()).Wait();
         }
 
         /// <summary>
@@ -62,7 +64,8 @@ namespace Jalsatro.Tests
             _loggedIn = true;
             ClientSettingsDatabase.Instance.Initialize(UserName);
             ProjectDataManager.Instance.InitializeProjectDataAsync().Wait();
-            JalsatroDirectory.SetActiveUser(UserName, PersistableApplicationState.Instance.GetCustomJalsatroFolderPath(UserName));
+            // A folder of its own, in lower case: the client treats paths as case-insensitive, as on Windows.
+            JalsatroDirectory.SetActiveUser(UserName, Root);
             JalsatroDirectory.Verify();
         }
     }

@@ -80,9 +80,8 @@ namespace Jalsatro
         /// <returns>The SHA-256 hash for the given file.</returns>
         public string GetFileHash(string filePath, bool resetCached = false)
         {
-            // Keys are lowercased so different casings of one path share an entry; the same
-            // lowercase path is used for file access.
-            filePath = filePath.ToLower();
+            // Keys compare without case, so different casings of one path share an entry; the
+            // path is used as given for file access.
             // The read lock does not exclude SaveToCacheAsync, which takes only the write lock, so
             // a lookup here can run while the dictionary is being written.
             lock (_readLock)
@@ -146,7 +145,6 @@ namespace Jalsatro
         /// <returns>The SAS id of the given file.</returns>
         public async Task<string> GetFileSasIdAsync(string filePath)
         {
-            filePath = filePath.ToLower();
             DateTime? time = null;
             lock (_readLock)
             {
@@ -227,7 +225,6 @@ namespace Jalsatro
         /// <returns>True if the hash is already cached.</returns>
         public bool IsCached(string filePath, string typeKey = "")
         {
-            filePath = filePath.ToLower();
             lock (_readLock)
             {
                 // Both locks are taken in this order; any other method taking both must use the
@@ -274,6 +271,6 @@ namespace Jalsatro
         /// <summary>
         /// Private storage of hashes.
         /// </summary>
-        private readonly Dictionary<string, FileData> _files = new Dictionary<string, FileData>();
+        private readonly Dictionary<string, FileData> _files = new Dictionary<string, FileData>(StringComparer.OrdinalIgnoreCase);
     }
 }

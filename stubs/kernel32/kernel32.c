@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Windows kernel32 calls that Jalsatro.dll imports, for running under Mono on
  * Linux, where kernel32 does not exist. Jalsatro.dll.config maps kernel32 to this library.
- * Paths follow Windows rules: '\' separates folders and a leading \\?\ is dropped.
+ * Paths follow Windows rules: '\' separates folders (GetFullPathName answers with it) and a
+ * leading \\?\ is dropped; run under MONO_IOMAP=all, Mono accepts such paths too.
  *   SetDllDirectory, LoadLibrary            (DynamicDllLoader; ANSI, that is UTF-8 here)
  *   MoveFileW, CopyFileW, GetFileAttributesExW, GetFullPathNameW, CreateFileW,
  *   CreateDirectoryW                        (NativeAccess; UTF-16 strings)
@@ -62,7 +63,7 @@ static char *to_path(const WCHAR *w)
     return out;
 }
 
-/* UTF-8 to UTF-16; returns the number of units written, not counting the terminator. */
+/* UTF-8 to UTF-16 with '/' as '\'; returns the number of units, not counting the terminator. */
 static size_t to_wide(const char *s, WCHAR *out)
 {
     const unsigned char *p = (const unsigned char *)s;
@@ -72,6 +73,7 @@ static size_t to_wide(const char *s, WCHAR *out)
         int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         c &= extra ? 0x3F >> extra : 0x7F;
         while (extra-- > 0 && *p) c = c << 6 | (*p++ & 0x3F);
+        if (c == '/') c = '\\';
         if (c >= 0x10000) {
             if (out) {
                 out[n] = 0xD800 + ((c - 0x10000) >> 10);
@@ -212,11 +214,19 @@ intptr_t CreateFileW(const WCHAR *name, uint32_t access_mode, uint32_t share, vo
     return fd < 0 ? -1 : fd;
 }
 
+/* Also makes missing parent folders: Jalsatro's ExtendedPath.CreateDirectory creates each
+ * level in turn by splitting at '\', which finds no levels in a Linux path. */
 int CreateDirectoryW(const WCHAR *name, void *security)
 {
-    char *path = to_path(name);
-    int ok = mkdir(path, 0777) == 0;
+    char *path = to_path(name), *p;
+    int ok;
     (void)security;
+    for (p = strchr(path + 1, '/'); p; p = strchr(p + 1, '/')) {
+        *p = 0;
+        mkdir(path, 0777);
+        *p = '/';
+    }
+    ok = mkdir(path, 0777) == 0;
     free(path);
     return ok;
 }

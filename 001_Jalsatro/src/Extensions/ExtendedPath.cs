@@ -109,11 +109,11 @@ namespace Jalsatro.Extensions
 
         public static string CombinePaths(string path1, string path2)
         {
-            // An empty part yields the other part unchanged. Otherwise exactly one backslash joins
-            // the two.
+            // An empty part yields the other part unchanged. Otherwise exactly one separator (a
+            // backslash on Windows) joins the two.
             if (string.IsNullOrEmpty(path1)) return path2;
             if (string.IsNullOrEmpty(path2)) return path1;
-            return string.Format(@"{0}\{1}", path1.TrimEnd('\\'), path2.TrimStart('\\'));
+            return string.Format(@"{0}{2}{1}", path1.TrimEnd('\\', Path.DirectorySeparatorChar), path2.TrimStart('\\', Path.DirectorySeparatorChar), Path.DirectorySeparatorChar);
         }
 
         public async static Task<string> GetTempCopyAsync(string longFileName)
