@@ -57,61 +57,154 @@ namespace Jalsatro.Tests
             };
         }
 
+        private static int _samplesMade;
+
+        /// <summary>
+        /// Where the stand-in server's files are made, outside the user's folder.
+        /// </summary>
+        private static readonly string ServerFiles = Path.Combine(Path.GetTempPath(), "jalsatro-server-" + Guid.NewGuid().ToString("N"));
+
         /// <summary>
         /// A FLAC of a new WAV sample, made by the utility as an upload makes it.
         /// </summary>
-        private static string EncodedSample(string folder, out string decodedHash)
+        private static string EncodedSample(out string decodedHash)
         {
-            var wav = Audio.WriteWav(Path.Combine(folder, "source.wav"), 1, 16, Audio.Samples(3000, 2));
+            var folder = Path.Combine(ServerFiles, Guid.NewGuid().ToString("N"));
+            var wav = Audio.WriteWav(Path.Combine(folder, "source.wav"), 1, 16, Audio.Samples(3000 + ++_samplesMade, 2));
             var flac = Path.Combine(folder, "source.flac");
             Utility.Run(ExternalFunctions.GenerateArgsEncode(wav, flac, Path.Combine(folder, "source.sas")));
             decodedHash = StringExtensions.GetFileSasIdDirectAsync(wav).Result.Substring(2);
             return flac;
         }
 
+        /// <summary>
+        /// The API's description of a FLAC-encoded project sample served at a URL of its own.
+        /// </summary>
+        private static JObject ServeSample(string flac, string decodedHash)
+        {
+            var sample = ServeFile(Guid.NewGuid() + ".flac", flac, "samples/kick.wav");
+            sample["sas_id"] = "a-" + decodedHash;
+            sample["encoding"] = new JObject { ["name"] = "flac", ["decoded_format"] = "wav", ["decoded_hash"] = decodedHash };
+            return sample;
+        }
+
+        /// <summary>
+        /// Serves a revision of a new project: its session file and the given samples.
+        /// </summary>
+        private static ProjectInfo ServeRevision(params JObject[] samples)
+        {
+            var revision = new ProjectInfo { ProjectUuid = Guid.NewGuid(), RevisionUuid = Guid.NewGuid() };
+            var name = "download " + revision.ProjectUuid.ToString("N").Substring(0, 8);
+            revision.Path = Path.Combine(JalsatroDirectory.GetCurrentUserDir(), name, "song.als");
+            var session = Path.Combine(ServerFiles, name + ".als");
+            File.WriteAllText(session, "<Ableton revision/>");
+            TestApp.Api.On("GET", $"/v2/projects/{revision.ProjectUuid}/revisions/{revision.RevisionUuid}", 200, new JObject
+            {
+                ["uuid"] = revision.ProjectUuid, ["name"] = name, ["username"] = TestApp.UserName, ["path"] = name + "/song.als",
+                ["revision_uuid"] = revision.RevisionUuid, ["project_type"] = "Ableton",
+                ["files"] = new JObject
+                {
+                    ["session"] = new JArray(ServeFile(revision.ProjectUuid + ".als", session, name + "/song.als")),
+                    ["samples"] = new JArray(samples), ["misc"] = new JArray()
+                }
+            }.ToString());
+            return revision;
+        }
+
+        private static ICompositeProcess Download(ProjectInfo revision)
+        {
+            return RunTransfer(t => t.Download(TestApp.UserName, revision.ProjectUuid, revision.RevisionUuid, AudioProjectType.Ableton, false));
+        }
+
+        private static string LocalSample(ProjectInfo revision)
+        {
+            return Path.Combine(Path.GetDirectoryName(revision.Path), "samples", "kick.wav");
+        }
+
         [Fact]
         public void DownloadPlacesTheRevisionAndDecodesItsSamples()
         {
             TestApp.Login();
-            var server = Path.Combine(TestApp.Root, "server-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(server);
-            File.WriteAllText(Path.Combine(server, "song.als"), "<Ableton revision/>");
             string decodedHash;
-            var flac = EncodedSample(server, out decodedHash);
-            var projectUuid = Guid.NewGuid();
-            var revisionUuid = Guid.NewGuid();
-            var name = "download " + projectUuid.ToString("N").Substring(0, 8);
-            var sample = ServeFile(projectUuid + ".flac", flac, "samples/kick.wav");
-            sample["sas_id"] = "a-" + decodedHash;
-            sample["encoding"] = new JObject { ["name"] = "flac", ["decoded_format"] = "wav", ["decoded_hash"] = decodedHash };
-            TestApp.Api.On("GET", $"/v2/projects/{projectUuid}/revisions/{revisionUuid}", 200, new JObject
-            {
-                ["uuid"] = projectUuid, ["name"] = name, ["username"] = TestApp.UserName, ["path"] = name + "/song.als",
-                ["revision_uuid"] = revisionUuid, ["project_type"] = "Ableton",
-                ["files"] = new JObject
-                {
-                    ["session"] = new JArray(ServeFile(projectUuid + ".als", Path.Combine(server, "song.als"), name + "/song.als")),
-                    ["samples"] = new JArray(sample), ["misc"] = new JArray()
-                }
-            }.ToString());
+            var revision = ServeRevision(ServeSample(EncodedSample(out decodedHash), decodedHash));
 
-            var process = RunTransfer(t => t.Download(TestApp.UserName, projectUuid, revisionUuid, AudioProjectType.Ableton, false));
+            var process = Download(revision);
 
-            var local = Path.Combine(JalsatroDirectory.GetCurrentUserDir(), name);
             Assert.Equal(CompletionStatus.Completed, process.Status);
-            Assert.Equal("<Ableton revision/>", File.ReadAllText(Path.Combine(local, "song.als")));
-            Assert.Equal("a-" + decodedHash, StringExtensions.GetFileSasIdDirectAsync(Path.Combine(local, "samples", "kick.wav")).Result);
-            Assert.Equal(ProjectSyncState.SyncedWithServer, ProjectDataManager.Instance.GetProjectData(projectUuid).SyncState);
+            Assert.Equal("<Ableton revision/>", File.ReadAllText(revision.Path));
+            Assert.Equal("a-" + decodedHash, StringExtensions.GetFileSasIdDirectAsync(LocalSample(revision)).Result);
+            var project = ProjectDataManager.Instance.GetProjectData(revision.ProjectUuid);
+            Assert.Equal(ProjectSyncState.SyncedWithServer, project.SyncState);
+            Assert.Equal(revision.Path, project.FilePath);
+            Assert.DoesNotContain(process, TransferManager.Instance.ActiveTransfers);
+        }
+
+        [Fact]
+        public void ExpiredLinkEndsTheDownloadExpiredAndARestartFetchesTheRevisionAgain()
+        {
+            TestApp.Login();
+            string decodedHash;
+            var flac = EncodedSample(out decodedHash);
+            var sample = ServeSample(flac, decodedHash);
+            var served = TestApp.Api.Requests.Count;
+            var calls = 0;
+            var bytes = File.ReadAllBytes(flac);
+            TestApp.Api.On("GET", new Uri(sample["url"].ToString()).AbsolutePath, r => ++calls == 1 ? FakeApi.Json(403, "{}") : new FakeApi.Reply { Body = bytes });
+            var revision = ServeRevision(sample);
+
+            var expired = Download(revision);
+
+            Assert.Equal(CompletionStatus.Expired, expired.Status);
+            Assert.Contains(expired, TransferManager.Instance.ActiveTransfers);
+            var restarted = RunTransfer(t => t.Restart(expired));
+            Assert.Equal(CompletionStatus.Completed, restarted.Status);
+            Assert.Equal(2, TestApp.Api.Requests.Skip(served).Count(r => r.Path.Contains(revision.RevisionUuid.ToString().ToUpper())));
+            Assert.Equal("a-" + decodedHash, StringExtensions.GetFileSasIdDirectAsync(LocalSample(revision)).Result);
+        }
+
+        [Fact]
+        public void FailingFileFailsTheDownloadAfterThreeRetriesAndKeepsItListed()
+        {
+            TestApp.Login();
+            string decodedHash;
+            var sample = ServeSample(EncodedSample(out decodedHash), decodedHash);
+            var url = new Uri(sample["url"].ToString()).AbsolutePath;
+            TestApp.Api.On("GET", url, 500, "{}");
+            var revision = ServeRevision(sample);
+
+            var failed = Download(revision);
+
+            Assert.Equal(CompletionStatus.Failed, failed.Status);
+            Assert.Contains(failed, TransferManager.Instance.ActiveTransfers);
+            Assert.Equal(4, TestApp.Api.Requests.Count(r => r.Path == url));
+            TransferManager.Instance.Remove(failed);
+        }
+
+        [Fact]
+        public void SampleHashedOnDiskIsCopiedInsteadOfDownloaded()
+        {
+            TestApp.Login();
+            string decodedHash;
+            var flac = EncodedSample(out decodedHash);
+            var known = Path.Combine(JalsatroDirectory.GetCurrentUserDir(), "library " + decodedHash.Substring(0, 8), "kick.wav");
+            Directory.CreateDirectory(Path.GetDirectoryName(known));
+            File.Copy(Path.Combine(Path.GetDirectoryName(flac), "source.wav"), known);
+            HashManager2.Instance.StartHashingAsync(new Dictionary<string, string>()).Wait();
+            var sample = ServeSample(flac, decodedHash);
+            var revision = ServeRevision(sample);
+
+            Assert.Equal(CompletionStatus.Completed, Download(revision).Status);
+
+            Assert.DoesNotContain(TestApp.Api.Requests, r => r.Path == new Uri(sample["url"].ToString()).AbsolutePath);
+            Assert.Equal(File.ReadAllBytes(known), File.ReadAllBytes(LocalSample(revision)));
         }
 
         [Fact]
         public void PremiumSampleDownloadDecodesTheSample()
         {
             TestApp.Login();
-            var server = Path.Combine(TestApp.Root, "server-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(server);
             string decodedHash;
-            var flac = EncodedSample(server, out decodedHash);
+            var flac = EncodedSample(out decodedHash);
             var hash = flac.GetFileHashDirect();
             var folder = "premium " + hash.Substring(0, 8);
             var sample = ServeFile(hash + ".wav", flac, folder + "/snare.wav");
