@@ -1,4 +1,3 @@
-using Jalsatro.Defines;
 
 namespace Jalsatro.WinClient.ViewModels
 {

@@ -72,7 +72,7 @@ namespace Jalsatro.WinClient.ViewModels
             if (args.Process is DownloadSampleProcess)
             {
                 var downloadFinishedSampleTransferitems = CurrentTransfers.OfType<DownloadSampleItemViewModel>()
-                                            .Where(di => di.Status == CompletionStatus.Normal)
+                                            .Where(di => di.Status == CompletionStatus.Completed)
                                             .ToList();
 
                 if (downloadFinishedSampleTransferitems.Any())

@@ -258,7 +258,7 @@ namespace Jalsatro.WinClient.ViewModels
             if (ClientConnectionManager.Instance.IsOnHold)
             {
                 // start syncing - we come out of pause
-                this.mediator.BroadcastMessage(new ClientState { Status = DisplayStatus.Monitoring });
+                this.mediator.BroadcastMessage(new ClientState { Status = DisplayStatus.Normal });
                 SyncStatus = PauseText;
             }
             else

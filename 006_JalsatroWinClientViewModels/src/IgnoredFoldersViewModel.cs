@@ -79,7 +79,7 @@ namespace Jalsatro.WinClient.ViewModels
 				{
 					foreach (var item in projectsInPath)
 					{
-						item.Project.MonitoringState = ProjectMonitoringState.Ignored;
+						item.Project.MonitoringState = ProjectMonitoringState.DoNotMonitor;
 					}
 					PersistableApplicationState.Instance.AddIgnoredDirectory(selectedPath);
 					IgnoredDirectories.Add(selectedPath);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Jalsatro.Defines;
 using Jalsatro.WinClient.Business;
 
 namespace Jalsatro.WinClient.ViewModels
@@ -85,12 +84,12 @@ namespace Jalsatro.WinClient.ViewModels
                 System.Windows.MessageBox.Show("Cannot turn on Monitoring for a project in an ignored folder.", "Project in Ignored folder", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
                 // Forces monitoring off and re-notifies, so a toggle that the view already flipped
                 // springs back.
-                MonitoringState = ProjectMonitoringState.Off;
+                MonitoringState = ProjectMonitoringState.DoNotMonitor;
                 OnPropertyChanged();
             }
             else
             {
-                MonitoringState = MonitoringState == ProjectMonitoringState.On ? ProjectMonitoringState.Off : ProjectMonitoringState.On;
+                MonitoringState = MonitoringState == ProjectMonitoringState.Monitor ? ProjectMonitoringState.DoNotMonitor : ProjectMonitoringState.Monitor;
             }
         }
     }

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Jalsatro.Api;
 using Jalsatro.Api.Models;
@@ -186,7 +186,7 @@ namespace Jalsatro.WinClient.ViewModels
 
         private void OnLearnMore(object obj)
         {
-            MixpanelManager.Instance.ClickedPromoAd(MixpanelManager.AdType.Discounted_Plugin, MixpanelManager.PromoSource.Plugin_Tab);
+            MixpanelManager.Instance.ClickedPromoAd(MixpanelManager.AdType.Serum, MixpanelManager.PromoSource.Plugins);
             $"{JalsatroServer.BaseUrl}/plugins/15493-serum-none-fl-vst-au-by-xfer-records".LaunchLink();
         }
 
@@ -389,7 +389,7 @@ namespace Jalsatro.WinClient.ViewModels
         {
             if (!IsSerumPlanActive)
             {
-                MixpanelManager.Instance.ViewedPromoAd(MixpanelManager.AdType.Discounted_Plugin, MixpanelManager.PromoSource.Plugin_Tab);
+                MixpanelManager.Instance.ViewedPromoAd(MixpanelManager.AdType.Serum, MixpanelManager.PromoSource.Plugins);
             }
         }
     }

@@ -10,13 +10,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Jalsatro.Api;
 using Jalsatro.Extensions;
 using Jalsatro.Network;
 using Jalsatro.WinClient.Business;
-using Jalsatro.WinClient.ViewModels.Util;
 
 namespace Jalsatro.WinClient.ViewModels
 {

@@ -88,7 +88,7 @@ namespace Jalsatro.WinClient.ViewModels
       IsLoading = true;
 
       ExploreSounds = new DelegateCommand(_ =>
-        MixpanelManager.Instance.ClickedPromoAd(MixpanelManager.AdType.Samples, MixpanelManager.PromoSource.Help));
+        MixpanelManager.Instance.ClickedPromoAd(MixpanelManager.AdType.Sounds, MixpanelManager.PromoSource.Sounds));
       // The media-ended handler is attached here so the player can raise it through this property.
       this.MediaEndedEvent = this.MediaEndedEvent + OnMediaEnded;
     
@@ -216,7 +216,7 @@ namespace Jalsatro.WinClient.ViewModels
       // The promo is tracked only when no samples are listed.
       if (!this.Samples.Any())
       {
-        MixpanelManager.Instance.ViewedPromoAd(MixpanelManager.AdType.Samples, MixpanelManager.PromoSource.Help);
+        MixpanelManager.Instance.ViewedPromoAd(MixpanelManager.AdType.Sounds, MixpanelManager.PromoSource.Sounds);
       }
 
     }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Api;
 using Jalsatro.Applications;
 using Jalsatro.Commands;
@@ -46,7 +46,7 @@ namespace Jalsatro.WinClient.ViewModels
                 _projectUUID = value;
 
                 ProjectOwner = null;
-                ProjectType = AudioProjectType.Unknown;
+                ProjectType = AudioProjectType.None;
                 // Fire and forget; only a faulted load is logged, so a failure leaves ProjectOwner
                 // null and the timeline link falls back to the base URL.
                 LoadProjectOwner()

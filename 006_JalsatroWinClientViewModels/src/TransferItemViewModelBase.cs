@@ -270,13 +270,13 @@ namespace Jalsatro.WinClient.ViewModels
 				return;
 			}
 
-			// A missing status is treated as NONE, the success path.
-			var status = args.Process.Status.GetValueOrDefault(CompletionStatus.NONE);
+			// A missing status is treated as Completed, the success path.
+			var status = args.Process.Status.GetValueOrDefault(CompletionStatus.Completed);
 			Log.Info("Transfer completed with status " + status);
 
 			this.Status = status;
 
-			if(status == CompletionStatus.NONE)
+			if(status == CompletionStatus.Completed)
 			{
 				this.TransferActive = false;
 				this.TransferFailed = false;
@@ -285,18 +285,18 @@ namespace Jalsatro.WinClient.ViewModels
 				var uploadProcess = Process as UploadProjectProcess;
 				// MissingSamples is sent only for Ableton Live uploads that finished with a
 				// warning.
-				if (uploadProcess != null && uploadProcess.FinishedWithWarning && Process.ProjectType == AudioProjectType.AbletonLive)
+				if (uploadProcess != null && uploadProcess.FinishedWithWarning && Process.ProjectType == AudioProjectType.Ableton)
 				{
 					_mediator.BroadcastMessage("MissingSamples");
 				}
 			}
-			else if(status == CompletionStatus.CANCELED)
+			else if(status == CompletionStatus.Cancelled)
 			{
 				this.TransferCanceled = true;
 				this.TransferFailed = false;
 				this.TransferActive = false;
 			}
-			else if(status == CompletionStatus.FAILED)
+			else if(status == CompletionStatus.Failed)
 			{
 				this.TransferFailed = true;
 				this.TransferCanceled = false;

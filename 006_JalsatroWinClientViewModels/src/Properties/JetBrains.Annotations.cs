@@ -362,4 +362,22 @@ namespace Jalsatro.WinClient.ViewModels.Properties
   /// </code></example>
   [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter)]
   public sealed class AspMvcActionSelectorAttribute : Attribute { }
+
+  /// <summary>
+  /// Marks a value that is never null.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+  public sealed class NotNullAttribute : Attribute { }
+
+  /// <summary>
+  /// Marks the method that raises PropertyChanged for the property named in its argument.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute { }
+
+  /// <summary>
+  /// Marks an attribute whose targets count as used even when no code refers to them.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
+  public sealed class MeansImplicitUseAttribute : Attribute { }
 }
