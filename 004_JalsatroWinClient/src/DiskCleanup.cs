@@ -1,6 +1,6 @@
 using Courier;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Api.Models;
 using Jalsatro.Messages;
 using Jalsatro.WinClient.Business;

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.Caching;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,7 +29,7 @@ using System.Windows.Documents;
 using System.Windows.Navigation;
 using Hardcodet.Wpf.TaskbarNotification;
 using Autofac.Extras.CommonServiceLocator;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Api;
 using Jalsatro.WinClient.Business;
 using Jalsatro.WinClient.Business.Processes;
@@ -687,7 +688,7 @@ namespace Jalsatro.WinClient
         {
             foreach (var projectData in ProjectDataManager.Instance.AllLocalProjects.ToList())
             {
-                if (projectData.MonitoringState == ProjectMonitoringState.Default
+                if (projectData.MonitoringState == ProjectMonitoringState.None
                     && projectData.IsSyncedProject)
                     projectData.MonitoringState = ProjectMonitoringState.Monitor;
 
@@ -1159,7 +1160,7 @@ namespace Jalsatro.WinClient
             projectData.MonitoringState =
                 PersistableApplicationState.Instance.GetSaveOutOfJalsatro()
                 ? ProjectMonitoringState.Monitor
-                : ProjectMonitoringState.Disabled;
+                : ProjectMonitoringState.DoNotMonitor;
 
             var saveData = new OutOfJalsatroSaveProjectDataViewModel { Project = projectData };
             saveData.OnMonitorStateChanged += ToggleFileWatcher;
@@ -1371,8 +1372,8 @@ namespace Jalsatro.WinClient
             try
             {
                 ShortcutHelper.AddFolderToFavorites(
-                    JalsatroDirectory.GetRootDir(),arguments:"", iconPath:"",
-                    linkName:FavoritesLinkName, thisExePath:Assembly.GetExecutingAssembly().Location);
+                    JalsatroDirectory.GetRootDir(),arguments:"",
+                    shortcutName:FavoritesLinkName);
             }
             catch (Exception exception)
             {
@@ -1582,11 +1583,11 @@ namespace Jalsatro.WinClient
                 {
                     taskbarIcon.ContextMenu.DataContext = commandViewModel;
                 }
-                var tipClicked = Observable.FromEvent<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipClicked")
+                var tipClicked = Observable.FromEventPattern<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipClicked")
                     .Select(_ => "clicked");
-                var tipShown = Observable.FromEvent<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipShown")
+                var tipShown = Observable.FromEventPattern<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipShown")
                     .Select(_ => "shown");
-                var tipClosed = Observable.FromEvent<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipClosed")
+                var tipClosed = Observable.FromEventPattern<RoutedEventArgs>(taskbarIcon, "TrayBalloonTipClosed")
                     .Select(_ => "closed");
                 var disposable = Observable.Merge(Observable.Merge(tipClicked, tipShown), tipClosed)
                     .Subscribe(s =>
@@ -1595,7 +1596,7 @@ namespace Jalsatro.WinClient
                     });
                 var disposable1 = tipClosed.Subscribe(this.messageHub.BalloonNotificationClosed);
                 var disposable2 = tipClicked.Subscribe(this.messageHub.BalloonNotificationClicked);
-                this.balloonEvents = new System.Disposables.CompositeDisposable(disposable1, disposable2, disposable);
+                this.balloonEvents = new System.Reactive.Disposables.CompositeDisposable(disposable1, disposable2, disposable);
             }
 
             if (applicationState.GetTransfersDisabled())
@@ -1773,7 +1774,7 @@ namespace Jalsatro.WinClient
             }
 
             this.EndFileWatching();
-            AutoMapper.Mapper.Engine.Dispose();
+            AutoMapper.Mapper.Reset();
             JalsatroDirectory.JalsatroDirectoryChanged -= UpdateJalsatroDirectoryWatcher;
             base.OnExit(e);
         }

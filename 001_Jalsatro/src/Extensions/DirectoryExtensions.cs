@@ -122,7 +122,7 @@ namespace Jalsatro.Extensions
         /// <param name="searchPattern"></param>
         /// <returns></returns>
         [System.Diagnostics.DebuggerNonUserCode]
-        public static IEnumerable<string> GetAllFilesInFolderSafe(string path, string searchPattern)
+        public static IEnumerable<string> GetAllFilesInFolderSafe(this string path, string searchPattern)
         {
             //use normal funcs as far as we can
             return Directory.EnumerateFiles(path, searchPattern)

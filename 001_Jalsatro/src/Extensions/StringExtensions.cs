@@ -43,6 +43,11 @@ namespace Jalsatro.Extensions
             return ExtendedPath.IsLongPathOfAnyForm(path);
         }
 
+        public static string GetFullPath(this string path)
+        {
+            return ExtendedPath.GetFullPath(path);
+        }
+
         public static bool FileExists(this string path)
         {
             return ExtendedPath.FileExists(path);

@@ -11,18 +11,18 @@ namespace Jalsatro.WinClient.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Null throws, and a non-state value is treated as Paused and gives false.
+            // Null throws, and a non-state value is treated as None and gives false.
             if (value == null)
             {
                 throw new System.ComponentModel.InvalidEnumArgumentException();
             }
 
-            switch ((value as ProjectMonitoringState?) ?? ProjectMonitoringState.Paused)
+            switch ((value as ProjectMonitoringState?) ?? ProjectMonitoringState.None)
             {
-                case ProjectMonitoringState.Paused:
-                case ProjectMonitoringState.Manually:
+                case ProjectMonitoringState.None:
+                case ProjectMonitoringState.DoNotMonitor:
                     return false;
-                case ProjectMonitoringState.Auto:
+                case ProjectMonitoringState.Monitor:
                     return true;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -31,10 +31,10 @@ namespace Jalsatro.WinClient.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // False or a non-bool value maps back to Manually, never to Paused.
+            // False or a non-bool value maps back to DoNotMonitor, never to None.
             return ((value as bool?) ?? false)
-                ? ProjectMonitoringState.Auto
-                : ProjectMonitoringState.Manually;
+                ? ProjectMonitoringState.Monitor
+                : ProjectMonitoringState.DoNotMonitor;
         }
     }
 }

@@ -9,7 +9,7 @@ using PubNubMessaging.Core;
 using Jalsatro.Api.Models;
 using Jalsatro.Extensions;
 using Jalsatro.WinClient.Extensions;
-using Jalsatro.WinClient.Utilities;
+using Newtonsoft.Json.Linq;
 using Courier;
 
 namespace Jalsatro.WinClient.Pubnub

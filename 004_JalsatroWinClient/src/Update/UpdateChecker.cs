@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using Hardcodet.Wpf.TaskbarNotification;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Jalsatro.Interfaces;
 using Jalsatro.WinClient.Update;
 

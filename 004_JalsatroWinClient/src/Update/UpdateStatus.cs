@@ -1,0 +1,11 @@
+namespace Jalsatro.WinClient.Update
+{
+    public enum UpdateStatus
+    {
+        None,
+        UpdateRunning,
+        StartingUpdate,
+        AlreadyUpToDate,
+        Error
+    }
+}
