@@ -20,6 +20,7 @@ namespace Jalsatro.WinClient
         public MainTrayApp()
         {
             InitializeComponent();
+            AddTestCommands();
 
             TrayPopupOpen += MainTrayApp_TrayPopupOpen;
         }

@@ -62,6 +62,11 @@ namespace Jalsatro.WinClient
             _mediator.RegisterForMessage<PremiumSample>(sample => TransferManager.Instance.DownloadSamples(new List<PremiumSample> { sample }));
             _mediator.RegisterForMessage<IEnumerable<PremiumSample>>(samples => TransferManager.Instance.DownloadSamples(samples.ToList()));
             _mediator.RegisterForMessage<Sample>(sample => TransferManager.Instance.DownloadSamples(new List<PremiumSample> { new PremiumSample { FileHash = sample.File_Hash } }));
+            _mediator.RegisterForMessage<TransferItemViewModelBase>(transfer => _app.RunAsyncOnUi(() =>
+            {
+                _app.Activities.ShowNotifications = true;
+                _taskbar.HoldPopupOpen(true);
+            }));
             _mediator.RegisterForMessage("DownloadSampleComplete", () => _app.RunAsyncOnUi(_app.InitLocalSamplesList));
             _mediator.RegisterForMessage("DeletePluginLicense", PluginPlanDataManager.Instance.DeletePluginLicense);
 

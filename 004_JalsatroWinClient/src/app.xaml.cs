@@ -115,6 +115,8 @@ namespace Jalsatro.WinClient
 
         private readonly DriveStatusWatcher driveStatus;
 
+        private readonly DriveWatcher.DriveWatcher driveWatcherForRemoval;
+
         private List<string> usersLoggedIn = new List<string>();
 
         private List<string> knownLongPaths = new List<string>();
@@ -192,7 +194,7 @@ namespace Jalsatro.WinClient
                 }), App.log);
                 SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(this.SystemPowerModeChanged);
                 this.driveStatus = new DriveStatusWatcher(new Action(this.EndExternalWatcherForRestart));
-                DriveWatcher.DriveWatcher driveWatcherForRemoval = new DriveWatcher.DriveWatcher();
+                driveWatcherForRemoval = new DriveWatcher.DriveWatcher();
                 driveWatcherForRemoval.DriveRemoveRequest += new EventHandler<DriveEventArgs>(this.DriveRemoveRequest);
                 string versionString = null;
                 try

@@ -131,7 +131,7 @@ namespace Jalsatro.WinClient.ViewModels
         private TaskCompletionSource<bool> _jalsatroFolderMoved = new TaskCompletionSource<bool>(false);
         private string _folderErrorMessage = string.Empty;
 
-        public Task<bool> JalsatroFolderMoved { get; set; }
+        public Task<bool> JalsatroFolderMoved => _jalsatroFolderMoved.Task;
         public OutOfJalsatroViewModel(IApplicationState applicationState)
         {
             _applicationState = applicationState;

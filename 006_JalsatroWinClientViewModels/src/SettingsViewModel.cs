@@ -21,7 +21,7 @@ namespace Jalsatro.WinClient.ViewModels
         public UserViewModel User { get; set; }
         public OutOfJalsatroViewModel OutOfJalsatro { get; set; }
         public UnsyncedProjectsViewModel UnsyncedProjects { get; set; }
-        public Task<bool> JalsatroFolderMoved => _jalsatroFolderMoved.Task;
+        public Task<bool> JalsatroFolderMoved => OutOfJalsatro.JalsatroFolderMoved;
 
         private readonly Mediator _mediator;
 
