@@ -7,7 +7,11 @@ using BelreVel;
 using Jalsatro.Api.Models;
 using Jalsatro.Applications;
 using Jalsatro.Extensions;
+using Jalsatro.Commands;
 using Jalsatro.Interfaces;
+using Jalsatro.Network;
+using Jalsatro.WinClient.Business.Processes;
+using Jalsatro.WinClient.Business.Simulation;
 using Jalsatro.WinClient.Business;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -218,36 +222,95 @@ namespace Jalsatro.Tests
             Assert.Equal("a-" + decodedHash, StringExtensions.GetFileSasIdDirectAsync(local).Result);
         }
 
-        [Fact]
-        public void UploadSendsTheSessionAndItsEncodedSample()
+        /// <summary>
+        /// A new project with one sample, and the API's answers to its upload.
+        /// </summary>
+        private static string ServeUpload(string content)
         {
-            TestApp.Login();
             var folder = NewProjectFolder();
             var song = Path.Combine(folder, "song.als");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(song, "<Ableton/>");
-            var kick = Audio.WriteWav(Path.Combine(folder, "samples", "kick.wav"), 2, 16, Audio.Samples(5000, 4));
-            var projectUuid = Guid.NewGuid();
-            var revisionUuid = Guid.NewGuid();
+            File.WriteAllText(song, content);
+            var kick = Audio.WriteWav(Path.Combine(folder, "samples", "kick.wav"), 2, 16, Audio.Samples(5000 + ++_samplesMade, 4));
             var api = TestApp.Api;
             api.On("POST", "/v2/als", 200, new JObject
             {
-                ["project_uuid"] = projectUuid, ["uuid"] = revisionUuid, ["filename"] = "song.als",
+                ["project_uuid"] = Guid.NewGuid(), ["uuid"] = Guid.NewGuid(), ["filename"] = "song.als",
                 ["dependencies"] = new JObject { ["1"] = new JObject { ["filename"] = "kick.wav", ["file_size"] = new FileInfo(kick).Length, ["relative_path"] = "samples/kick.wav", ["absolute_path"] = kick, ["type"] = 0 } },
                 ["misc"] = new JObject()
             }.ToString());
             api.On("POST", "/v2/projects/*/samples", r => FakeApi.Json(200, JObject.Parse(r.Body)["Samples"].ToString()));
             api.On("POST", "/v2/projects/*/amxd", 200, "[]");
             api.On("POST", "/v2/samples", 200, "{}");
+            return song;
+        }
+
+        [Fact]
+        public void UploadSendsTheSessionAndItsEncodedSample()
+        {
+            TestApp.Login();
+            var song = ServeUpload("<Ableton/>");
 
             var process = RunTransfer(t => t.Upload(song));
 
             Assert.Equal(CompletionStatus.Completed, process.Status);
-            Assert.Contains(api.Requests, r => r.Path == "/v2/als" && r.Body.Contains("<Ableton/>"));
-            var sample = api.Requests.Last(r => r.Path == "/v2/samples");
+            Assert.Contains(TestApp.Api.Requests, r => r.Path == "/v2/als" && r.Body.Contains("<Ableton/>"));
+            var sample = TestApp.Api.Requests.Last(r => r.Path == "/v2/samples");
             Assert.Contains("fLaC", sample.Body);
             Assert.Contains("\"decoded_hash\"", sample.Body);
             Assert.Equal(ProjectSyncState.SyncedWithServer, ProjectDataManager.Instance.GetProjectData(song).SyncState);
+        }
+
+        [Fact]
+        public void PauseHoldsTransfersAndIsKeptAndResumeRunsThem()
+        {
+            TestApp.Login();
+            var mediator = MediatorFactory.GetMediator();
+            var song = ServeUpload("<Ableton paused/>");
+            Assert.False(TransferManager.Instance.HasActiveTransfers);
+
+            mediator.BroadcastMessage(new ClientState { Status = DisplayStatus.Paused });
+            Assert.True(TransferManager.Instance.Upload(song));
+            System.Threading.Thread.Sleep(1000);
+
+            Assert.True(PersistableApplicationState.Instance.GetTransfersDisabled());
+            Assert.DoesNotContain(TestApp.Api.Requests, r => r.Body.Contains("<Ableton paused/>"));
+            var resumed = RunTransfer(t =>
+            {
+                mediator.BroadcastMessage(new ClientState { Status = DisplayStatus.Normal });
+                return true;
+            });
+            Assert.Equal(CompletionStatus.Completed, resumed.Status);
+            Assert.False(PersistableApplicationState.Instance.GetTransfersDisabled());
+            Assert.Contains(TestApp.Api.Requests, r => r.Body.Contains("<Ableton paused/>"));
+        }
+
+        [Fact]
+        public void SimulatedUploadRunsOnTheSimulationCommandsAlone()
+        {
+            TestApp.Login();
+            var folder = NewProjectFolder();
+            var song = Path.Combine(folder, "song.als");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(song, "<Ableton simulated/>");
+            ProjectDataManager.Instance.CreateForLocalFile(song, DateTime.UtcNow.AddDays(1));
+            var before = TestApp.Api.Requests.Count;
+
+            Assert.True(TransferManager.Instance.SimulateUpload(true));
+            var process = TransferManager.Instance.ActiveTransfers.OfType<SimulationUploadProcess>().Single();
+            var sampleUpload = false;
+            for (var i = 0; i < 100 && !sampleUpload; i++)
+            {
+                System.Threading.Thread.Sleep(200);
+                sampleUpload = QueueManager.Instance.Peek().Select(c => (c as CommandDecorator)?.Command ?? c)
+                    .Any(c => c is SimulationSampleUploadCommand || c is SimulationSampleLargeUploadCommand);
+            }
+            process.Cancel();
+            TransferManager.Instance.Remove(process, true);
+
+            Assert.True(sampleUpload, "no simulated sample upload ran");
+            Assert.Equal(song, process.Data.SourceProjectFilePath);
+            Assert.Equal(before, TestApp.Api.Requests.Count);
         }
     }
 }

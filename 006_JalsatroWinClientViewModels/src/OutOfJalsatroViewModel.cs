@@ -126,7 +126,7 @@ namespace Jalsatro.WinClient.ViewModels
             }
         }
 
-        public bool HasFolderError { get; set; }
+        public bool HasFolderError => !string.IsNullOrEmpty(FolderErrorMessage);
 
         private TaskCompletionSource<bool> _jalsatroFolderMoved = new TaskCompletionSource<bool>(false);
         private string _folderErrorMessage = string.Empty;

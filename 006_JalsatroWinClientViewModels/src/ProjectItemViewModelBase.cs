@@ -76,6 +76,7 @@ namespace Jalsatro.WinClient.ViewModels
       _mediator.RegisterForMessage<SaveSessionResult>(OnSaveSessionResult());
       _mediator.RegisterForMessage<TransferItemViewModelBase>("AddUploadItem", OnAddUploadItem());
       _mediator.RegisterForMessage<TransferItemViewModelBase>("RemoveTransferItem", OnRemoveTransferItem());
+      _mediator.RegisterForMessage<LocalProject>("RemoveTransferItem", removed => { if (removed == Project) OnRemoveTransferItem()(ActiveTransfer); });
       _mediator.RegisterForMessage<Guid>("UploadFinished", OnUploadFinish());
     }
 
