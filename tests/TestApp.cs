@@ -24,7 +24,6 @@ namespace Jalsatro.Tests
 
         static TestApp()
         {
-            if (Environment.GetEnvironmentVariable("TEST_LOG") != null) log4net.Config.BasicConfigurator.Configure();
             var applicationState = PersistableApplicationState.Instance;
             var builder = new ContainerBuilder();
             builder.RegisterInstance(applicationState).As<IApplicationState>();
