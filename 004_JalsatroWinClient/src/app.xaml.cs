@@ -1433,7 +1433,7 @@ namespace Jalsatro.WinClient
                 {
                     try
                     {
-                        if (task.IsCompleted && File.Exists(localSetup))
+                        if (task.Status == TaskStatus.RanToCompletion && File.Exists(localSetup))
                         {
                             try
                             {
