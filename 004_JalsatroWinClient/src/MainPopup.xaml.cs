@@ -55,6 +55,11 @@ namespace Jalsatro.WinClient
 
         private ListBox ProjectList => this.FindChildren<ListBox>().FirstOrDefault(l => l.Name == "AllProjectsList");
 
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            MediatorFactory.GetMediator().BroadcastMessage(MessageTypes.Dismiss);
+        }
+
         private void QueryYes_Click(object sender, RoutedEventArgs e)
         {
             Answer(true);

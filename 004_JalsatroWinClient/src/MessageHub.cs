@@ -11,6 +11,7 @@ using Jalsatro.WinClient.Business;
 using Jalsatro.WinClient.Business.Processes;
 using Jalsatro.WinClient.Pubnub;
 using Jalsatro.WinClient.Toast;
+using Jalsatro.WinClient.Update;
 using Jalsatro.WinClient.ViewModels;
 using log4net;
 
@@ -40,7 +41,7 @@ namespace Jalsatro.WinClient
             _taskbar = taskbar;
 
             _mediator.RegisterForMessage<User>(user => _app.RunAsyncOnUi(async () => await _app.Login(user)));
-            _mediator.RegisterForMessage("Logout", () => _app.RunOnUi(_app.CompleteLogout));
+            _mediator.RegisterForMessage("Logout", () => _app.RunAsyncOnUi(_app.CompleteLogout));
             _mediator.RegisterForMessage("AuthFailure", _app.Logout);
             _mediator.RegisterForMessage<ClientState>(state => _app.RunAsyncOnUi(() => _app.ChangeDisplayIcon(state.Status)));
 
@@ -70,7 +71,7 @@ namespace Jalsatro.WinClient
             _mediator.RegisterForMessage("DownloadSampleComplete", () => _app.RunAsyncOnUi(_app.InitLocalSamplesList));
             _mediator.RegisterForMessage("DeletePluginLicense", PluginPlanDataManager.Instance.DeletePluginLicense);
 
-            _mediator.RegisterForMessage("ManualUpdate", async () => await _app.UpdateManager.ManualCheckForUpdate());
+            _mediator.RegisterForMessage("ManualUpdate", async () => ShowUpdateStatus(await _app.UpdateManager.ManualCheckForUpdate()));
             _mediator.RegisterForMessage("ShowAbout", () => _app.RunAsyncOnUi(() => ShowWindow(new AboutWindow())));
             _mediator.RegisterForMessage("ShowSettings", OnShowSettings);
             _mediator.RegisterForMessage<int>("ShowSettings", view => ShowSettings(view));
@@ -177,8 +178,37 @@ namespace Jalsatro.WinClient
         private void ShowQuery(GenericQueryMessage query)
         {
             if (_app.HasMainView && _app.ShowQuery(query))
+            {
+                _taskbar.HoldPopupOpen(true);
                 return;
+            }
             query.CompletionAction(MessageBox.Show(query.Message, "Jalsatro", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes);
+        }
+
+        /// <summary>
+        /// Tells the outcome of a manual update check; an update that starts shows itself.
+        /// </summary>
+        private void ShowUpdateStatus(UpdateStatus status)
+        {
+            string text;
+            switch (status)
+            {
+                case UpdateStatus.AlreadyUpToDate:
+                    text = "Jalsatro is up to date.";
+                    break;
+                case UpdateStatus.UpdateRunning:
+                    text = "An update check is already running.";
+                    break;
+                case UpdateStatus.Error:
+                    text = "Jalsatro could not check for updates. Please try again later.";
+                    break;
+                default:
+                    return;
+            }
+            _app.RunAsyncOnUi(() => ShowToastMessage(new ToastMessage
+            {
+                Title = "Check for Updates", Text = text, ToastIcon = status == UpdateStatus.Error ? ToastIcon.Warning : ToastIcon.Info
+            }));
         }
 
         private static void ChooseFolder(FolderQueryMessage query)

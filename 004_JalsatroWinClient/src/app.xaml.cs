@@ -159,6 +159,7 @@ namespace Jalsatro.WinClient
             try
             {
                 BasicConfigurator.Configure();
+                XmlConfigurator.Configure();
                 ContainerBuilder builder = new ContainerBuilder();
                 try
                 {
@@ -1577,6 +1578,9 @@ namespace Jalsatro.WinClient
                     InitializeHashingCache(additionalSampleLocations);
                 }), log, "Hashing init 2");
             }
+            var uvm = new UserViewModel(
+                new AuthenticateBusiness(applicationState, apiClient), mediator);
+            commandViewModel.Logout = uvm.LogoutCommand;
             taskbarIcon = new MainTrayApp();
             if (taskbarIcon != null)
             {
@@ -1606,12 +1610,9 @@ namespace Jalsatro.WinClient
                 this.messageHub.UpdateClientState(new ClientState { Status = DisplayStatus.Paused });
             }
 
-            var uvm = new UserViewModel(
-                new AuthenticateBusiness(applicationState, apiClient), mediator);
             var osvm = new OutOfJalsatroViewModel(applicationState);
             var uspvm = new UnsyncedProjectsViewModel();
             var ifvm = new IgnoredFoldersViewModel();
-            commandViewModel.Logout = uvm.LogoutCommand;
             var ver = new VersionViewModel(mediator);
             var ssvm = new SettingsViewModel(applicationState, mediator, SetStartupState, SetFavoriteState)
                                   {
