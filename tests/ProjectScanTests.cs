@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -37,6 +38,18 @@ namespace Jalsatro.Tests
             Assert.DoesNotContain(found, p => p.FilePath == live || p.FilePath == beat);
             Assert.Equal(ProjectSyncState.LocalOnly, ProjectDataManager.Instance.GetProjectData(live).SyncState);
             Assert.Contains(updates, u => u.ScannedCount > 0 && u.CurrentFile == beat);
+        }
+
+        [Fact]
+        public void CancelledScanEndsInOperationCanceledException()
+        {
+            TestApp.Login();
+            PersistableApplicationState.Instance.SetOutOfJalsatroMonitoring(false);
+            var business = ServiceLocator.Current.GetInstance<ProjectsBusiness>();
+
+            var scan = business.ScanForProjectsAsync(p => { }, u => { }, new CancellationToken(true));
+
+            Assert.ThrowsAny<OperationCanceledException>(() => scan.GetAwaiter().GetResult());
         }
     }
 }

@@ -23,12 +23,17 @@ namespace Jalsatro.Tests
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
         /// <summary>
-        /// Starts a transfer through the given call and waits for TransferManager to report it done.
+        /// Starts a transfer through the given call and waits for TransferManager to report it (or,
+        /// given, the one that matches) done.
         /// </summary>
-        private static ICompositeProcess RunTransfer(Func<TransferManager, bool> start)
+        private static ICompositeProcess RunTransfer(Func<TransferManager, bool> start, Func<ICompositeProcess, bool> matches = null)
         {
             var done = new TaskCompletionSource<ICompositeProcess>();
-            EventHandler<TransferManagerEventArgs> completed = (s, e) => done.TrySetResult(e.Process);
+            EventHandler<TransferManagerEventArgs> completed = (s, e) =>
+            {
+                if (matches == null || matches(e.Process))
+                    done.TrySetResult(e.Process);
+            };
             TransferManager.Instance.Completed += completed;
             try
             {
@@ -259,6 +264,23 @@ namespace Jalsatro.Tests
             Assert.Contains("fLaC", sample.Body);
             Assert.Contains("\"decoded_hash\"", sample.Body);
             Assert.Equal(ProjectSyncState.SyncedWithServer, ProjectDataManager.Instance.GetProjectData(song).SyncState);
+        }
+
+        [Fact]
+        public void SavedUploadRestartsWithTheSavedTransfers()
+        {
+            TestApp.Login();
+            var song = ServeUpload("<Ableton saved/>");
+            UploadProcessStateManager.Instance.SaveOperation(new UploadProjectData(song));
+
+            var process = RunTransfer(t =>
+            {
+                t.StartAllSavedTransfers();
+                return true;
+            }, p => (p.GetData() as UploadProjectData)?.SourceProjectFilePath == song);
+
+            Assert.Equal(CompletionStatus.Completed, process.Status);
+            Assert.Contains(TestApp.Api.Requests, r => r.Path == "/v2/als" && r.Body.Contains("<Ableton saved/>"));
         }
 
         [Fact]

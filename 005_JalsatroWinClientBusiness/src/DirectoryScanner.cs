@@ -39,7 +39,8 @@ namespace Jalsatro.WinClient.Business
         }
 
         /// <summary>
-        /// Scans the folder; the statistics count on from earlier folders.
+        /// Scans the folder; the statistics count on from earlier folders. A cancelled scan ends
+        /// the utility and throws OperationCanceledException.
         /// </summary>
         public async Task ScanDirectoryForProjects(string folder, long totalUsedBytesEstimate)
         {
@@ -63,6 +64,7 @@ namespace Jalsatro.WinClient.Business
                 }
                 process.WaitForExit();
             }
+            _cancel.ThrowIfCancellationRequested();
         }
 
         private void AddProject(ScanSearchResult result)

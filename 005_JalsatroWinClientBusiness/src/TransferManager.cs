@@ -663,7 +663,7 @@ namespace Jalsatro.WinClient.Business
 
         private void StartSavedUploads()
         {
-            // Saved uploads are restarted oldest first. An upload whose source project folder no
+            // Saved uploads are restarted oldest first. An upload whose source project file no
             // longer exists is skipped, but its record is kept.
             foreach (var upload in this.UploadStateManager.LoadOperations().OrderBy(pd => pd.CreationTime))
             {
@@ -671,7 +671,7 @@ namespace Jalsatro.WinClient.Business
                 {
                     if (
                         this._activeTransfers.Any(p => p.GetData().Id == upload.Id)
-                        || !Directory.Exists(upload.SourceProjectFilePath))
+                        || !File.Exists(upload.SourceProjectFilePath))
                     {
                         continue;
                     }

@@ -254,11 +254,11 @@ namespace Jalsatro.WinClient.ViewModels
         return;
       }
 
-      // A stored server revision that differs from ProjectUuid triggers a download in place of
-      // opening the local file.
+      // A stored server revision that differs from the project's current revision triggers a
+      // download in place of opening the local file.
       if(!project.LatestServerRevisionUuid.Equals(Guid.Empty))
       {
-        if(!project.ProjectUuid.Equals(project.LatestServerRevisionUuid))
+        if(project.RevisionUuid != project.LatestServerRevisionUuid)
         {
           TransferManager.Instance.Download(
             PersistableApplicationState.Instance.GetCurrentUserName(),

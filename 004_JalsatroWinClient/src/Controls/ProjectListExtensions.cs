@@ -10,6 +10,27 @@ namespace Jalsatro.WinClient.Controls
     public static class ProjectListExtensions
     {
         /// <summary>
+        /// Set on a project list, scrolls it to the item whenever the value changes.
+        /// </summary>
+        public static readonly DependencyProperty ScrollTargetProperty =
+            DependencyProperty.RegisterAttached("ScrollTarget", typeof(object), typeof(ProjectListExtensions),
+                new PropertyMetadata(null, (list, e) =>
+                {
+                    if (e.NewValue != null)
+                        (list as ListBox)?.ScrollIntoView(e.NewValue);
+                }));
+
+        public static object GetScrollTarget(DependencyObject element)
+        {
+            return element.GetValue(ScrollTargetProperty);
+        }
+
+        public static void SetScrollTarget(DependencyObject element, object value)
+        {
+            element.SetValue(ScrollTargetProperty, value);
+        }
+
+        /// <summary>
         /// Scrolls the project list so the unsynced section's header is in view.
         /// </summary>
         public static void ScrollToUnsyncedSection(this ListBox listBox)
