@@ -55,6 +55,14 @@ namespace Jalsatro.WinClient
 
         private ListBox ProjectList => this.FindChildren<ListBox>().FirstOrDefault(l => l.Name == "AllProjectsList");
 
+        /// <summary>
+        /// Tells the samples view that the sample it played has ended.
+        /// </summary>
+        private void Sample_MediaEnded(object sender, RoutedEventArgs e)
+        {
+            ((sender as FrameworkElement)?.DataContext as SamplesViewModel)?.MediaEndedEvent?.Invoke(sender, e);
+        }
+
         private void Close_Click(object sender, RoutedEventArgs e)
         {
             MediatorFactory.GetMediator().BroadcastMessage(MessageTypes.Dismiss);

@@ -391,6 +391,7 @@ namespace Jalsatro.WinClient
             ClientSettingsDatabase.Instance.Reset();
             Settings.OutOfJalsatro.Projects.Clear();
             Settings.UnsyncedProjects.Projects.Clear();
+            Settings.IgnoredFolders.Projects.Clear();
             ClearQueue();
             ShowAuthentication();
         }
@@ -467,6 +468,7 @@ namespace Jalsatro.WinClient
             {
                 Settings.OutOfJalsatro.Projects.Clear();
                 Settings.UnsyncedProjects.Projects.Clear();
+                Settings.IgnoredFolders.Projects.Clear();
                 foreach (var localProject in ProjectDataManager.Instance.AllLocalProjects.ToList())
                 {
                     var saveData = new OutOfJalsatroSaveProjectDataViewModel
@@ -477,6 +479,7 @@ namespace Jalsatro.WinClient
                     saveData.OnMonitorStateChanged += ToggleFileWatcher;
                     Settings.OutOfJalsatro.Projects.Add(saveData);
                     Settings.UnsyncedProjects.Projects.Add(saveData);
+                    Settings.IgnoredFolders.Projects.Add(saveData);
                 }
             });
         }
@@ -1174,6 +1177,7 @@ namespace Jalsatro.WinClient
             projectList.Insert(0, saveData);
             Settings.OutOfJalsatro.Projects = new ObservableCollection<OutOfJalsatroSaveProjectDataViewModel>(projectList);
             Settings.UnsyncedProjects.Projects = new ObservableCollection<OutOfJalsatroSaveProjectDataViewModel>(projectList);
+            Settings.IgnoredFolders.Projects.Insert(0, saveData);
             this.mediator.BroadcastMessage("AddToSyncedProjectList", projectData);
             this.mediator.BroadcastMessage("ScrollToProject", projectData.ProjectUuid);
 

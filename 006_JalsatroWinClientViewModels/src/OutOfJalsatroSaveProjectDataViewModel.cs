@@ -85,7 +85,7 @@ namespace Jalsatro.WinClient.ViewModels
                 // Forces monitoring off and re-notifies, so a toggle that the view already flipped
                 // springs back.
                 MonitoringState = ProjectMonitoringState.DoNotMonitor;
-                OnPropertyChanged();
+                OnPropertyChanged(nameof(MonitoringState));
             }
             else
             {
