@@ -56,11 +56,15 @@ namespace Jalsatro.WinClient
         private ListBox ProjectList => this.FindChildren<ListBox>().FirstOrDefault(l => l.Name == "AllProjectsList");
 
         /// <summary>
-        /// Tells the samples view that the sample it played has ended.
+        /// Tells the samples view that the sample it played has ended, and clears its path, so that
+        /// playing it again gives the player a new source, which it plays from the start.
         /// </summary>
         private void Sample_MediaEnded(object sender, RoutedEventArgs e)
         {
-            ((sender as FrameworkElement)?.DataContext as SamplesViewModel)?.MediaEndedEvent?.Invoke(sender, e);
+            var samples = (sender as FrameworkElement)?.DataContext as SamplesViewModel;
+            samples?.MediaEndedEvent?.Invoke(sender, e);
+            if (samples != null)
+                samples.SamplePath = null;
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
