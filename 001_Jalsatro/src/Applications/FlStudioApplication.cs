@@ -394,7 +394,7 @@ namespace Jalsatro.Applications
                 // If we changed folders, clean up the old folder first.  Only delete
                 // one, just in case some other app decided to use our values.  Deleting an old favorite
                 // will increase the count of favorites, but we're going to add a new favorite anyway.
-                if (oldPath != null && rawFavorites.Any(value => value == oldPath))
+                if (oldPath != null && oldPath != jalsatroFolderPath && rawFavorites.Any(value => value == oldPath))
                 {
                     LogHelper.AppEventDetail(log, "Removing FL Studio favorite: {0}", oldPath);
                     // Every value equal to oldPath is deleted. A failed delete is logged and the
