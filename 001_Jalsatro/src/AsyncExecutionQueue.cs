@@ -81,20 +81,26 @@ namespace Jalsatro
         {
             // Blocks a thread-pool thread until the async work finishes, so the next item cannot
             // start while this one is still awaiting.
-            return this.Enqueue(ct => asyncAction(ct).Wait(), cancel);
+            return this.Enqueue(ct => asyncAction(ct).GetAwaiter().GetResult(), cancel);
         }
 
         public Task EnqueueAsync(Func<Task> asyncAction)
         {
-            return this.Enqueue(() => asyncAction().Wait());
+            return this.Enqueue(() => asyncAction().GetAwaiter().GetResult());
         }
 
         public void Dispose()
         {
-            if (this._tail != null)
+            lock (this._queueLock)
             {
-                this._tail.Dispose();
-                this._tail = null;
+                if (this._tail != null)
+                {
+                    if (this._tail.IsCompleted)
+                    {
+                        this._tail.Dispose();
+                    }
+                    this._tail = null;
+                }
             }
         }
 
