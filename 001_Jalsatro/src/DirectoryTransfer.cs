@@ -22,6 +22,7 @@ namespace Jalsatro
 
         private Dictionary<string, string> _moved = new Dictionary<string, string>();
         private Dictionary<string, string> _toRemove = new Dictionary<string, string>();
+        private Dictionary<string, string> _movedFiles = new Dictionary<string, string>();
 
         public DirectoryTransfer (string oldJalsatroFolder, string newJalsatroFolder, string rootUser, IEnumerable<string> allUsers)
         {
@@ -97,7 +98,7 @@ namespace Jalsatro
         /// </summary>
         /// <param name="oldFolder"></param>
         /// <param name="newFolder"></param>
-        private static void MoveFiles(string oldFolder, string newFolder)
+        private void MoveFiles(string oldFolder, string newFolder)
         {
             var filesToMove = Directory.GetFiles(oldFolder);                
 
@@ -112,6 +113,7 @@ namespace Jalsatro
                 // File.Move throws if the target file exists. That exception reaches
                 // MoveAllFolders and triggers rollback.
                 File.Move(file, tempFileName);
+                _movedFiles.Add(file, tempFileName);
             }
 
         }
@@ -143,6 +145,12 @@ namespace Jalsatro
         /// </summary>
         private void RollBackCompletedMoves()
         {
+            //move back any loose files that reached the new location
+            foreach (var filePair in _movedFiles)
+            {
+                File.Move(filePair.Value, filePair.Key);
+            }
+
             //move back anything we managed to move before shit went down
             foreach (var folderPair in _moved)
             {
@@ -210,7 +218,7 @@ namespace Jalsatro
                 }
 
                 // Loose files in each user folder are moved after its subfolders, and rollback
-                // does not restore them either.
+                // restores them.
                 MoveFiles(userFolder.Key, userFolder.Value);
             }
         }
@@ -223,6 +231,7 @@ namespace Jalsatro
             // The tracking state is reset, so each call rolls back only its own work.
             _moved = new Dictionary<string, string>();
             _toRemove = new Dictionary<string,string>();                               
+            _movedFiles = new Dictionary<string, string>();
 
             try
             {
