@@ -226,7 +226,8 @@ namespace Jalsatro.Extensions
                 // For an existing path the real attributes decide the result. For a missing path,
                 // the text-based guesses below are used.
                 var info = new FileInfo(fullPath);
-                return info.Attributes.HasFlag(FileAttributes.Directory);
+                if ((int)info.Attributes != -1)
+                    return info.Attributes.HasFlag(FileAttributes.Directory);
             }
             catch (Exception)
             {
