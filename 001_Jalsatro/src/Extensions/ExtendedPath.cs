@@ -31,7 +31,15 @@ namespace Jalsatro.Extensions
             await executeOnTempPath.Invoke(tempFileName);
 
             //Move tmp file to final file name - bypassing MAX_PATH
-            await System.Threading.Tasks.Task.Run(() => NativeAccess.MoveFile(tempFileName, VerifyLongPathPrefix(finalFileName)));
+            await System.Threading.Tasks.Task.Run(() =>
+            {
+                if (!NativeAccess.MoveFile(tempFileName, VerifyLongPathPrefix(finalFileName)))
+                {
+                    var err = Marshal.GetLastWin32Error();
+                    var win32Exception = new Win32Exception(err);
+                    throw new Win32Exception(err, $"Error {err} moving file to '{finalFileName}': {CheckAddDotEnd(win32Exception.Message)}");
+                }
+            });
         }
 
 
@@ -69,7 +77,7 @@ namespace Jalsatro.Extensions
         public static FileStream OpenRead(string path)
         {
             var handle = CreateFileHandle(path,
-                NativeAccess.CreationDisposition.OpenAlways,
+                NativeAccess.CreationDisposition.OpenExisting,
                 NativeAccess.FileAccess.GenericRead,
                 NativeAccess.FileShare.Read);
             return new FileStream(handle, System.IO.FileAccess.Read);
@@ -123,8 +131,13 @@ namespace Jalsatro.Extensions
             string tempFileName = Path.GetTempFileName();
             await Task.Run(() =>
             {
-                NativeAccess.CopyFile(VerifyLongPathPrefix(longFileName),
-                    tempFileName, false);
+                if (!NativeAccess.CopyFile(VerifyLongPathPrefix(longFileName),
+                    tempFileName, false))
+                {
+                    var err = Marshal.GetLastWin32Error();
+                    var win32Exception = new Win32Exception(err);
+                    throw new Win32Exception(err, $"Error {err} copying file '{longFileName}': {CheckAddDotEnd(win32Exception.Message)}");
+                }
             });
             return tempFileName;
         }
