@@ -82,8 +82,8 @@ namespace Jalsatro
         {
             // Keys compare without case, so different casings of one path share an entry; the
             // path is used as given for file access.
-            // The read lock does not exclude SaveToCacheAsync, which takes only the write lock, so
-            // a lookup here can run while the dictionary is being written.
+            // SaveToCacheAsync takes the read lock before the write lock, so a lookup here never
+            // runs while the dictionary is being written.
             lock (_readLock)
             {
                 DateTime? lastWriteUtc = null;
@@ -187,6 +187,7 @@ namespace Jalsatro
                 // thrown to the caller.
                 await Task.Run(() =>
                     {
+                        lock (_readLock)
                         lock (_writeLock)
                         {
                             if (_files.ContainsKey(fileKey))
