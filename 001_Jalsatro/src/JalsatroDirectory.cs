@@ -23,7 +23,13 @@ namespace Jalsatro {
 		/// <summary>
 		/// Created already completed, so FolderMoveCompleted does not block until a move begins.
 		/// </summary>
-		static TaskCompletionSource<bool> _movingFolder = new TaskCompletionSource<bool>(true);
+		static TaskCompletionSource<bool> _movingFolder = CreateCompletedMove();
+
+		private static TaskCompletionSource<bool> CreateCompletedMove() {
+			var source = new TaskCompletionSource<bool>();
+			source.SetResult(true);
+			return source;
+		}
 
 		private string MyDocuments { get; set; }
 
@@ -52,7 +58,7 @@ namespace Jalsatro {
 		}
 
 		public static void InitializeWith(PersistableApplicationState state, string overrideFolder = null){
-			_instance = new JalsatroDirectory(state, overrideFolder);
+			_instance = new JalsatroDirectory(state, overrideFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.Personal));
 		}
 
 
@@ -197,7 +203,7 @@ namespace Jalsatro {
 					Instance._customJalsatroFolder = originalJalsatroFolder;
 				}
 
-				OnJalsatroDirectoryChanged(customUserFolder);
+				OnJalsatroDirectoryChanged(originalUserFolder);
 				_movingFolder.TrySetResult(false);
 				throw;
 			}
