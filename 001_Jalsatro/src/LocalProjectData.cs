@@ -50,9 +50,8 @@ namespace Jalsatro
         {
             unchecked
             {
-                // The hash uses the list's reference hash while Equals compares the contents, so
-                // equal projects with separate lists can hash differently.
-                return (this.ProjectUuid.GetHashCode() * 397) ^ (Files != null ? Files.GetHashCode() : 0);
+                // The hash uses only ProjectUuid, so projects that are equal always hash the same.
+                return this.ProjectUuid.GetHashCode() * 397;
             }
         }
     }
