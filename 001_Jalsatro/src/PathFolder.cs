@@ -64,11 +64,15 @@ namespace Jalsatro
             var longestFile = fileList.OrderByDescending(f => f.GetFullPath().Length).FirstOrDefault();
             while (longestFile != null && longestFile.GetFullPath().Length > maxPathLength)
             {
-                // If the parent or grandparent is null nothing moves and the length never changes,
-                // so this loop does not end.
+                // If the parent or grandparent is null nothing can move, so the files are returned
+                // as they are.
                 while (longestFile.GetFullPath().Length > maxPathLength)
                 {
                     var originalFolder = longestFile.Parent;
+                    if (originalFolder == null || originalFolder.Parent == null)
+                    {
+                        return fileList;
+                    }
                     if (originalFolder != null)
                     {
                         var parentFolder = originalFolder.Parent;
