@@ -86,7 +86,7 @@ namespace Jalsatro
 
         private void Save(PersistableInfo info)
         {
-            if(_info.LatestVersion != null && _info.LatestVersion.StartsWith("1."))
+            if(legacyPersister != null && _info.LatestVersion != null && _info.LatestVersion.StartsWith("1."))
                 legacyPersister.Save(info);
             persister.Save(info);
         }
@@ -105,7 +105,7 @@ namespace Jalsatro
             if (sett == null)
             {
                 i = 0;
-                while(sett == null && i++ < 5)
+                while(sett == null && legacyPersister != null && i++ < 5)
                 {
                     sett = legacyPersister.Load();
                 }
@@ -121,7 +121,7 @@ namespace Jalsatro
             if (hard)
             {
                 persister.Reset();
-                _info = Load();
+                Initialize();
             }
             else
             {
