@@ -157,7 +157,8 @@ namespace Jalsatro {
 				log.Info("Resuming");
 				holdCount = 0;
 				lock(lockObject) {
-					FillActivitySlots();
+					if(!isStopped)
+						FillActivitySlots();
 				}
 			}
 		}
@@ -263,12 +264,12 @@ namespace Jalsatro {
 			IsActive = true;
 			log.Debug(String.Format("Starting {0} in {1}", command, executionManager.GetCurrentSlot(command)));
 			// Handlers are attached only when the manager reports the command executing; otherwise
-			// it is left alone.
+			// the start is treated as failed.
 			var started = executionManager.IsExecuting(command);
 			log.Debug("CurrentlyExecuting: " + executionManager);
 			if(!started){
 				log.WarnFormat("Failed to start {0}", command);
-				return;
+				throw new InvalidOperationException("Failed to start " + command);
 			}
 			command.Paused += CurrentlyExecutingPaused;
 			command.Finished += CurrentlyExecutingFinished;
@@ -305,6 +306,9 @@ namespace Jalsatro {
 					StartCommand(command);
 				} catch (Exception e) {
 					LogHelper.ExceptionHandled(log,"Command Start",e);
+					command.Paused -= CurrentlyExecutingPaused;
+					command.Finished -= CurrentlyExecutingFinished;
+					executionManager.ReleaseSlot(command);
 					// A command that threw on start without gaining a status is put back at the
 					// end for a later try.
 					if(!command.Status.HasValue) {
