@@ -263,6 +263,7 @@ namespace Jalsatro.Tests
             var sample = TestApp.Api.Requests.Last(r => r.Path == "/v2/samples");
             Assert.Contains("fLaC", sample.Body);
             Assert.Contains("\"decoded_hash\"", sample.Body);
+            Assert.Contains(TestApp.Api.Requests, r => r.Path.EndsWith("/samples") && r.Path.StartsWith("/v2/projects/") && r.Query["completed"] == "1");
             Assert.Equal(ProjectSyncState.SyncedWithServer, ProjectDataManager.Instance.GetProjectData(song).SyncState);
         }
 

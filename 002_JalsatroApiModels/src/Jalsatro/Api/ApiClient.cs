@@ -417,7 +417,7 @@ namespace Jalsatro.Api
                     // is true.
                     if (isLastSet)
                     {
-                        request.AddParameter("completed", 1, ParameterType.UrlSegment);
+                        request.AddParameter("completed", 1, ParameterType.QueryString);
                     }
                     request.AddBody(manifest);
                     return CallService(c => c.Post<List<Sample>>(request), RevisionSampleManifestPath);
@@ -599,7 +599,14 @@ namespace Jalsatro.Api
             var completion = new TaskCompletionSource<ApiResponse>();
             var asyncHandle = _apiClient.PostAsync(request,
                 (response, handle) => {
-                completion.SetResult(GetApiResult(response));
+                try
+                {
+                    completion.SetResult(GetApiResult(response));
+                }
+                catch (Exception ex)
+                {
+                    completion.SetException(ex);
+                }
             });
             // With default(CancellationToken) this registration never fires, so the request cannot
             // be cancelled.
