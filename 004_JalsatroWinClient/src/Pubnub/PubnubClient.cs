@@ -30,6 +30,7 @@ namespace Jalsatro.WinClient.Pubnub
         private string _subscribeKey;
         private string _userChannel;
         private Timer _recoveryTimer;
+        private int _recoveryTickRunning;
         private string _machineId;
 
         private const string OpenProjectPattern = "desktop_rev_manifest_load";
@@ -85,7 +86,22 @@ namespace Jalsatro.WinClient.Pubnub
 
             // Fires at once, then every 5000 ms; each tick builds a fresh proxy, and the timer is
             // disposed by InternalConnect on the first success.
-            _recoveryTimer = new Timer(async state => await InternalConnect(), null, 0, 5000);
+            _recoveryTimer = new Timer(async state =>
+            {
+                if (Interlocked.Exchange(ref _recoveryTickRunning, 1) == 1)
+                {
+                    return;
+                }
+
+                try
+                {
+                    await InternalConnect();
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _recoveryTickRunning, 0);
+                }
+            }, null, 0, 5000);
         }
 
         private TaskCompletionSource<bool> _connecting;
@@ -116,13 +132,14 @@ namespace Jalsatro.WinClient.Pubnub
         }
 
         /// <summary>
-        /// Creates a new proxy every time, so handlers are attached to that proxy only; on failure
-        /// IsConnected keeps its earlier value.
+        /// Creates a new proxy every time, so handlers are attached to that proxy only; any earlier
+        /// proxy is dropped first, so on failure IsConnected is false.
         /// </summary>
         private async Task InternalConnect()
         {
             try
             {
+                Disconnect();
                 _pubnubProxy = PubnubFactory.GetPubnubProxy();
                 _pubnubProxy.MessageReceived += MessageReceivedHandler;
                 _pubnubProxy.ErrorReceived += ErrorReceivedHandler;
@@ -360,9 +377,9 @@ namespace Jalsatro.WinClient.Pubnub
             _pubnubProxy.MessageReceived -= MessageReceivedHandler;
             _pubnubProxy.ErrorReceived -= ErrorReceivedHandler;
 
-            // Taken from the proxy, which may still report connected until its disconnect callback
-            // runs.
-            IsConnected = _pubnubProxy.IsConnected;
+            // Cleared here rather than taken from the proxy, which may still report connected until
+            // its disconnect callback runs.
+            IsConnected = false;
             _pubnubProxy = null;
         }
 
