@@ -53,6 +53,7 @@ namespace Jalsatro.WinClient.Pubnub
             Log.InfoFormat("Pubnub connecting to: subkey-{0}/channel-{1}", _subscribeKey, _userChannel);
             IsTransitioning = true;
 
+            _connectionResetEvent.Reset();
             _pubnub = new PubNubMessaging.Core.Pubnub(string.Empty, _subscribeKey);
             _pubnub.SessionUUID = "desktop-win-" + _machineId;
             _pubnub.Subscribe<string>(_userChannel, UserCallback, ConnectCallback, ErrorCallback);
