@@ -42,7 +42,7 @@ namespace Jalsatro.WinClient.Business.Commands
                     
                     // Credentials that expire within 30 s are treated as already expired. Their
                     // utility is released and new credentials are requested.
-                    if (expires.AddSeconds(30) <= DateTime.Now) // Avoid a tiny race condition at expiration boundaries
+                    if (expires.AddSeconds(-30) <= DateTime.Now) // Avoid a tiny race condition at expiration boundaries
                     {
                         try
                         {
