@@ -36,7 +36,7 @@ namespace Jalsatro.WinClient.Business
         private const double DEFAULT_RETRY_DELAY = 60.0;
 
         private Timer retryTimer;
-        private Timer isRealAddTimer;
+        private readonly Dictionary<string, Timer> pendingAddTimers = new Dictionary<string, Timer>();
 
         protected abstract bool TrackFolderAdditions { get; }
 
@@ -153,7 +153,11 @@ namespace Jalsatro.WinClient.Business
 
             // A rename stops any pending delayed add, so that add will not fire later. Only the
             // check below can report the file.
-            if (this.isRealAddTimer != null) { this.isRealAddTimer.Change(-1, -1); }
+            lock (this.pendingAddTimers)
+            {
+                foreach (var pendingTimer in this.pendingAddTimers.Values) { pendingTimer.Dispose(); }
+                this.pendingAddTimers.Clear();
+            }
 
             // Report an immediate add only when the rename gives the file a session extension it
             // did not have before. For example, a ".tmp" file renamed to a session extension is
@@ -277,7 +281,12 @@ namespace Jalsatro.WinClient.Business
 
             // The add is reported after 1.0 s (1000 ms), one shot. A rename within that window
             // stops it.
-            this.isRealAddTimer = new Timer(OnRealAdd, filePath, (int)TimeSpan.FromSeconds(DEFAULT_ADDED_DELAY).TotalMilliseconds, Timeout.Infinite);
+            lock (this.pendingAddTimers)
+            {
+                Timer previousTimer;
+                if (this.pendingAddTimers.TryGetValue(filePath, out previousTimer)) { previousTimer.Dispose(); }
+                this.pendingAddTimers[filePath] = new Timer(OnRealAdd, filePath, (int)TimeSpan.FromSeconds(DEFAULT_ADDED_DELAY).TotalMilliseconds, Timeout.Infinite);
+            }
         }
 
         protected virtual void FileDeleted(FileWatchingNotification obj)
@@ -307,14 +316,18 @@ namespace Jalsatro.WinClient.Business
         private void OnRealAdd(object state)
         {
             // This runs both from the timer and directly from FileRenamed. Either way, the pending
-            // timer is disposed and cleared.
-            if (this.isRealAddTimer != null)
-            {
-                this.isRealAddTimer.Dispose();
-                this.isRealAddTimer = null;
-            }
-
+            // timer for this file, if any, is disposed and cleared.
             var filePath = state as string;
+
+            lock (this.pendingAddTimers)
+            {
+                Timer pendingTimer;
+                if (filePath != null && this.pendingAddTimers.TryGetValue(filePath, out pendingTimer))
+                {
+                    pendingTimer.Dispose();
+                    this.pendingAddTimers.Remove(filePath);
+                }
+            }
 
             OnRealAddCore(filePath);
         }
@@ -481,10 +494,10 @@ namespace Jalsatro.WinClient.Business
                 this.retryTimer = null;
             }
 
-            if (this.isRealAddTimer != null)
+            lock (this.pendingAddTimers)
             {
-                this.isRealAddTimer.Dispose();
-                this.isRealAddTimer = null;
+                foreach (var pendingTimer in this.pendingAddTimers.Values) { pendingTimer.Dispose(); }
+                this.pendingAddTimers.Clear();
             }
         }
     }
