@@ -29,10 +29,10 @@ namespace Jalsatro.WinClient.Business
         private JsonSerializationPersister<LocalFileSet> _dataPersister;
 
         /// <summary>
-        /// The last background save. SaveData awaits it before starting another, so two writes to
-        /// the data file do not overlap.
+        /// Held by SaveData for the length of a save, so two writes to the data file do not
+        /// overlap.
         /// </summary>
-        private Task _activeSave;
+        private readonly SemaphoreSlim _saveLock = new SemaphoreSlim(1, 1);
 
         private static readonly string[] SampleExtensions = { ".mp3", ".wav", ".aif", ".aiff" };
 
@@ -44,15 +44,22 @@ namespace Jalsatro.WinClient.Business
             // pruned and the new folder is scanned.
             JalsatroDirectory.JalsatroDirectoryChanged += async (sender, e) =>
             {
-                _dataPersister = new JsonSerializationPersister<LocalFileSet>(GetDataFilePath());
-                await Task.Delay(5000);
-                await CleanUpExistingHashesAsync();
-                if (e.NewJalsatroFolder != null)
+                try
                 {
-                    await HashDirectoryAsync(e.NewJalsatroFolder, JalsatroDirectory.GetDotDirForFolder(e.NewJalsatroFolder), true);
+                    _dataPersister = new JsonSerializationPersister<LocalFileSet>(GetDataFilePath());
+                    await Task.Delay(5000);
+                    await CleanUpExistingHashesAsync();
+                    if (e.NewJalsatroFolder != null)
+                    {
+                        await HashDirectoryAsync(e.NewJalsatroFolder, JalsatroDirectory.GetDotDirForFolder(e.NewJalsatroFolder), true);
+                    }
+                    await SaveData();
+                    LogHelper.AppEvent(Log, "Done re-caching sample hashes for moved folder. Total samples: {0}", _fileSet.Samples.Count);
                 }
-                await SaveData();
-                LogHelper.AppEvent(Log, "Done re-caching sample hashes for moved folder. Total samples: {0}", _fileSet.Samples.Count);
+                catch (Exception ex)
+                {
+                    LogHelper.ExceptionHandled(Log, "Re-caching sample hashes for moved folder", ex);
+                }
             };
 
         }
@@ -140,20 +147,20 @@ namespace Jalsatro.WinClient.Business
             var data = _dataPersister.Prepare(_fileSet);
 
             //if there is an active save in process wait for it to finish.
-            if (_activeSave != null)
-            {
-                await _activeSave;
-            }
+            await _saveLock.WaitAsync();
 
             try
             {
                 //Async save
-                _activeSave = Task.Run(() => _dataPersister.Save(data));
-                await _activeSave;
+                await Task.Run(() => _dataPersister.Save(data));
             }
             catch (Exception ex)
             {
                 LogHelper.ExceptionHandled(Log, "Hashes SaveData", ex);
+            }
+            finally
+            {
+                _saveLock.Release();
             }
         }
 
