@@ -302,6 +302,7 @@ namespace Jalsatro.WinClient.Business
                         // not checked.
                         process.Exited += (s, e) =>
                         {
+                            process.WaitForExit();
                             scanSource.SetResult(true);
                         };
                         // Only lines of the form Found|<encoded path> are used; other output lines
