@@ -382,7 +382,7 @@ namespace Jalsatro.WinClient.Business.Processes
                           {SpaceNeeded = sizeNeeded, ProjectName = ProjectName};
                 mediator.BroadcastMessage(msg);
                 var result = await continuationSource.Task;
-                return result && await CheckAvailableDiskSpaceAsync();
+                return result && await CheckAvailableDiskSpaceAsync(fileSizes);
             }
             return true;
         }
