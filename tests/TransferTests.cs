@@ -114,7 +114,7 @@ namespace Jalsatro.Tests
                 ["files"] = new JObject
                 {
                     ["session"] = new JArray(ServeFile(revision.ProjectUuid + ".als", session, name + "/song.als")),
-                    ["samples"] = new JArray(samples), ["misc"] = new JArray()
+                    ["samples"] = samples.Length > 0 ? new JArray(samples) : null, ["misc"] = new JArray()
                 }
             }.ToString());
             return revision;
@@ -146,6 +146,16 @@ namespace Jalsatro.Tests
             Assert.Equal(ProjectSyncState.SyncedWithServer, project.SyncState);
             Assert.Equal(revision.Path, project.FilePath);
             Assert.DoesNotContain(process, TransferManager.Instance.ActiveTransfers);
+        }
+
+        [Fact]
+        public void DownloadOfARevisionWithoutASampleListPlacesTheSession()
+        {
+            TestApp.Login();
+            var revision = ServeRevision();
+
+            Assert.Equal(CompletionStatus.Completed, Download(revision).Status);
+            Assert.Equal("<Ableton revision/>", File.ReadAllText(revision.Path));
         }
 
         [Fact]

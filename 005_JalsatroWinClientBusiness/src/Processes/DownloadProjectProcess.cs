@@ -149,7 +149,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
             // Each sample returned by CopyLocalSamples gets its own DownloadOperation in Files and
             // goes through the same download path.
-            List<JalsatroFile> copiedLocal = this._sampleSet.CopyLocalSamples();
+            List<JalsatroFile> copiedLocal = this._sampleSet?.CopyLocalSamples() ?? new List<JalsatroFile>();
 
             var saveFolder = Path.GetDirectoryName(this.SessionFilePath);
             foreach (JalsatroFile file in copiedLocal)
@@ -701,8 +701,8 @@ namespace Jalsatro.WinClient.Business.Processes
             bool result;
             try
             {
-                // Existing files are overwritten, not renamed. A false result is only logged and does
-                // not fail the download, while an exception is logged and rethrown.
+                // Existing files are overwritten, not renamed. A false result is logged and then
+                // raised as an IOException, while an exception is logged and rethrown.
                 result = tempFile.Move(renameOnCollision: false);
             }
             catch (Exception ex)
@@ -723,6 +723,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 {
                     LogHelper.ExceptionHandled(this.Log, "Reporting temp file", ex);
                 }
+                throw new IOException("Failed to move temp file to its final location.");
             }
         }
 
