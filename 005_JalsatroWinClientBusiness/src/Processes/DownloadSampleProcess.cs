@@ -267,19 +267,18 @@ namespace Jalsatro.WinClient.Business.Processes
             Status = CompletionStatus.Cancelled;
             return null;
           }
-          // The task is started before it is stored, so the continuation that removes it from
-          // _activeItems can run before the AddOrUpdate below; the key is the SampleToDownload
+          // The task is stored before its continuation is attached, and the continuation removes
+          // the entry only while it still holds this task; the key is the SampleToDownload
           // instance, so a requeued retry reuses the same key.
           var execTask = RunSampleDownload(sample);
+          _activeItems.AddOrUpdate(sample, execTask, (s, t) => execTask);
           LogHelper.LogOnError(execTask.ContinueWith(t =>
           {
-            Task<CompletionStatus?> _;
-            _activeItems.TryRemove(sample, out _);
+            ((ICollection<KeyValuePair<SampleToDownload, Task<CompletionStatus?>>>)_activeItems).Remove(new KeyValuePair<SampleToDownload, Task<CompletionStatus?>>(sample, execTask));
           }), Log);
           // The wait below starts once the active set reaches one more than
           // QueueManager.Instance.TotalDownloadSlots, so with 4 slots up to 5 samples run at once
           // before the loop blocks for one of them to finish.
-          await _activeItems.AddOrUpdate(sample, execTask, (s, t) => execTask);
           if (_activeItems.Count >= initCount)
           {	// wait on the collection to get down to less than our initial count.
             // Only one finished task is examined per wait; a null result, which means the run must
@@ -308,7 +307,17 @@ namespace Jalsatro.WinClient.Business.Processes
       }
 
       //Wait for all tasks to complete
-      await Task.WhenAll(_activeItems.Values);
+      var finalResults = await Task.WhenAll(_activeItems.Values);
+      if (finalResults.Any(r => r == null))
+      {
+        Status = CompletionStatus.Failed;
+        return null;
+      }
+      if (_cancel.IsCancellationRequested || finalResults.Any(r => r == CompletionStatus.Cancelled))
+      {
+        Status = CompletionStatus.Cancelled;
+        return null;
+      }
 
       lock (_runLock)
       {
@@ -349,7 +358,10 @@ namespace Jalsatro.WinClient.Business.Processes
       try
       {
         lock (_runLock)
+        {
+          while (SamplesToDownload.TryDequeue(out _)) { }
           IsQueueRunning = true;
+        }
         foreach (var d in Data.SampleDatas)
         {
           SamplesToDownload.Enqueue(new SampleToDownload { Hash = d.SampleHash, Data = d });
@@ -602,8 +614,7 @@ namespace Jalsatro.WinClient.Business.Processes
       try
       {
         // The move is asked to overwrite an existing file at the final path. A thrown exception is
-        // logged and rethrown, while a false result is only logged and does not change the
-        // returned status.
+        // logged and rethrown, while a false result is logged and then raised as an IOException.
         success = tempFile.Move(true);
       }
       catch (Exception e)
@@ -622,6 +633,7 @@ namespace Jalsatro.WinClient.Business.Processes
         {
           LogHelper.ExceptionHandled(Log,"Reporting temp file", e);
         }
+        throw new IOException("Failed to move temp file to its final location.");
       }
     }
 
