@@ -278,6 +278,21 @@ namespace Jalsatro.Tests
         }
 
         [Fact]
+        public void UploadAnsweredWithServerErrorsIsRetriedOnceAndFails()
+        {
+            TestApp.Login();
+            var song = ServeUpload("<Ableton server error/>");
+            TestApp.Api.On("POST", "/v2/als", 500, "{}");
+            var before = TestApp.Api.Requests.Count(r => r.Path == "/v2/als");
+
+            var process = RunTransfer(t => t.Upload(song));
+
+            Assert.Equal(CompletionStatus.Failed, process.Status);
+            Assert.Equal(2, TestApp.Api.Requests.Count(r => r.Path == "/v2/als") - before);
+            TransferManager.Instance.Remove(process);
+        }
+
+        [Fact]
         public void SavedUploadRestartsWithTheSavedTransfers()
         {
             TestApp.Login();

@@ -925,7 +925,7 @@ namespace Jalsatro.WinClient.Business.Processes
 
 			// A server error is retried once. Because retry is false on that call, it cannot keep
 			// retrying.
-			if (result.IsServerError)
+			if (result.IsServerError && retry)
 			{
 				return await UploadProjectFile(false);
 			}
