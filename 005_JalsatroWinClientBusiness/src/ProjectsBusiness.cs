@@ -413,9 +413,9 @@ namespace Jalsatro.WinClient.Business
         {
             ProjectSyncState syncState = ProjectSyncState.SyncedWithServer;
             var oldSyncState = projectData.SyncState;
-            // An upload that ends while the project was still downloading or uploading leaves it
+            // An upload that ends while the project was still downloading leaves it
             // marked as Downloading, so a pending download is not hidden by the upload finishing.
-            if (oldSyncState == ProjectSyncState.Downloading || oldSyncState == ProjectSyncState.Uploading)
+            if (oldSyncState == ProjectSyncState.Downloading)
             {
                 syncState = ProjectSyncState.Downloading;
             }
