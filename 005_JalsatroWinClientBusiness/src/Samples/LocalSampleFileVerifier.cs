@@ -94,6 +94,7 @@ namespace Jalsatro.WinClient.Business.Samples
 				if(!string.IsNullOrWhiteSpace(sf.FileHash))
 					//returns false if hashes match
 					return localPath.GetFileHash(false) != sf.FileHash;
+				return false;
 			}
 			catch(Exception ex)
 			{
