@@ -361,7 +361,7 @@ namespace Jalsatro.WinClient.Business.Samples
 
             // Only ids starting with "f-" are checked. Such a file counts as encoded only if the
             // id matches "f-" plus the file's current hash.
-            if (sasId.StartsWith("f-"))
+            if (sasId != null && sasId.StartsWith("f-"))
             {
                 var hash = await filePath.GetFileHashAsync();
 
