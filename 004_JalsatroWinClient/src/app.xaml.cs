@@ -1073,7 +1073,7 @@ namespace Jalsatro.WinClient
                             return;
                         }
 
-                        if (PersistableApplicationState.Instance.GetOutOfJalsatroIgnoreList().Any(x => filePath.Contains(x)))
+                        if (PersistableApplicationState.Instance.GetOutOfJalsatroIgnoreList().Any(x => filePath.IsSubPathOf(x)))
                         {
                             App.log.InfoFormat("Path in ignored Directory list: {0}", filePath);
                             return;

@@ -58,8 +58,8 @@ namespace Jalsatro.WinClient.ViewModels
 			if (result == DialogResult.OK)
 			{
 				var selectedPath = dialog.SelectedPath;
-				// A project counts as inside the folder when its path contains the chosen path.
-				var projectsInPath = Projects.Where(x => x.PathWithOutFileName.Contains(selectedPath)).ToList();
+				// A project counts as inside the folder when its path lies within the chosen path.
+				var projectsInPath = Projects.Where(x => x.PathWithOutFileName.IsSubPathOf(selectedPath)).ToList();
 				// Button2 makes No the default, so pressing Enter keeps the projects monitored.
 				// With 2 matches the text reads "2 projects ... uploading of those projects".
 				if (projectsInPath.Any())

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Jalsatro.Extensions;
 using Jalsatro.WinClient.Business;
 
 namespace Jalsatro.WinClient.ViewModels
@@ -76,9 +77,8 @@ namespace Jalsatro.WinClient.ViewModels
 
         private void OnToggleClick(object obj)
         {
-            // The match is a plain substring test on the path, so an ignore entry anywhere inside
-            // the path matches.
-            var foundedIgnoredPaths = PersistableApplicationState.Instance.GetOutOfJalsatroIgnoreList().Where(x => Project.FilePath.Contains(x)).FirstOrDefault();
+            // The project counts as ignored when its path lies within an ignored folder.
+            var foundedIgnoredPaths = PersistableApplicationState.Instance.GetOutOfJalsatroIgnoreList().Where(x => Project.FilePath.IsSubPathOf(x)).FirstOrDefault();
             if (foundedIgnoredPaths != null)
             {
                 System.Windows.MessageBox.Show("Cannot turn on Monitoring for a project in an ignored folder.", "Project in Ignored folder", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
