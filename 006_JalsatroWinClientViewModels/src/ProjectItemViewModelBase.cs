@@ -184,7 +184,7 @@ namespace Jalsatro.WinClient.ViewModels
     {
       get
       {
-        return Project.Owner == PersistableApplicationState.Instance.GetCurrentUserName();
+        return Project.Owner != null && Project.Owner != PersistableApplicationState.Instance.GetCurrentUserName();
       }
     }
 
