@@ -530,7 +530,7 @@ namespace Jalsatro.WinClient.ViewModels
     private UnsyncedProjectItemViewModel UnsyncedProjectViewModelFromData(LocalProject local) => new UnsyncedProjectItemViewModel(local);
 
     /// <summary>
-    /// Loads synced projects through the callback on uiThread. In JalsatroFolderOnly mode it also
+    /// Loads synced projects through the callback on uiThread. Outside JalsatroFolderOnly mode it also
     /// scans the disks, then marks retrieval as done.
     /// </summary>
     public async Task Initialize(Dispatcher uiThread, Func<IEnumerable<ProjectData>, Task<bool>> checkStartUpload)
@@ -550,8 +550,8 @@ namespace Jalsatro.WinClient.ViewModels
         // The local list is rebuilt first, then the server data is merged in.
         await this.UpdateSyncedProjects(syncedProjects);
       }), new object[0])));
-      // A disk scan runs only when saving outside the sync folder is turned off.
-      if (this.JalsatroFolderOnly)
+      // A disk scan runs only when saving outside the sync folder is turned on.
+      if (!this.JalsatroFolderOnly)
         await this.ScanAllProjects(uiThread);
       this.ResetProjectHeaders();
       this.IsProjectsRetrieved = true;
