@@ -227,19 +227,9 @@ namespace Jalsatro.WinClient.ViewModels
 				_ => !_isCancelling,
 				new LogPackage("Cancel Download", Log));
 
-			TransferManager.Instance.Started += (sender, e) =>
-			{
-				this.OnPropertyChanged("IsPriorityOpen");
-				this.OnPropertyChanged("IsActiveInQueue");
-				// Started fires for all transfers; only our own process resets state, covering
-				// restarts begun elsewhere.
-				if (ReferenceEquals(e.Process, Process)) //this might be a case where we restarted a transfer
-				{
-					SetToRunningState();
-				}
-			};
+			TransferManager.Instance.Started += OnTransferStarted;
 
-			QueueManager.Instance.ExecutionSetChanged += () => this.OnPropertyChanged("IsActiveInQueue");
+			QueueManager.Instance.ExecutionSetChanged += OnExecutionSetChanged;
 
 			Process.PropertyChanged += (s, e) =>
 			{
@@ -261,6 +251,34 @@ namespace Jalsatro.WinClient.ViewModels
 		{
 			// Broadcasts the command parameter, which need not be this instance.
 			_mediator.BroadcastMessage("TransferRemoved", vm);
+			if (vm != null)
+			{
+				vm.DetachEvents();
+			}
+		}
+
+		private void OnTransferStarted(object sender, TransferManagerEventArgs e)
+		{
+			this.OnPropertyChanged("IsPriorityOpen");
+			this.OnPropertyChanged("IsActiveInQueue");
+			// Started fires for all transfers; only our own process resets state, covering
+			// restarts begun elsewhere.
+			if (ReferenceEquals(e.Process, Process)) //this might be a case where we restarted a transfer
+			{
+				SetToRunningState();
+			}
+		}
+
+		private void OnExecutionSetChanged()
+		{
+			this.OnPropertyChanged("IsActiveInQueue");
+		}
+
+		private void DetachEvents()
+		{
+			TransferManager.Instance.Completed -= CommandFinished;
+			TransferManager.Instance.Started -= OnTransferStarted;
+			QueueManager.Instance.ExecutionSetChanged -= OnExecutionSetChanged;
 		}
 
 		protected virtual void CommandFinished(object sender, TransferManagerEventArgs args)
