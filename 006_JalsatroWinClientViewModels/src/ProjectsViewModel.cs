@@ -38,7 +38,7 @@ namespace Jalsatro.WinClient.ViewModels
 
     private IEnumerable<OutOfJalsatroMonitorProjectViewModel> NewUnsyncedProjects => this.AllProjects.OfType<OutOfJalsatroMonitorProjectViewModel>();
 
-    public IEnumerable<ProjectItemViewModelBase> AllProjects => (IEnumerable<ProjectItemViewModelBase>) this._allProjects;
+    public IEnumerable<ProjectItemViewModelBase> AllProjects => this._allProjects;
 
     /// <summary>
     /// Makes sure the header placeholders exist without adding duplicates. The synced header has
@@ -49,23 +49,23 @@ namespace Jalsatro.WinClient.ViewModels
     {
       // Marshals the work onto the UI thread, because ObservableCollection changes raise
       // CollectionChanged for the bound view.
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
         // This query is lazy, so it is re-evaluated after the first Add below. Once the synced
         // header has just been added, the Count check sees 1, not 0.
         IEnumerable<PlaceholderProjectItemViewModel> source = this._allProjects.OfType<PlaceholderProjectItemViewModel>();
         if (!source.Any<PlaceholderProjectItemViewModel>())
-          this._allProjects.Add((ProjectItemViewModelBase) new PlaceholderProjectItemViewModel("SYNCED PROJECTS", 0, null));
+          this._allProjects.Add(new PlaceholderProjectItemViewModel("SYNCED PROJECTS", 0, null));
         // With out-of-folder saving enabled, a second header is added when fewer than two exist.
         // The unsynced header is never removed here when JalsatroFolderOnly becomes true, because
         // only ResetProjectList clears it.
         if (!this.JalsatroFolderOnly && source.Count<PlaceholderProjectItemViewModel>() < 2)
-          this._allProjects.Add((ProjectItemViewModelBase) new PlaceholderProjectItemViewModel("UNSYNCED PROJECTS", 2, this)
+          this._allProjects.Add(new PlaceholderProjectItemViewModel("UNSYNCED PROJECTS", 2, this)
           {
             IsScanSource = true
           });
         this.OnPropertyChanged("UnsyncedHeader");
-      }));
+      });
     }
 
     /// <summary>
@@ -183,14 +183,14 @@ namespace Jalsatro.WinClient.ViewModels
     /// </summary>
     private void RefreshProjects()
     {
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
-        CollectionViewSource.GetDefaultView((object) this._allProjects).Refresh();
+        CollectionViewSource.GetDefaultView(this._allProjects).Refresh();
         this.OnPropertyChanged("HasProjects");
         this.OnPropertyChanged(nameof (UnsyncedProjectCount));
         this.OnPropertyChanged("ProjectState");
-        LogHelper.AppEventDetail(this.Log, "=>\tRefreshProjects", new object[0]);
-      }));
+        LogHelper.AppEventDetail(this.Log, "=>\tRefreshProjects");
+      });
     }
 
     public OutOfJalsatroMonitorProjectViewModel OutOfJalsatroProject
@@ -220,21 +220,21 @@ namespace Jalsatro.WinClient.ViewModels
     {
       // The view starts in the loading state. This constructor never clears it.
       this.IsLoading = true;
-      this.OpenAllProjects = new DelegateCommand((Action<object>) (_ =>
+      this.OpenAllProjects = new DelegateCommand(_ =>
       {
         try
         {
-          Process.Start(string.Format("{0}/{1}", (object) JalsatroServer.BaseUrl, (object) "projects"));
+          Process.Start(string.Format("{0}/{1}", JalsatroServer.BaseUrl, "projects"));
         }
         catch (Exception ex)
         {
-          this.Log.Error((object) string.Format("Failed to open all projects: {0}", (object) ex));
+          this.Log.Error(string.Format("Failed to open all projects: {0}", ex));
         }
-      }), new LogPackage("Open web projects", this.Log));
-      this.AddManualProject = new DelegateCommand(new Action<object>(this.OnAddManualProject), (LogPackage) null);
-      this.ClearSearch = new DelegateCommand((Action<object>) (_ => this.SearchFilter = string.Empty), (LogPackage) null);
-      this.StartProjectScan = new DelegateCommand(new Action<object>(this.OnStartProjectScan), (LogPackage) null);
-      this.GoToSettings = new DelegateCommand((Action<object>) (_ => MediatorFactory.GetMediator().BroadcastMessage<int>("ShowSettings", 1)), (LogPackage) null);
+      }, new LogPackage("Open web projects", this.Log));
+      this.AddManualProject = new DelegateCommand(new Action<object>(this.OnAddManualProject));
+      this.ClearSearch = new DelegateCommand(_ => this.SearchFilter = string.Empty);
+      this.StartProjectScan = new DelegateCommand(new Action<object>(this.OnStartProjectScan));
+      this.GoToSettings = new DelegateCommand(_ => MediatorFactory.GetMediator().BroadcastMessage<int>("ShowSettings", 1));
       this._projectsBusiness = projectsBusiness;
       this._projectsBusiness.ProjectUploadCompleted += new Action<LocalProject>(this.ProjectUploaded);
       // The headers must exist before the sort descriptions are set, so they take their place in
@@ -244,9 +244,9 @@ namespace Jalsatro.WinClient.ViewModels
       // and the newest items come first within each section. The Add order sets that priority.
       SortDescription sortDescription1 = new SortDescription("Updated", ListSortDirection.Descending);
       SortDescription sortDescription2 = new SortDescription("SortIndex", ListSortDirection.Ascending);
-      CollectionViewSource.GetDefaultView((object) this._allProjects).SortDescriptions.Add(sortDescription2);
-      CollectionViewSource.GetDefaultView((object) this._allProjects).SortDescriptions.Add(sortDescription1);
-      CollectionViewSource.GetDefaultView((object) this._allProjects).Filter = this.FilterProject();
+      CollectionViewSource.GetDefaultView(this._allProjects).SortDescriptions.Add(sortDescription2);
+      CollectionViewSource.GetDefaultView(this._allProjects).SortDescriptions.Add(sortDescription1);
+      CollectionViewSource.GetDefaultView(this._allProjects).Filter = this.FilterProject();
       // Both "RemoveProject" registrations below share one message name and differ only by payload
       // type, string path or LocalProject. The mediator presumably dispatches by that type.
       MediatorFactory.GetMediator().RegisterForMessage<LocalProject>("AddOutOfJalsatro", this.OnAddOutOfJalsatroProject());
@@ -258,13 +258,13 @@ namespace Jalsatro.WinClient.ViewModels
       MediatorFactory.GetMediator().RegisterForMessage("UpdateProjectSort", this.OnUpdateProjectSort());
       // These are async void lambdas, so exceptions outside the try in UpdateSyncedProjectsAsync
       // are not observed by the broadcaster.
-      MediatorFactory.GetMediator().RegisterForMessage("DownloadProjectComplete", (Action) (async () => await this.UpdateSyncedProjectsAsync()));
-      MediatorFactory.GetMediator().RegisterForMessage("UpdateSyncedProjects", (Action) (async () => await this.UpdateSyncedProjectsAsync()));
-      MediatorFactory.GetMediator().RegisterForMessage("OutOfJalsatroChanged", (Action) (() =>
+      MediatorFactory.GetMediator().RegisterForMessage("DownloadProjectComplete", async () => await this.UpdateSyncedProjectsAsync());
+      MediatorFactory.GetMediator().RegisterForMessage("UpdateSyncedProjects", async () => await this.UpdateSyncedProjectsAsync());
+      MediatorFactory.GetMediator().RegisterForMessage("OutOfJalsatroChanged", () =>
       {
         this.OnPropertyChanged("JalsatroFolderOnly");
         this.OnPropertyChanged("ProjectState");
-      }));
+      });
     }
 
     /// <summary>
@@ -277,7 +277,7 @@ namespace Jalsatro.WinClient.ViewModels
         return;
       try
       {
-        await this._projectsBusiness.RetrieveSyncedProjectsAsync((Action<Jalsatro.Api.Models.SyncedProjects>) (syncedProjects => Application.Current.Dispatcher.BeginInvoke((Delegate) new Action(async () => await this.UpdateSyncedProjects(syncedProjects)), new object[0])));
+        await this._projectsBusiness.RetrieveSyncedProjectsAsync(syncedProjects => Application.Current.Dispatcher.BeginInvoke(new Action(async () => await this.UpdateSyncedProjects(syncedProjects))));
       }
       catch (Exception ex)
       {
@@ -297,85 +297,85 @@ namespace Jalsatro.WinClient.ViewModels
     {
       if (!this.IsAbleToRefreshSyncedProjects())
         return;
-      Application.Current.Dispatcher.BeginInvoke((Delegate) new Action(() => this.RefreshProjects()), new object[0]);
+      Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RefreshProjects()));
     }
 
     /// <summary>
     /// Removes the first item whose path contains the given text. This is a substring match, so a
     /// shorter path can match a longer sibling path.
     /// </summary>
-    private Action<string> OnRemoveFile() => (Action<string>) (projectPath =>
+    private Action<string> OnRemoveFile() => projectPath =>
     {
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
-        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p => p.ProjectPath != null)).FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p => p.ProjectPath.Contains(projectPath)));
+        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>(p => p.ProjectPath != null).FirstOrDefault<ProjectItemViewModelBase>(p => p.ProjectPath.Contains(projectPath));
         // When nothing matches, project is null. ObservableCollection.Remove(null) simply returns
         // false.
         this._allProjects.Remove(project);
         this.RefreshProjects();
-      }));
-    });
+      });
+    };
 
     /// <summary>
     /// Matches items by LocalProject reference equality.
     /// </summary>
-    private Action<LocalProject> OnRemoveProject() => (Action<LocalProject>) (projectPath =>
+    private Action<LocalProject> OnRemoveProject() => projectPath =>
     {
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
-        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p => p.ProjectPath != null)).FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p => p.Project == projectPath));
+        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>(p => p.ProjectPath != null).FirstOrDefault<ProjectItemViewModelBase>(p => p.Project == projectPath);
         this._allProjects.Remove(project);
         this.RefreshProjects();
-      }));
-    });
+      });
+    };
 
     /// <summary>
     /// Sets ScrollTarget to null when no item has this project id.
     /// </summary>
-    private Action<Guid> OnScrollToProject() => (Action<Guid>) (projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+    private Action<Guid> OnScrollToProject() => projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
     {
       Guid? projectId = p.ProjectId;
       Guid guid = projectUuid;
       return projectId.GetValueOrDefault() == guid && projectId.HasValue;
-    })));
+    });
 
     /// <summary>
     /// Any pending out-of-folder prompt is dropped before the confirmed unsynced item is added.
     /// Items whose id is already listed are skipped, which avoids duplicates.
     /// </summary>
-    private Action<LocalProject> OnAddToUnSyncedProjectList() => (Action<LocalProject>) (project =>
+    private Action<LocalProject> OnAddToUnSyncedProjectList() => project =>
     {
-      this._allProjects.Remove((ProjectItemViewModelBase) this.OutOfJalsatroProject);
-      if (this.AllProjects.Any<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+      this._allProjects.Remove(this.OutOfJalsatroProject);
+      if (this.AllProjects.Any<ProjectItemViewModelBase>(p =>
       {
         Guid? projectId = p.ProjectId;
         Guid uuid = project.ProjectUuid;
         return projectId.GetValueOrDefault() == uuid && projectId.HasValue;
-      })))
+      }))
         return;
       this.AddUnsyncedProject(this.UnsyncedProjectViewModelFromData(project));
-    });
+    };
 
     /// <summary>
     /// Also drops the pending out-of-folder item and skips duplicate project ids. ProjectState is
     /// raised even when nothing was added.
     /// </summary>
-    private Action<LocalProject> OnAddToSyncedProjectList() => (Action<LocalProject>) (project =>
+    private Action<LocalProject> OnAddToSyncedProjectList() => project =>
     {
-      this._allProjects.Remove((ProjectItemViewModelBase) this.OutOfJalsatroProject);
-      if (!this.AllProjects.Any<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+      this._allProjects.Remove(this.OutOfJalsatroProject);
+      if (!this.AllProjects.Any<ProjectItemViewModelBase>(p =>
       {
         Guid? projectId = p.ProjectId;
         Guid uuid = project.ProjectUuid;
         return projectId.GetValueOrDefault() == uuid && projectId.HasValue;
-      })))
+      }))
         this.AddSyncProject(this.SyncedProjectViewModelFromData(project));
       this.OnPropertyChanged("ProjectState");
-    });
+    };
 
-    private Action<LocalProject> OnAddOutOfJalsatroProject() => (Action<LocalProject>) (projectData =>
+    private Action<LocalProject> OnAddOutOfJalsatroProject() => projectData =>
     {
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
         // With auto-sync on, the file is saved and watched straight away, and no prompt item is
         // shown.
@@ -396,12 +396,12 @@ namespace Jalsatro.WinClient.ViewModels
           this.OutOfJalsatroProject.ProjectName = projectData.Name;
           this.OutOfJalsatroProject.ShowMonitorUpdate = true;
           this.OutOfJalsatroProject.PropertyChanged += new PropertyChangedEventHandler(this.OutOfJalsatroPropertyChanged);
-          this._allProjects.Add((ProjectItemViewModelBase) this.OutOfJalsatroProject);
+          this._allProjects.Add(this.OutOfJalsatroProject);
           this.OnPropertyChanged("ProjectState");
           MediatorFactory.GetMediator().BroadcastMessage("ScrollToUnsynced");
         }
-      }));
-    });
+      });
+    };
 
     /// <summary>
     /// The prompt item removes itself from the list once ShowMonitorUpdate turns false. This
@@ -411,25 +411,25 @@ namespace Jalsatro.WinClient.ViewModels
     {
       if (this.OutOfJalsatroProject.ShowMonitorUpdate)
         return;
-      this._allProjects.Remove((ProjectItemViewModelBase) this.OutOfJalsatroProject);
+      this._allProjects.Remove(this.OutOfJalsatroProject);
     }
 
     /// <summary>
     /// Finds the unsynced header by its SortIndex of 2, or returns null in JalsatroFolderOnly mode
     /// before a header exists.
     /// </summary>
-    public ProjectItemViewModelBase UnsyncedHeader => this._allProjects.OfType<PlaceholderProjectItemViewModel>().FirstOrDefault<PlaceholderProjectItemViewModel>((Func<PlaceholderProjectItemViewModel, bool>) (i => i.SortIndex == 2));
+    public ProjectItemViewModelBase UnsyncedHeader => this._allProjects.OfType<PlaceholderProjectItemViewModel>().FirstOrDefault<PlaceholderProjectItemViewModel>(i => i.SortIndex == 2);
 
     public bool JalsatroFolderOnly => !PersistableApplicationState.Instance.GetSaveOutOfJalsatro();
 
     private void OnAddManualProject(object obj)
     {
       OpenFileDialog openFileDialog = new OpenFileDialog();
-      openFileDialog.Filter = string.Join("|", (IEnumerable<string>) ExternalProcess.AllSessionFileFilter);
+      openFileDialog.Filter = string.Join("|", ExternalProcess.AllSessionFileFilter);
       // ShowDialog returns null or false on cancel. Both mean nothing to add.
       if (!openFileDialog.ShowDialog().GetValueOrDefault())
         return;
-      string fileName = ((FileDialog) openFileDialog).FileName;
+      string fileName = openFileDialog.FileName;
       LocalProject lp = ProjectDataManager.Instance.GetProjectData(fileName);
       LocalProject newProject;
       // A file that is already known only has its timestamp and hash refreshed. It is not added to
@@ -456,7 +456,7 @@ namespace Jalsatro.WinClient.ViewModels
     public LocalProject CreateProject(string filePath)
     {
       LegacyProjectMetadataManager projectMetadataManager = LegacyProjectMetadataManager.Instance;
-      ProjectData legacyData = ((IEnumerable<ProjectData>) projectMetadataManager.AllActiveJalsatroProjects.Union<ProjectData>(projectMetadataManager.AllActiveExternalProjects).ToList<ProjectData>()).FirstOrDefault<ProjectData>((Func<ProjectData, bool>) (m => m.AbsolutePath().Equals(filePath, StringComparison.InvariantCultureIgnoreCase)));
+      ProjectData legacyData = projectMetadataManager.AllActiveJalsatroProjects.Union<ProjectData>(projectMetadataManager.AllActiveExternalProjects).ToList<ProjectData>().FirstOrDefault<ProjectData>(m => m.AbsolutePath().Equals(filePath, StringComparison.InvariantCultureIgnoreCase));
       FileInfo fileInfo = new FileInfo(filePath);
       return legacyData != null ? ProjectDataManager.Instance.CreateFromLegacy(legacyData, fileInfo.LastWriteTimeUtc) : ProjectDataManager.Instance.CreateForLocalFile(filePath, fileInfo.LastWriteTimeUtc);
     }
@@ -476,19 +476,19 @@ namespace Jalsatro.WinClient.ViewModels
     /// </summary>
     private void ProjectUploaded(LocalProject project)
     {
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      Application.Current.Dispatcher.Invoke(() =>
       {
-        UnsyncedProjectItemViewModel unsyncedProject = this.UnsyncedProjects.FirstOrDefault<UnsyncedProjectItemViewModel>((Func<UnsyncedProjectItemViewModel, bool>) (p => p.Project == project));
+        UnsyncedProjectItemViewModel unsyncedProject = this.UnsyncedProjects.FirstOrDefault<UnsyncedProjectItemViewModel>(p => p.Project == project);
         if (unsyncedProject != null)
         {
-          this._allProjects.Remove((ProjectItemViewModelBase) unsyncedProject);
+          this._allProjects.Remove(unsyncedProject);
           // The unsynced item is replaced by a synced one built from it, which keeps its data. The
           // list is then refreshed so the new item sorts into the synced section.
           SyncedProjectItemViewModel projectItemViewModel = SyncedProjectItemViewModel.FromUnsynced(unsyncedProject);
-          this._allProjects.Add((ProjectItemViewModelBase) projectItemViewModel);
+          this._allProjects.Add(projectItemViewModel);
           MediatorFactory.GetMediator().BroadcastMessage<string>("AddToJalsatroFileWatcher", project.FilePath);
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid? projectId2 = unsyncedProject.ProjectId;
@@ -497,30 +497,30 @@ namespace Jalsatro.WinClient.ViewModels
             if (projectId1.HasValue != projectId2.HasValue)
               return false;
             return !projectId1.HasValue || projectId1.GetValueOrDefault() == projectId2.GetValueOrDefault();
-          }));
+          });
         }
-        else if (!this.AllProjects.Any<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p => p.Project == project)))
+        else if (!this.AllProjects.Any<ProjectItemViewModelBase>(p => p.Project == project))
         {
-          this._allProjects.Add((ProjectItemViewModelBase) this.SyncedProjectViewModelFromData(project));
+          this._allProjects.Add(this.SyncedProjectViewModelFromData(project));
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid projectUuid = project.ProjectUuid;
             return projectId1.HasValue && projectId1.GetValueOrDefault() == projectUuid;
-          }));
+          });
         }
         else
         {
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>((Func<ProjectItemViewModelBase, bool>) (p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid projectUuid = project.ProjectUuid;
             return projectId1.HasValue && projectId1.GetValueOrDefault() == projectUuid;
-          }));
+          });
         }
-      }));
+      });
     }
 
     private Predicate<object> FilterProject() => new Predicate<object>(this.IsProjectVisible);
@@ -538,18 +538,18 @@ namespace Jalsatro.WinClient.ViewModels
       this.IsProjectsRetrieved = false;
       // The callback runs later through BeginInvoke, so the lines after this await may run before
       // the list is rebuilt.
-      await this._projectsBusiness.RetrieveSyncedProjectsAsync((Action<Jalsatro.Api.Models.SyncedProjects>) (syncedProjects => uiThread.BeginInvoke((Delegate) new Action(async () =>
+      await this._projectsBusiness.RetrieveSyncedProjectsAsync(syncedProjects => uiThread.BeginInvoke(new Action(async () =>
       {
         this.ResetProjectList();
         // The sort descriptions re-sort the items anyway. This order only affects insertion order.
-        foreach (SyncedProjectItemViewModel project in ProjectDataManager.Instance.AllSyncedProjects.OrderByDescending<LocalProject, DateTime>((Func<LocalProject, DateTime>) (s => s.Modified)).Select<LocalProject, SyncedProjectItemViewModel>(new Func<LocalProject, SyncedProjectItemViewModel>(this.SyncedProjectViewModelFromData)))
+        foreach (SyncedProjectItemViewModel project in ProjectDataManager.Instance.AllSyncedProjects.OrderByDescending<LocalProject, DateTime>(s => s.Modified).Select<LocalProject, SyncedProjectItemViewModel>(new Func<LocalProject, SyncedProjectItemViewModel>(this.SyncedProjectViewModelFromData)))
           this.AddSyncProject(project);
-        foreach (UnsyncedProjectItemViewModel project in ProjectDataManager.Instance.AllOfflineProjects.OrderByDescending<LocalProject, DateTime>((Func<LocalProject, DateTime>) (o => o.Modified)).Select<LocalProject, UnsyncedProjectItemViewModel>(new Func<LocalProject, UnsyncedProjectItemViewModel>(this.UnsyncedProjectViewModelFromData)))
+        foreach (UnsyncedProjectItemViewModel project in ProjectDataManager.Instance.AllOfflineProjects.OrderByDescending<LocalProject, DateTime>(o => o.Modified).Select<LocalProject, UnsyncedProjectItemViewModel>(new Func<LocalProject, UnsyncedProjectItemViewModel>(this.UnsyncedProjectViewModelFromData)))
           this.AddUnsyncedProject(project);
         this.ResetProjectHeaders();
         // The local list is rebuilt first, then the server data is merged in.
         await this.UpdateSyncedProjects(syncedProjects);
-      }), new object[0])));
+      })));
       // A disk scan runs only when saving outside the sync folder is turned on.
       if (!this.JalsatroFolderOnly)
         await this.ScanAllProjects(uiThread);
@@ -561,7 +561,7 @@ namespace Jalsatro.WinClient.ViewModels
       this.OnPropertyChanged("ProjectState");
     }
 
-    private async Task ScanAllProjects(Dispatcher uiThread) => await this.ScanAllProjects(uiThread, (Action<ScanStatusUpdate>) (e => {}), CancellationToken.None);
+    private async Task ScanAllProjects(Dispatcher uiThread) => await this.ScanAllProjects(uiThread, e => {}, CancellationToken.None);
 
     internal async Task ScanAllProjects(
       Dispatcher uiThread,
@@ -579,12 +579,12 @@ namespace Jalsatro.WinClient.ViewModels
       try
       {
         // Each found file is added on the UI thread as it arrives, not once at the end.
-        await this._projectsBusiness.ScanForProjectsAsync((Action<LocalProject>) (f => uiThread.BeginInvoke((Delegate) new Action(() => this.AddNewProject(f)), new object[0])), updateScanState, cancellationToken);
+        await this._projectsBusiness.ScanForProjectsAsync(f => uiThread.BeginInvoke(new Action(() => this.AddNewProject(f))), updateScanState, cancellationToken);
         finishedScan.SetResult(true);
       }
       catch (OperationCanceledException)
       {
-        this.Log.Info((object) "Project search canceled");
+        this.Log.Info("Project search canceled");
         finishedScan.TrySetCanceled();
       }
       catch (Exception ex)
@@ -619,29 +619,29 @@ namespace Jalsatro.WinClient.ViewModels
           LocalProject localProjectData = ProjectDataManager.Instance.GetProjectData(project.Uuid);
           if (localProjectData == null)
           {
-            await ProjectDataManager.Instance.UpdateFromServerAsync(project, (Action<LocalProject>) (newSyncedProject =>
+            await ProjectDataManager.Instance.UpdateFromServerAsync(project, newSyncedProject =>
             {
               SyncedProjectItemViewModel projectItemViewModel = this.SyncedProjectViewModelFromData(newSyncedProject);
               // This callback adds the item directly. It does not raise ProjectState or refresh
               // the view.
-              this._allProjects.Add((ProjectItemViewModelBase) projectItemViewModel);
-            }));
+              this._allProjects.Add(projectItemViewModel);
+            });
           }
           else if (localProjectData.Modified < project.Latest_Revision.At.ToUniversalTime() || localProjectData.Name != project.Name)
           {
-            await ProjectDataManager.Instance.UpdateDataAsync(localProjectData.ProjectUuid, (Action<LocalProject>) (p =>
+            await ProjectDataManager.Instance.UpdateDataAsync(localProjectData.ProjectUuid, p =>
             {
               p.Modified = project.Latest_Revision.At.ToUniversalTime();
               p.Name = project.Name;
               p.UpdateUrl(ProjectDataManager.Instance.GetProjectUrl(project));
               p.UpdateLatestServerRevisionUuid(project.Latest_Revision.Uuid);
-            }));
+            });
           }
         }
       }
     }
 
-    public void AddSyncProject(SyncedProjectItemViewModel project) => this._allProjects.Add((ProjectItemViewModelBase) project);
+    public void AddSyncProject(SyncedProjectItemViewModel project) => this._allProjects.Add(project);
 
     public void AddSyncProject(LocalProjectData project) => this.AddSyncProject(new SyncedProjectItemViewModel(new LocalProject(project)));
 
@@ -650,7 +650,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// </summary>
     public void AddUnsyncedProject(UnsyncedProjectItemViewModel project)
     {
-      this._allProjects.Add((ProjectItemViewModelBase) project);
+      this._allProjects.Add(project);
       this.OnPropertyChanged("UnsyncedProjectCount");
     }
 
