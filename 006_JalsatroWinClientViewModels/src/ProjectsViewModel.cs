@@ -30,7 +30,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// Counts both regular unsynced items and the single out-of-folder item that is waiting for a
     /// decision. Each call walks the whole collection twice.
     /// </summary>
-    public int UnsyncedProjectCount => this.UnsyncedProjects.Count<UnsyncedProjectItemViewModel>() + this.NewUnsyncedProjects.Count<OutOfJalsatroMonitorProjectViewModel>();
+    public int UnsyncedProjectCount => this.UnsyncedProjects.Count() + this.NewUnsyncedProjects.Count();
 
     private IEnumerable<UnsyncedProjectItemViewModel> UnsyncedProjects => this.AllProjects.OfType<UnsyncedProjectItemViewModel>();
 
@@ -54,12 +54,12 @@ namespace Jalsatro.WinClient.ViewModels
         // This query is lazy, so it is re-evaluated after the first Add below. Once the synced
         // header has just been added, the Count check sees 1, not 0.
         IEnumerable<PlaceholderProjectItemViewModel> source = this._allProjects.OfType<PlaceholderProjectItemViewModel>();
-        if (!source.Any<PlaceholderProjectItemViewModel>())
+        if (!source.Any())
           this._allProjects.Add(new PlaceholderProjectItemViewModel("SYNCED PROJECTS", 0, null));
         // With out-of-folder saving enabled, a second header is added when fewer than two exist.
         // The unsynced header is never removed here when JalsatroFolderOnly becomes true, because
         // only ResetProjectList clears it.
-        if (!this.JalsatroFolderOnly && source.Count<PlaceholderProjectItemViewModel>() < 2)
+        if (!this.JalsatroFolderOnly && source.Count() < 2)
           this._allProjects.Add(new PlaceholderProjectItemViewModel("UNSYNCED PROJECTS", 2, this)
           {
             IsScanSource = true
@@ -103,7 +103,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// Starts as an already completed task, so the first ScanAllProjects call passes its
     /// IsCompleted guard.
     /// </summary>
-    public Task ScanningActive { get; private set; } = Task.FromResult<bool>(false);
+    public Task ScanningActive { get; private set; } = Task.FromResult(false);
 
     public DelegateCommand GoToSettings { get; private set; }
 
@@ -139,21 +139,21 @@ namespace Jalsatro.WinClient.ViewModels
     {
       get
       {
-        bool flag = this.SyncedProjects.Any<SyncedProjectItemViewModel>();
+        bool flag = this.SyncedProjects.Any();
         if (this.JalsatroFolderOnly)
           return flag ? ProjectListState.JalsatroOnlyWithSynced : ProjectListState.JalsatroOnlyNone;
-        bool z = this.UnsyncedProjects.Any<UnsyncedProjectItemViewModel>() || this.NewUnsyncedProjects.Any<OutOfJalsatroMonitorProjectViewModel>();
+        bool z = this.UnsyncedProjects.Any() || this.NewUnsyncedProjects.Any();
         return flag ? (z ? ProjectListState.EverywhereWithAll : ProjectListState.EverywhereWithSynced) : (z ? ProjectListState.EverywhereWithUnsynced : ProjectListState.EverywhereNone);
       }
     }
 
-    public bool HasProjects => this.AllProjects.Any<ProjectItemViewModelBase>();
+    public bool HasProjects => this.AllProjects.Any();
 
     /// <summary>
     /// Ignores placeholders and the out-of-folder item. "No projects" therefore means nothing
     /// synced or unsynced was found after retrieval finished.
     /// </summary>
-    public bool NoProjectsFound => this.IsProjectsRetrieved && !this.AllProjects.OfType<SyncedProjectItemViewModel>().Any<SyncedProjectItemViewModel>() && !this.AllProjects.OfType<UnsyncedProjectItemViewModel>().Any<UnsyncedProjectItemViewModel>();
+    public bool NoProjectsFound => this.IsProjectsRetrieved && !this.AllProjects.OfType<SyncedProjectItemViewModel>().Any() && !this.AllProjects.OfType<UnsyncedProjectItemViewModel>().Any();
 
     public ProjectItemViewModelBase ScrollTarget
     {
@@ -231,12 +231,12 @@ namespace Jalsatro.WinClient.ViewModels
           this.Log.Error(string.Format("Failed to open all projects: {0}", ex));
         }
       }, new LogPackage("Open web projects", this.Log));
-      this.AddManualProject = new DelegateCommand(new Action<object>(this.OnAddManualProject));
+      this.AddManualProject = new DelegateCommand(this.OnAddManualProject);
       this.ClearSearch = new DelegateCommand(_ => this.SearchFilter = string.Empty);
-      this.StartProjectScan = new DelegateCommand(new Action<object>(this.OnStartProjectScan));
-      this.GoToSettings = new DelegateCommand(_ => MediatorFactory.GetMediator().BroadcastMessage<int>("ShowSettings", 1));
+      this.StartProjectScan = new DelegateCommand(this.OnStartProjectScan);
+      this.GoToSettings = new DelegateCommand(_ => MediatorFactory.GetMediator().BroadcastMessage("ShowSettings", 1));
       this._projectsBusiness = projectsBusiness;
-      this._projectsBusiness.ProjectUploadCompleted += new Action<LocalProject>(this.ProjectUploaded);
+      this._projectsBusiness.ProjectUploadCompleted += this.ProjectUploaded;
       // The headers must exist before the sort descriptions are set, so they take their place in
       // the ordering from the start.
       this.ResetProjectList();
@@ -249,12 +249,12 @@ namespace Jalsatro.WinClient.ViewModels
       CollectionViewSource.GetDefaultView(this._allProjects).Filter = this.FilterProject();
       // Both "RemoveProject" registrations below share one message name and differ only by payload
       // type, string path or LocalProject. The mediator presumably dispatches by that type.
-      MediatorFactory.GetMediator().RegisterForMessage<LocalProject>("AddOutOfJalsatro", this.OnAddOutOfJalsatroProject());
-      MediatorFactory.GetMediator().RegisterForMessage<LocalProject>("AddToSyncedProjectList", this.OnAddToSyncedProjectList());
-      MediatorFactory.GetMediator().RegisterForMessage<LocalProject>("AddToUnSyncedProjectList", this.OnAddToUnSyncedProjectList());
-      MediatorFactory.GetMediator().RegisterForMessage<Guid>("ScrollToProject", this.OnScrollToProject());
-      MediatorFactory.GetMediator().RegisterForMessage<string>("RemoveProject", this.OnRemoveFile());
-      MediatorFactory.GetMediator().RegisterForMessage<LocalProject>("RemoveProject", this.OnRemoveProject());
+      MediatorFactory.GetMediator().RegisterForMessage("AddOutOfJalsatro", this.OnAddOutOfJalsatroProject());
+      MediatorFactory.GetMediator().RegisterForMessage("AddToSyncedProjectList", this.OnAddToSyncedProjectList());
+      MediatorFactory.GetMediator().RegisterForMessage("AddToUnSyncedProjectList", this.OnAddToUnSyncedProjectList());
+      MediatorFactory.GetMediator().RegisterForMessage("ScrollToProject", this.OnScrollToProject());
+      MediatorFactory.GetMediator().RegisterForMessage("RemoveProject", this.OnRemoveFile());
+      MediatorFactory.GetMediator().RegisterForMessage("RemoveProject", this.OnRemoveProject());
       MediatorFactory.GetMediator().RegisterForMessage("UpdateProjectSort", this.OnUpdateProjectSort());
       // These are async void lambdas, so exceptions outside the try in UpdateSyncedProjectsAsync
       // are not observed by the broadcaster.
@@ -291,7 +291,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// </summary>
     private bool IsAbleToRefreshSyncedProjects() => PersistableApplicationState.Instance.IsAuthenticated && QueueManager.Instance.IsEmpty && !QueueManager.Instance.IsOnNewRevisionDescription && this.IsProjectsRetrieved;
 
-    private Action OnUpdateProjectSort() => new Action(this.UpdateProjectSort);
+    private Action OnUpdateProjectSort() => this.UpdateProjectSort;
 
     private void UpdateProjectSort()
     {
@@ -308,7 +308,7 @@ namespace Jalsatro.WinClient.ViewModels
     {
       Application.Current.Dispatcher.Invoke(() =>
       {
-        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>(p => p.ProjectPath != null).FirstOrDefault<ProjectItemViewModelBase>(p => p.ProjectPath.Contains(projectPath));
+        ProjectItemViewModelBase project = this.AllProjects.Where(p => p.ProjectPath != null).FirstOrDefault(p => p.ProjectPath.Contains(projectPath));
         // When nothing matches, project is null. ObservableCollection.Remove(null) simply returns
         // false.
         this._allProjects.Remove(project);
@@ -323,7 +323,7 @@ namespace Jalsatro.WinClient.ViewModels
     {
       Application.Current.Dispatcher.Invoke(() =>
       {
-        ProjectItemViewModelBase project = this.AllProjects.Where<ProjectItemViewModelBase>(p => p.ProjectPath != null).FirstOrDefault<ProjectItemViewModelBase>(p => p.Project == projectPath);
+        ProjectItemViewModelBase project = this.AllProjects.Where(p => p.ProjectPath != null).FirstOrDefault(p => p.Project == projectPath);
         this._allProjects.Remove(project);
         this.RefreshProjects();
       });
@@ -332,7 +332,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// <summary>
     /// Sets ScrollTarget to null when no item has this project id.
     /// </summary>
-    private Action<Guid> OnScrollToProject() => projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
+    private Action<Guid> OnScrollToProject() => projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
     {
       Guid? projectId = p.ProjectId;
       Guid guid = projectUuid;
@@ -346,7 +346,7 @@ namespace Jalsatro.WinClient.ViewModels
     private Action<LocalProject> OnAddToUnSyncedProjectList() => project =>
     {
       this._allProjects.Remove(this.OutOfJalsatroProject);
-      if (this.AllProjects.Any<ProjectItemViewModelBase>(p =>
+      if (this.AllProjects.Any(p =>
       {
         Guid? projectId = p.ProjectId;
         Guid uuid = project.ProjectUuid;
@@ -363,7 +363,7 @@ namespace Jalsatro.WinClient.ViewModels
     private Action<LocalProject> OnAddToSyncedProjectList() => project =>
     {
       this._allProjects.Remove(this.OutOfJalsatroProject);
-      if (!this.AllProjects.Any<ProjectItemViewModelBase>(p =>
+      if (!this.AllProjects.Any(p =>
       {
         Guid? projectId = p.ProjectId;
         Guid uuid = project.ProjectUuid;
@@ -381,21 +381,21 @@ namespace Jalsatro.WinClient.ViewModels
         // shown.
         if (PersistableApplicationState.Instance.GetAutoSync())
         {
-          MediatorFactory.GetMediator().BroadcastMessage<string>("SaveToJalsatro", projectData.FilePath);
-          MediatorFactory.GetMediator().BroadcastMessage<string>("AddToJalsatroFileWatcher", projectData.FilePath);
+          MediatorFactory.GetMediator().BroadcastMessage("SaveToJalsatro", projectData.FilePath);
+          MediatorFactory.GetMediator().BroadcastMessage("AddToJalsatroFileWatcher", projectData.FilePath);
         }
         else
         {
           // The previous prompt's handler is detached first, so a replaced item can no longer
           // remove whatever item is current.
           if (this.OutOfJalsatroProject != null)
-            this.OutOfJalsatroProject.PropertyChanged -= new PropertyChangedEventHandler(this.OutOfJalsatroPropertyChanged);
+            this.OutOfJalsatroProject.PropertyChanged -= this.OutOfJalsatroPropertyChanged;
           this.OutOfJalsatroProject = new OutOfJalsatroMonitorProjectViewModel();
           this.OutOfJalsatroProject.ProjectType = projectData.ProjectType;
           this.OutOfJalsatroProject.ProjectPath = projectData.FilePath;
           this.OutOfJalsatroProject.ProjectName = projectData.Name;
           this.OutOfJalsatroProject.ShowMonitorUpdate = true;
-          this.OutOfJalsatroProject.PropertyChanged += new PropertyChangedEventHandler(this.OutOfJalsatroPropertyChanged);
+          this.OutOfJalsatroProject.PropertyChanged += this.OutOfJalsatroPropertyChanged;
           this._allProjects.Add(this.OutOfJalsatroProject);
           this.OnPropertyChanged("ProjectState");
           MediatorFactory.GetMediator().BroadcastMessage("ScrollToUnsynced");
@@ -418,7 +418,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// Finds the unsynced header by its SortIndex of 2, or returns null in JalsatroFolderOnly mode
     /// before a header exists.
     /// </summary>
-    public ProjectItemViewModelBase UnsyncedHeader => this._allProjects.OfType<PlaceholderProjectItemViewModel>().FirstOrDefault<PlaceholderProjectItemViewModel>(i => i.SortIndex == 2);
+    public ProjectItemViewModelBase UnsyncedHeader => this._allProjects.OfType<PlaceholderProjectItemViewModel>().FirstOrDefault(i => i.SortIndex == 2);
 
     public bool JalsatroFolderOnly => !PersistableApplicationState.Instance.GetSaveOutOfJalsatro();
 
@@ -456,7 +456,7 @@ namespace Jalsatro.WinClient.ViewModels
     public LocalProject CreateProject(string filePath)
     {
       LegacyProjectMetadataManager projectMetadataManager = LegacyProjectMetadataManager.Instance;
-      ProjectData legacyData = projectMetadataManager.AllActiveJalsatroProjects.Union<ProjectData>(projectMetadataManager.AllActiveExternalProjects).ToList<ProjectData>().FirstOrDefault<ProjectData>(m => m.AbsolutePath().Equals(filePath, StringComparison.InvariantCultureIgnoreCase));
+      ProjectData legacyData = projectMetadataManager.AllActiveJalsatroProjects.Union(projectMetadataManager.AllActiveExternalProjects).ToList().FirstOrDefault(m => m.AbsolutePath().Equals(filePath, StringComparison.InvariantCultureIgnoreCase));
       FileInfo fileInfo = new FileInfo(filePath);
       return legacyData != null ? ProjectDataManager.Instance.CreateFromLegacy(legacyData, fileInfo.LastWriteTimeUtc) : ProjectDataManager.Instance.CreateForLocalFile(filePath, fileInfo.LastWriteTimeUtc);
     }
@@ -478,7 +478,7 @@ namespace Jalsatro.WinClient.ViewModels
     {
       Application.Current.Dispatcher.Invoke(() =>
       {
-        UnsyncedProjectItemViewModel unsyncedProject = this.UnsyncedProjects.FirstOrDefault<UnsyncedProjectItemViewModel>(p => p.Project == project);
+        UnsyncedProjectItemViewModel unsyncedProject = this.UnsyncedProjects.FirstOrDefault(p => p.Project == project);
         if (unsyncedProject != null)
         {
           this._allProjects.Remove(unsyncedProject);
@@ -486,9 +486,9 @@ namespace Jalsatro.WinClient.ViewModels
           // list is then refreshed so the new item sorts into the synced section.
           SyncedProjectItemViewModel projectItemViewModel = SyncedProjectItemViewModel.FromUnsynced(unsyncedProject);
           this._allProjects.Add(projectItemViewModel);
-          MediatorFactory.GetMediator().BroadcastMessage<string>("AddToJalsatroFileWatcher", project.FilePath);
+          MediatorFactory.GetMediator().BroadcastMessage("AddToJalsatroFileWatcher", project.FilePath);
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid? projectId2 = unsyncedProject.ProjectId;
@@ -499,11 +499,11 @@ namespace Jalsatro.WinClient.ViewModels
             return !projectId1.HasValue || projectId1.GetValueOrDefault() == projectId2.GetValueOrDefault();
           });
         }
-        else if (!this.AllProjects.Any<ProjectItemViewModelBase>(p => p.Project == project))
+        else if (!this.AllProjects.Any(p => p.Project == project))
         {
           this._allProjects.Add(this.SyncedProjectViewModelFromData(project));
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid projectUuid = project.ProjectUuid;
@@ -513,7 +513,7 @@ namespace Jalsatro.WinClient.ViewModels
         else
         {
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault<ProjectItemViewModelBase>(p =>
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
           {
             Guid? projectId1 = p.ProjectId;
             Guid projectUuid = project.ProjectUuid;
@@ -523,7 +523,7 @@ namespace Jalsatro.WinClient.ViewModels
       });
     }
 
-    private Predicate<object> FilterProject() => new Predicate<object>(this.IsProjectVisible);
+    private Predicate<object> FilterProject() => this.IsProjectVisible;
 
     private SyncedProjectItemViewModel SyncedProjectViewModelFromData(LocalProject local) => new SyncedProjectItemViewModel(local);
 
@@ -542,9 +542,9 @@ namespace Jalsatro.WinClient.ViewModels
       {
         this.ResetProjectList();
         // The sort descriptions re-sort the items anyway. This order only affects insertion order.
-        foreach (SyncedProjectItemViewModel project in ProjectDataManager.Instance.AllSyncedProjects.OrderByDescending<LocalProject, DateTime>(s => s.Modified).Select<LocalProject, SyncedProjectItemViewModel>(new Func<LocalProject, SyncedProjectItemViewModel>(this.SyncedProjectViewModelFromData)))
+        foreach (SyncedProjectItemViewModel project in ProjectDataManager.Instance.AllSyncedProjects.OrderByDescending(s => s.Modified).Select(this.SyncedProjectViewModelFromData))
           this.AddSyncProject(project);
-        foreach (UnsyncedProjectItemViewModel project in ProjectDataManager.Instance.AllOfflineProjects.OrderByDescending<LocalProject, DateTime>(o => o.Modified).Select<LocalProject, UnsyncedProjectItemViewModel>(new Func<LocalProject, UnsyncedProjectItemViewModel>(this.UnsyncedProjectViewModelFromData)))
+        foreach (UnsyncedProjectItemViewModel project in ProjectDataManager.Instance.AllOfflineProjects.OrderByDescending(o => o.Modified).Select(this.UnsyncedProjectViewModelFromData))
           this.AddUnsyncedProject(project);
         this.ResetProjectHeaders();
         // The local list is rebuilt first, then the server data is merged in.
@@ -654,7 +654,7 @@ namespace Jalsatro.WinClient.ViewModels
       this.OnPropertyChanged("UnsyncedProjectCount");
     }
 
-    private void OnStartProjectScan(object obj) => MediatorFactory.GetMediator().BroadcastMessage<ProjectsViewModel>("ShowProjectScan", this);
+    private void OnStartProjectScan(object obj) => MediatorFactory.GetMediator().BroadcastMessage("ShowProjectScan", this);
 
     /// <summary>
     /// Header placeholders always pass the filter, so sections stay visible while searching. An
