@@ -332,12 +332,7 @@ namespace Jalsatro.WinClient.ViewModels
     /// <summary>
     /// Sets ScrollTarget to null when no item has this project id.
     /// </summary>
-    private Action<Guid> OnScrollToProject() => projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
-    {
-      Guid? projectId = p.ProjectId;
-      Guid guid = projectUuid;
-      return projectId.GetValueOrDefault() == guid && projectId.HasValue;
-    });
+    private Action<Guid> OnScrollToProject() => projectUuid => this.ScrollTarget = this.AllProjects.FirstOrDefault(p => p.ProjectId == projectUuid);
 
     /// <summary>
     /// Any pending out-of-folder prompt is dropped before the confirmed unsynced item is added.
@@ -346,12 +341,7 @@ namespace Jalsatro.WinClient.ViewModels
     private Action<LocalProject> OnAddToUnSyncedProjectList() => project =>
     {
       this._allProjects.Remove(this.OutOfJalsatroProject);
-      if (this.AllProjects.Any(p =>
-      {
-        Guid? projectId = p.ProjectId;
-        Guid uuid = project.ProjectUuid;
-        return projectId.GetValueOrDefault() == uuid && projectId.HasValue;
-      }))
+      if (this.AllProjects.Any(p => p.ProjectId == project.ProjectUuid))
         return;
       this.AddUnsyncedProject(this.UnsyncedProjectViewModelFromData(project));
     };
@@ -363,12 +353,7 @@ namespace Jalsatro.WinClient.ViewModels
     private Action<LocalProject> OnAddToSyncedProjectList() => project =>
     {
       this._allProjects.Remove(this.OutOfJalsatroProject);
-      if (!this.AllProjects.Any(p =>
-      {
-        Guid? projectId = p.ProjectId;
-        Guid uuid = project.ProjectUuid;
-        return projectId.GetValueOrDefault() == uuid && projectId.HasValue;
-      }))
+      if (!this.AllProjects.Any(p => p.ProjectId == project.ProjectUuid))
         this.AddSyncProject(this.SyncedProjectViewModelFromData(project));
       this.OnPropertyChanged("ProjectState");
     };
@@ -488,37 +473,20 @@ namespace Jalsatro.WinClient.ViewModels
           this._allProjects.Add(projectItemViewModel);
           MediatorFactory.GetMediator().BroadcastMessage("AddToJalsatroFileWatcher", project.FilePath);
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
-          {
-            Guid? projectId1 = p.ProjectId;
-            Guid? projectId2 = unsyncedProject.ProjectId;
-            // This is nullable Guid equality: two null ids count as equal, so with a null id the
-            // first id-less item becomes the scroll target.
-            if (projectId1.HasValue != projectId2.HasValue)
-              return false;
-            return !projectId1.HasValue || projectId1.GetValueOrDefault() == projectId2.GetValueOrDefault();
-          });
+          // This is nullable Guid equality: two null ids count as equal, so with a null id the
+          // first id-less item becomes the scroll target.
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p => p.ProjectId == unsyncedProject.ProjectId);
         }
         else if (!this.AllProjects.Any(p => p.Project == project))
         {
           this._allProjects.Add(this.SyncedProjectViewModelFromData(project));
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
-          {
-            Guid? projectId1 = p.ProjectId;
-            Guid projectUuid = project.ProjectUuid;
-            return projectId1.HasValue && projectId1.GetValueOrDefault() == projectUuid;
-          });
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p => p.ProjectId == project.ProjectUuid);
         }
         else
         {
           this.RefreshProjects();
-          this.ScrollTarget = this.AllProjects.FirstOrDefault(p =>
-          {
-            Guid? projectId1 = p.ProjectId;
-            Guid projectUuid = project.ProjectUuid;
-            return projectId1.HasValue && projectId1.GetValueOrDefault() == projectUuid;
-          });
+          this.ScrollTarget = this.AllProjects.FirstOrDefault(p => p.ProjectId == project.ProjectUuid);
         }
       });
     }
