@@ -139,11 +139,11 @@ namespace Jalsatro.WinClient.ViewModels
     {
       get
       {
-        bool flag = this.SyncedProjects.Any();
+        bool hasSynced = this.SyncedProjects.Any();
         if (this.JalsatroFolderOnly)
-          return flag ? ProjectListState.JalsatroOnlyWithSynced : ProjectListState.JalsatroOnlyNone;
-        bool z = this.UnsyncedProjects.Any() || this.NewUnsyncedProjects.Any();
-        return flag ? (z ? ProjectListState.EverywhereWithAll : ProjectListState.EverywhereWithSynced) : (z ? ProjectListState.EverywhereWithUnsynced : ProjectListState.EverywhereNone);
+          return hasSynced ? ProjectListState.JalsatroOnlyWithSynced : ProjectListState.JalsatroOnlyNone;
+        bool hasUnsynced = this.UnsyncedProjects.Any() || this.NewUnsyncedProjects.Any();
+        return hasSynced ? (hasUnsynced ? ProjectListState.EverywhereWithAll : ProjectListState.EverywhereWithSynced) : (hasUnsynced ? ProjectListState.EverywhereWithUnsynced : ProjectListState.EverywhereNone);
       }
     }
 
@@ -319,11 +319,11 @@ namespace Jalsatro.WinClient.ViewModels
     /// <summary>
     /// Matches items by LocalProject reference equality.
     /// </summary>
-    private Action<LocalProject> OnRemoveProject() => projectPath =>
+    private Action<LocalProject> OnRemoveProject() => localProject =>
     {
       Application.Current.Dispatcher.Invoke(() =>
       {
-        ProjectItemViewModelBase project = this.AllProjects.Where(p => p.ProjectPath != null).FirstOrDefault(p => p.Project == projectPath);
+        ProjectItemViewModelBase project = this.AllProjects.Where(p => p.ProjectPath != null).FirstOrDefault(p => p.Project == localProject);
         this._allProjects.Remove(project);
         this.RefreshProjects();
       });
@@ -415,11 +415,11 @@ namespace Jalsatro.WinClient.ViewModels
       if (!openFileDialog.ShowDialog().GetValueOrDefault())
         return;
       string fileName = openFileDialog.FileName;
-      LocalProject lp = ProjectDataManager.Instance.GetProjectData(fileName);
+      LocalProject knownProject = ProjectDataManager.Instance.GetProjectData(fileName);
       LocalProject newProject;
       // A file that is already known only has its timestamp and hash refreshed. It is not added to
       // the list again.
-      if (lp == null)
+      if (knownProject == null)
       {
         newProject = this.CreateProject(fileName);
         this.AddNewProject(newProject);
@@ -430,7 +430,7 @@ namespace Jalsatro.WinClient.ViewModels
       {
         FileInfo fileInfo = new FileInfo(fileName);
         string fileHash = fileName.GetFileHash(false);
-        lp.UpdateFileState(fileInfo.LastWriteTimeUtc, fileHash, fileName);
+        knownProject.UpdateFileState(fileInfo.LastWriteTimeUtc, fileHash, fileName);
       }
     }
 

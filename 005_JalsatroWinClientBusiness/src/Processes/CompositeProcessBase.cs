@@ -362,10 +362,10 @@ namespace Jalsatro.WinClient.Business.Processes
                     var userFolderDrive = new DriveInfo(Directory.GetDirectoryRoot(JalsatroDirectory.GetCurrentUserDir()));
                     // A shortage on any drive other than the user-folder drive aborts with a
                     // message, because the low-space prompt only covers that drive.
-                    var an = driveTest.Where(di => di.Name != userFolderDrive.Name).ToList();
-                    if (an.Any())
+                    var otherDrives = driveTest.Where(di => di.Name != userFolderDrive.Name).ToList();
+                    if (otherDrives.Any())
                     {
-                        var messageText = string.Format("Insufficient space is available on {0} to download.", string.Join(",", an.Select(di => di.Name)));
+                        var messageText = string.Format("Insufficient space is available on {0} to download.", string.Join(",", otherDrives.Select(di => di.Name)));
                         mediator.BroadcastMessage(new GenericQueryMessage((_) => { }, messageText));
                         return false;
                     }
