@@ -183,14 +183,14 @@ namespace Jalsatro.WinClient
                     if (result == StartupActionResult.Shutdown)
                     {
                         App.log.Debug("Shutting down from StartupAction");
-                        base.Dispatcher.BeginInvoke(new Action(this.Shutdown), System.Windows.Threading.DispatcherPriority.Normal, new object[0]);
+                        base.Dispatcher.BeginInvoke(new Action(this.Shutdown), System.Windows.Threading.DispatcherPriority.Normal);
                         return;
                     }
                     if (result.HasFlag(StartupActionResult.Restart))
                     {
                         App.log.Debug("Restarting from StartupAction");
                         InstallManager.LaunchThisAsExe(AppParameters.GetAppLaunchArguments(true));
-                        base.Dispatcher.BeginInvoke(new Action(this.Shutdown), System.Windows.Threading.DispatcherPriority.Normal, new object[0]);
+                        base.Dispatcher.BeginInvoke(new Action(this.Shutdown), System.Windows.Threading.DispatcherPriority.Normal);
                     }
                 }), App.log);
                 SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(this.SystemPowerModeChanged);
