@@ -334,6 +334,34 @@ namespace Jalsatro.Tests
         }
 
         [Fact]
+        public void SessionFilesSavedInTheWatchedUserFolderAreEachUploaded()
+        {
+            TestApp.Login();
+            ServeUpload("<Ableton served/>");
+            var folder = NewProjectFolder();
+            Directory.CreateDirectory(folder);
+            var names = new[] { "first", "second" };
+            var watcher = FileWatchingManager.GetOrCreate(() => new LocalFileSystemWatcher());
+            try
+            {
+                System.Threading.Thread.Sleep(1000);
+                foreach (var name in names)
+                    File.WriteAllText(Path.Combine(folder, name + ".als"), $"<Ableton {name}/>");
+
+                for (var i = 0; i < 60 && (names.Any(n => !TestApp.Api.Requests.Any(r => r.Path == "/v2/als" && r.Body.Contains($"<Ableton {n}/>"))) || TransferManager.Instance.HasActiveTransfers); i++)
+                    System.Threading.Thread.Sleep(500);
+
+                foreach (var name in names)
+                    Assert.Contains(TestApp.Api.Requests, r => r.Path == "/v2/als" && r.Body.Contains($"<Ableton {name}/>"));
+            }
+            finally
+            {
+                FileWatchingManager.RemoveWatcher(watcher);
+                watcher.Dispose();
+            }
+        }
+
+        [Fact]
         public void SimulatedUploadRunsOnTheSimulationCommandsAlone()
         {
             TestApp.Login();
