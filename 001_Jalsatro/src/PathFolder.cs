@@ -69,24 +69,18 @@ namespace Jalsatro
                 while (longestFile.GetFullPath().Length > maxPathLength)
                 {
                     var originalFolder = longestFile.Parent;
-                    if (originalFolder == null || originalFolder.Parent == null)
+                    var parentFolder = originalFolder?.Parent;
+                    if (parentFolder == null)
                     {
                         return fileList;
                     }
-                    if (originalFolder != null)
+                    foreach (var child in originalFolder.Folders.ToArray())
                     {
-                        var parentFolder = originalFolder.Parent;
-                        if (parentFolder != null)
-                        {
-                            foreach (var child in originalFolder.Folders.ToArray())
-                            {
-                                child.Reparent(parentFolder);
-                            }
-                            foreach (var child in originalFolder.Files.ToArray())
-                            {
-                                child.Reparent(parentFolder);
-                            }
-                        }
+                        child.Reparent(parentFolder);
+                    }
+                    foreach (var child in originalFolder.Files.ToArray())
+                    {
+                        child.Reparent(parentFolder);
                     }
                 }
                 
