@@ -153,11 +153,7 @@ namespace Jalsatro.WinClient.Business
 
             // A rename stops any pending delayed add, so that add will not fire later. Only the
             // check below can report the file.
-            lock (this.pendingAddTimers)
-            {
-                foreach (var pendingTimer in this.pendingAddTimers.Values) { pendingTimer.Dispose(); }
-                this.pendingAddTimers.Clear();
-            }
+            StopPendingAdds();
 
             // Report an immediate add only when the rename gives the file a session extension it
             // did not have before. For example, a ".tmp" file renamed to a session extension is
@@ -494,6 +490,11 @@ namespace Jalsatro.WinClient.Business
                 this.retryTimer = null;
             }
 
+            StopPendingAdds();
+        }
+
+        private void StopPendingAdds()
+        {
             lock (this.pendingAddTimers)
             {
                 foreach (var pendingTimer in this.pendingAddTimers.Values) { pendingTimer.Dispose(); }
