@@ -348,11 +348,12 @@ namespace Jalsatro.Tests
                 foreach (var name in names)
                     File.WriteAllText(Path.Combine(folder, name + ".als"), $"<Ableton {name}/>");
 
-                for (var i = 0; i < 60 && (names.Any(n => !TestApp.Api.Requests.Any(r => r.Path == "/v2/als" && r.Body.Contains($"<Ableton {n}/>"))) || TransferManager.Instance.HasActiveTransfers); i++)
+                Func<string, bool> uploaded = name => TestApp.Api.Requests.Any(r => r.Path == "/v2/als" && r.Body.Contains($"<Ableton {name}/>"));
+                for (var i = 0; i < 60 && (!names.All(uploaded) || TransferManager.Instance.HasActiveTransfers); i++)
                     System.Threading.Thread.Sleep(500);
 
                 foreach (var name in names)
-                    Assert.Contains(TestApp.Api.Requests, r => r.Path == "/v2/als" && r.Body.Contains($"<Ableton {name}/>"));
+                    Assert.True(uploaded(name), name + ".als was not uploaded");
             }
             finally
             {
