@@ -51,6 +51,11 @@ namespace Jalsatro.WinClient.Business
         /// </summary>
         private static readonly object fileExclusionLock = new object();
         private static readonly object watchedFileLock = new object();
+        /// <summary>
+        /// Real adds are handled one at a time, across every watcher, because the project registry
+        /// they reach is used from one thread at a time.
+        /// </summary>
+        private static readonly object realAddLock = new object();
 
         protected FileWatchingManagerBase(IFileSystemWatcher watcher, string directoryToWatch, IEnumerable<string> initialExclusions, IEnumerable<string> sessionFileExtensions = null)
         {
@@ -325,7 +330,10 @@ namespace Jalsatro.WinClient.Business
                 }
             }
 
-            OnRealAddCore(filePath);
+            lock (realAddLock)
+            {
+                OnRealAddCore(filePath);
+            }
         }
 
         protected virtual bool OnRealAddCore(string filePath)
