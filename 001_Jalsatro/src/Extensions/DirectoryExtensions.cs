@@ -248,15 +248,17 @@ namespace Jalsatro.Extensions
         public static string CreateTempFile(this string targetDir, string sourceFilePath)
         {
             var tempPath = CreateTempFileName(targetDir, sourceFilePath);
+            // The copy never overwrites: a file given the same name since the check is another
+            // caller's copy, so taking the name then throws instead.
             try
             {
-                File.Copy(sourceFilePath, tempPath, true);
+                File.Copy(sourceFilePath, tempPath, false);
             }
             catch (Exception e)
             {
                 //if it didn't work the first time, might be indexing for search or some such, so try again
                 //just let any errors on this attempt get thrown
-                File.Copy(sourceFilePath, tempPath, true);
+                File.Copy(sourceFilePath, tempPath, false);
             }
             return tempPath;
         }
