@@ -200,6 +200,18 @@ namespace Jalsatro.Tests
         }
 
         [Fact]
+        public void PluginDownloadAnsweredWithServerErrorsFails()
+        {
+            TestApp.Login();
+            TestApp.Api.On("GET", "/files/plugin.exe", 500, "{}");
+
+            var failed = RunTransfer(t => t.DownloadPlugin(new Uri(TestApp.Api.Url("/files/plugin.exe"))));
+
+            Assert.Equal(CompletionStatus.Failed, failed.Status);
+            TransferManager.Instance.Remove(failed);
+        }
+
+        [Fact]
         public void SampleHashedOnDiskIsCopiedInsteadOfDownloaded()
         {
             TestApp.Login();

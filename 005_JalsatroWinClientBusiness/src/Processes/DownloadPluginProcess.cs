@@ -47,7 +47,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 LogHelper.ExceptionHandled(Log, "Disk space check.", e);
             }
 
-            await RunDownloadCommand( Data.PluginUri, _cancel );
+            var downloadStatus = await RunDownloadCommand( Data.PluginUri, _cancel );
 
             if( _cancel.IsCancellationRequested ) 
             {
@@ -55,7 +55,7 @@ namespace Jalsatro.WinClient.Business.Processes
                 return false;
             }
 
-            return true;
+            return downloadStatus == CompletionStatus.Completed;
         }
 
         public override void Cleanup()
