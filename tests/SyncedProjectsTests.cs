@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using CommonServiceLocator;
 using Jalsatro.Api.Models;
@@ -24,6 +26,19 @@ namespace Jalsatro.Tests
             Assert.Equal(2, calls);
             Assert.True(watch.Elapsed.TotalSeconds >= 29);
             Assert.Equal("beat", synced.Projects.Single().Name);
+        }
+
+        [Fact]
+        public void ServerUpdateOfATrackedProjectChangesTheTrackedProject()
+        {
+            TestApp.Login();
+            var song = Path.Combine(JalsatroDirectory.GetCurrentUserDir(), "tracked " + Guid.NewGuid().ToString("N"), "song.als");
+            var tracked = ProjectDataManager.Instance.CreateForLocalFile(song, DateTime.UtcNow);
+            var synced = new SyncedProject { Uuid = tracked.ProjectUuid, Name = "renamed", Daw = "ableton", Latest_Revision = new LatestRevision { Username = TestApp.UserName, At = DateTime.UtcNow } };
+
+            ProjectDataManager.Instance.UpdateFromServerAsync(synced, p => p.Name = synced.Name).Wait();
+
+            Assert.Equal("renamed", ProjectDataManager.Instance.GetProjectData(tracked.ProjectUuid).Name);
         }
     }
 }

@@ -309,9 +309,6 @@ namespace Jalsatro.WinClient.Business
 
         private async Task<bool> OnUpdateDataAsync(Action<LocalProject> updateProject, LocalProject serverProject)        {
             return await UpdateDataAsync(serverProject.ProjectUuid, projectData => {
-                // Reassigning the lambda parameter does not replace the stored project, so
-                // updateProject acts on serverProject while the tracked instance stays unchanged.
-                projectData = serverProject;
                 updateProject(projectData);
             });
         }
