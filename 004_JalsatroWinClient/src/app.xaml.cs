@@ -545,7 +545,7 @@ namespace Jalsatro.WinClient
                     {
                         await LegacyProjectMetadataManager.Instance.InitializeProjectDataAsync();
                     }
-                });
+                }).Unwrap();
             Task pluginsLoading = PluginPlanDataManager.Instance.InitializePluginsDataAsync();
             UserInfo userInfo = applicationState.GetUserInfo();
             try
@@ -1451,7 +1451,7 @@ namespace Jalsatro.WinClient
                                 log.Error("Shortcut Cleanup", exception);
                             }
                             Process.Start(localSetup);
-                            Shutdown();
+                            Dispatcher.Invoke(new Action(this.Shutdown));
                         }
                     }
                     catch (Exception exception)
