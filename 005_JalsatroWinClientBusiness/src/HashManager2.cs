@@ -34,6 +34,12 @@ namespace Jalsatro.WinClient.Business
         /// </summary>
         private readonly SemaphoreSlim _saveLock = new SemaphoreSlim(1, 1);
 
+        /// <summary>
+        /// Held for each read or change of the sample list, which scans, lookups and saves use from
+        /// different threads.
+        /// </summary>
+        private readonly object _samplesLock = new object();
+
         private static readonly string[] SampleExtensions = { ".mp3", ".wav", ".aif", ".aiff" };
 
         private HashManager2()
@@ -98,16 +104,20 @@ namespace Jalsatro.WinClient.Business
             }
             // Paths are matched case-insensitively, so "C:\A.wav" and "c:\a.wav" count as one
             // entry.
-            KnownSample knownSample = _fileSet.Samples.FirstOrDefault(ks => ks.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase));
-
-            if (knownSample == null)
+            KnownSample knownSample;
+            lock (_samplesLock)
             {
-                knownSample = new KnownSample
+                knownSample = _fileSet.Samples.FirstOrDefault(ks => ks.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase));
+
+                if (knownSample == null)
                 {
-                    LocalPath = samplePath,
-                    ModifiedTime = new FileInfo(samplePath).LastWriteTimeUtc.ToFileTimeUtc()
-                };
-                _fileSet.Samples.Add(knownSample);
+                    knownSample = new KnownSample
+                    {
+                        LocalPath = samplePath,
+                        ModifiedTime = new FileInfo(samplePath).LastWriteTimeUtc.ToFileTimeUtc()
+                    };
+                    _fileSet.Samples.Add(knownSample);
+                }
             }
 
             // Any dash marks the value as an audio identifier. Any other value, including null or
@@ -134,17 +144,22 @@ namespace Jalsatro.WinClient.Business
         /// </summary>
         public KnownSample GetSample(string fileHash)
         {
-            var result = _fileSet.Samples.Where(s => string.Equals(s.FileHash, fileHash, StringComparison.OrdinalIgnoreCase))
-                                         .FirstOrDefault();
+            lock (_samplesLock)
+            {
+                var result = _fileSet.Samples.Where(s => string.Equals(s.FileHash, fileHash, StringComparison.OrdinalIgnoreCase))
+                                             .FirstOrDefault();
 
-            return result;
+                return result;
+            }
         }
 
         internal async Task SaveData()
         {
             // The data is prepared on the calling thread, before the wait, so the snapshot
             // reflects the set as it is now rather than after later changes.
-            var data = _dataPersister.Prepare(_fileSet);
+            byte[] data;
+            lock (_samplesLock)
+                data = _dataPersister.Prepare(_fileSet);
 
             //if there is an active save in process wait for it to finish.
             await _saveLock.WaitAsync();
@@ -232,7 +247,9 @@ namespace Jalsatro.WinClient.Business
         {
             // The loop iterates over a copy so that entries can be removed from the live list
             // during the loop.
-            var knownSamples = _fileSet.Samples.ToArray();
+            KnownSample[] knownSamples;
+            lock (_samplesLock)
+                knownSamples = _fileSet.Samples.ToArray();
             for (var i = 0; i < knownSamples.Length; i++)
             {
                 var sample = knownSamples[i];
@@ -240,28 +257,34 @@ namespace Jalsatro.WinClient.Business
                 //check to see if file in list actually exists
                 if (string.IsNullOrWhiteSpace(sample.LocalPath) || !File.Exists(sample.LocalPath))
                 {
-                    _fileSet.Samples.Remove(sample);
+                    lock (_samplesLock)
+                        _fileSet.Samples.Remove(sample);
                     continue;
                 }
 
                 //remove null file hashes
                 if (string.IsNullOrWhiteSpace(sample.FileHash))
                 {
-                    _fileSet.Samples.Remove(sample);
+                    lock (_samplesLock)
+                        _fileSet.Samples.Remove(sample);
                     continue;
                 }
 
                 //has this file been modified since last caching it?
                 if (new FileInfo(sample.LocalPath).LastWriteTimeUtc.ToFileTimeUtc() != sample.ModifiedTime)
                 {
-                    _fileSet.Samples.Remove(sample);
+                    lock (_samplesLock)
+                        _fileSet.Samples.Remove(sample);
                     continue; // No need to also check duplicates since this sample will be re-added to the hash database as a new sample
                 }
 
                 //Remove any double ups where local path on the work stations match, use last remaining.
-                if (_fileSet.Samples.Count(s => s.LocalPath.Equals(sample.LocalPath, StringComparison.OrdinalIgnoreCase)) > 1)
+                lock (_samplesLock)
                 {
-                    _fileSet.Samples.Remove(sample);
+                    if (_fileSet.Samples.Count(s => s.LocalPath.Equals(sample.LocalPath, StringComparison.OrdinalIgnoreCase)) > 1)
+                    {
+                        _fileSet.Samples.Remove(sample);
+                    }
                 }
             }
             
@@ -287,7 +310,9 @@ namespace Jalsatro.WinClient.Business
                             file.FullName.IsSubPathOf(excludedDir))
                             continue;
 
-                        var existingSample = _fileSet.Samples.Any(s => s.LocalPath.Equals(file.FullName, StringComparison.OrdinalIgnoreCase));
+                        bool existingSample;
+                        lock (_samplesLock)
+                            existingSample = _fileSet.Samples.Any(s => s.LocalPath.Equals(file.FullName, StringComparison.OrdinalIgnoreCase));
                         if (existingSample)
                             continue;
 
@@ -324,8 +349,10 @@ namespace Jalsatro.WinClient.Business
             bool anyRemoved = false;
             // ToList detaches the query from _fileSet.Samples, so the removals inside the
             // predicate do not break enumeration.
-            var selectedSample = filteredCollection
-                .ToList()
+            List<KnownSample> candidates;
+            lock (_samplesLock)
+                candidates = filteredCollection.ToList();
+            var selectedSample = candidates
                 .FirstOrDefault(s =>
                                  {
                                      // Each candidate's key is recomputed from the file on disk.
@@ -335,7 +362,8 @@ namespace Jalsatro.WinClient.Business
                                      bool samplesMatch = GetFileKey(s.LocalPath, useSasId) == hash;
                                      if (!samplesMatch)
                                      {
-                                         _fileSet.Samples.Remove(s);
+                                         lock (_samplesLock)
+                                             _fileSet.Samples.Remove(s);
                                          LogHelper.LogOnError(AddSampleFileAsync(s.LocalPath, true), Log);
                                          anyRemoved = true;
                                      }
@@ -379,21 +407,25 @@ namespace Jalsatro.WinClient.Business
                 return;
             }
 
-            if (_fileSet.Samples.FirstOrDefault(s => s.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase)) != null)
+            lock (_samplesLock)
             {
-                Log.DebugFormat("Attempted to add sample {0} already in sample hash data set", samplePath);
-                if (isPremium)
+                if (_fileSet.Samples.FirstOrDefault(s => s.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase)) != null)
                 {
-                    var sampleFile = _fileSet.Samples.FirstOrDefault(s => s.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase));
-                    sampleFile.IsPremium = true;
+                    Log.DebugFormat("Attempted to add sample {0} already in sample hash data set", samplePath);
+                    if (isPremium)
+                    {
+                        var sampleFile = _fileSet.Samples.FirstOrDefault(s => s.LocalPath.Equals(samplePath, StringComparison.OrdinalIgnoreCase));
+                        sampleFile.IsPremium = true;
+                    }
+                    return;
                 }
-                return;
             }
 
             // Both keys and the modified time are computed before the entry is added, so an entry
             // is never left half-filled if hashing throws.
             var knownSample = new KnownSample { LocalPath = samplePath, FileHash = await samplePath.GetFileHashAsync(), AudioHash = await samplePath.GetFileSasIdAsync(), ModifiedTime = new FileInfo(samplePath).LastWriteTimeUtc.ToFileTimeUtc(), IsPremium = isPremium };
-            _fileSet.Samples.Add(knownSample);
+            lock (_samplesLock)
+                _fileSet.Samples.Add(knownSample);
 
             try
             {
@@ -449,11 +481,13 @@ namespace Jalsatro.WinClient.Business
         }
 
         /// <summary>
-        /// Returns the live list, not a copy.
+        /// Returns a copy of the list, so a scan that adds to it cannot break the caller's
+        /// enumeration.
         /// </summary>
         public IEnumerable<KnownSample> GetAllSamples()
         {
-            return _fileSet.Samples;
+            lock (_samplesLock)
+                return _fileSet.Samples.ToList();
         }
     }
 
