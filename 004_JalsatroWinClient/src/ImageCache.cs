@@ -101,21 +101,18 @@ namespace Jalsatro.WinClient
                 }
             });
 
-            if (_loadedImages.ContainsKey(key))
+            lock (_folderLock)
             {
-                // The old file is removed after a delay rather than at once, giving listeners time
-                // to switch to the new path.
-                CleanupFileLater(_loadedImages[key]);
-                lock (_folderLock)
+                if (_loadedImages.ContainsKey(key))
                 {
+                    // The old file is removed after a delay rather than at once, giving listeners
+                    // time to switch to the new path.
+                    CleanupFileLater(_loadedImages[key]);
                     _loadedImages.Remove(tempKey);
                     // A failed copy stores null under the key, and that null is broadcast as well.
                     _loadedImages[key] = newFilePath;
                 }
-            }
-            else
-            {
-                lock (_folderLock)
+                else
                 {
                     _loadedImages.Remove(tempKey);
                     _loadedImages.Add(key, newFilePath);
@@ -149,9 +146,12 @@ namespace Jalsatro.WinClient
 
         public string Get(string key)
         {
-            if (_loadedImages.ContainsKey(key))
-                return _loadedImages[key];
-            return null;
+            lock (_folderLock)
+            {
+                if (_loadedImages.ContainsKey(key))
+                    return _loadedImages[key];
+                return null;
+            }
         }
     }
 }
