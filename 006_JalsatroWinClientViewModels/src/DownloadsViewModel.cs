@@ -44,8 +44,10 @@ namespace Jalsatro.WinClient.ViewModels
             _mediator = mediator;
             if (!IsInDesignMode)
             {
-                TransferManager.Instance.Added += OnTransferAdded;
-                TransferManager.Instance.Removed += OnTransferRemoved;
+                // The manager may raise these on a worker thread, so they are handled on the UI
+                // thread, where the list is read and changed.
+                TransferManager.Instance.Added += (s, e) => _syncContext.Post(_ => OnTransferAdded(s, e), null);
+                TransferManager.Instance.Removed += (s, e) => _syncContext.Post(_ => OnTransferRemoved(s, e), null);
 
                 // Captured on the constructing thread, which must be the UI thread. In design mode
                 // it stays null and no manager events are wired.
@@ -127,6 +129,12 @@ namespace Jalsatro.WinClient.ViewModels
             _syncContext.Post(
                 o =>
                 {
+                    // A second report of the process can be posted before the first one is added.
+                    if (_currentTransfers.Any(vm => vm.Process == process))
+                    {
+                        return;
+                    }
+
                     TransferItemViewModelBase item = null;
 
                     var downloadProcess = process as DownloadProjectProcess;
