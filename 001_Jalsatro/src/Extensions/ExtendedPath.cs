@@ -301,14 +301,20 @@ namespace Jalsatro.Extensions
             }
 
             // Get the file contents of the directory to copy.
-            var dir = new DirectoryInfo(source);
+            var dir = new DirectoryInfo(VerifyLongPathPrefix(source));
 
             foreach (var file in dir.GetFiles())
             {
                 //copy each file into it's new directory.
                 var targetFilePath = CombinePaths(destination, file.Name);
-                // CopyTo with overwrite false throws if the target file already exists.
-                file.CopyTo(targetFilePath, false);
+                // The native copy takes paths past MAX_PATH, and throws if the target file already
+                // exists.
+                if (!NativeAccess.CopyFile(VerifyLongPathPrefix(file.FullName), VerifyLongPathPrefix(targetFilePath), true))
+                {
+                    var err = Marshal.GetLastWin32Error();
+                    var win32Exception = new Win32Exception(err);
+                    throw new Win32Exception(err, $"Error {err} copying file '{file.FullName}': {CheckAddDotEnd(win32Exception.Message)}");
+                }
             }
 
             // If copying subdirectories, copy them and their contents to new location.
