@@ -81,10 +81,7 @@ namespace Jalsatro.WinClient.ViewModels
                 {
                     foreach (var item in downloadFinishedSampleTransferitems)
                     {
-                        _syncContext.Post(_ =>
-                        {
-                            RemoveTransfer(item);
-                        }, null);
+                        RemoveTransfer(item);
                     }
                 }
             }
@@ -106,10 +103,7 @@ namespace Jalsatro.WinClient.ViewModels
             var item = CurrentTransfers.ToArray().FirstOrDefault(vm => vm.Process == args.Process && !vm.Process.FinishedWithWarning);
             if (item != null)
             {
-                _syncContext.Post(_ =>
-                {
-                    RemoveTransfer(item);
-                }, null);
+                RemoveTransfer(item);
             }
         }
 
@@ -124,50 +118,37 @@ namespace Jalsatro.WinClient.ViewModels
 
         private void OnProcessProject(ICompositeProcess process)
         {
-            // Marshalled to the UI thread because the manager may raise events from worker threads
-            // and the collection is bound to the view.
-            _syncContext.Post(
-                o =>
-                {
-                    // A second report of the process can be posted before the first one is added.
-                    if (_currentTransfers.Any(vm => vm.Process == process))
-                    {
-                        return;
-                    }
+            TransferItemViewModelBase item = null;
 
-                    TransferItemViewModelBase item = null;
+            var downloadProcess = process as DownloadProjectProcess;
+            if (downloadProcess != null)
+            {
+                item = new DownloadItemViewModel(downloadProcess);
+            }
 
-                    var downloadProcess = process as DownloadProjectProcess;
-                    if (downloadProcess != null)
-                    {
-                        item = new DownloadItemViewModel(downloadProcess);
-                    }
+            var uploadProcess = process as UploadProjectProcess;
+            if (uploadProcess != null)
+            {
+                item = new UploadItemViewModel(uploadProcess);
+            }
 
-                    var uploadProcess = process as UploadProjectProcess;
-                    if (uploadProcess != null)
-                    {
-                        item = new UploadItemViewModel(uploadProcess);
-                    }
+            var downloadSampleProcess = process as DownloadSampleProcess;
+            if (downloadSampleProcess != null)
+            {
+                item = new DownloadSampleItemViewModel(downloadSampleProcess);
+            }
 
-                    var downloadSampleProcess = process as DownloadSampleProcess;
-                    if (downloadSampleProcess != null)
-                    {
-                        item = new DownloadSampleItemViewModel(downloadSampleProcess);
-                    }
+            var downloadPluginProcess = process as DownloadPluginProcess;
+            if (downloadPluginProcess != null)
+            {
+                item = new DownloadPluginItemViewModel(downloadPluginProcess);
+            }
 
-                    var downloadPluginProcess = process as DownloadPluginProcess;
-                    if (downloadPluginProcess != null)
-                    {
-                        item = new DownloadPluginItemViewModel(downloadPluginProcess);
-                    }
-
-                    // Process types without a matching view model are ignored.
-                    if (item != null)
-                    {
-                        AddTransfer(item);
-                    }
-                },
-                null);
+            // Process types without a matching view model are ignored.
+            if (item != null)
+            {
+                AddTransfer(item);
+            }
         }
 
         public void AddTransfer(TransferItemViewModelBase item)
