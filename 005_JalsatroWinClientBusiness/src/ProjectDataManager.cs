@@ -308,9 +308,7 @@ namespace Jalsatro.WinClient.Business
         }
 
         private async Task<bool> OnUpdateDataAsync(Action<LocalProject> updateProject, LocalProject serverProject)        {
-            return await UpdateDataAsync(serverProject.ProjectUuid, projectData => {
-                updateProject(projectData);
-            });
+            return await UpdateDataAsync(serverProject.ProjectUuid, updateProject);
         }
 
         public LocalProject CreateFromDownload(ProjectDetails details)
